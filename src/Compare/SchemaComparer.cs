@@ -1,0 +1,17 @@
+namespace DbTools.Compare;
+
+public enum DiffKind { Schema, Table, Column, Index, Constraint, Rename }
+public enum DiffAction { Added, Removed, Changed }
+
+/// <summary>
+/// Diffs form a tree; a node's Children hold the finer-grained changes beneath it.
+/// </summary>
+public class DiffNode
+{
+    public DiffKind Kind { get; set; }
+    public DiffAction Action { get; set; }
+    public string ObjectName { get; set; } = "";
+    public string? SubName { get; set; }
+    public string? Detail { get; set; }
+    public List<DiffNode> Children { get; set; } = [];
+}

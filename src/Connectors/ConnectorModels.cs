@@ -1,0 +1,13 @@
+namespace DbTools.Connectors;
+/// <summary>
+/// Port is nullable, so a connection may be created without one.
+/// </summary>
+public record CreateConnectorRequest(string Label, string DbKind, string Host, int? Port, string Database, string Username, string Password, bool AllowWrites, Guid? SshTunnelId, bool? ScheduleEnabled, string? ScheduleCron, string? ScheduleMode, string? ScheduleCompression);
+/// <summary>
+/// Every field is nullable, so a change can carry only the fields it sets.
+/// </summary>
+public record UpdateConnectorRequest(string? Label, string? DbKind, string? Host, int? Port, string? Database, string? Username, string? Password, bool? AllowWrites, Guid? SshTunnelId, bool? ScheduleEnabled, string? ScheduleCron, string? ScheduleMode, string? ScheduleCompression);
+/// <summary>
+/// LatencyMs is nullable.
+/// </summary>
+public record TestConnectorResponse(bool Ok, string Message, int? LatencyMs);
