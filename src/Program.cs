@@ -1,6 +1,5 @@
 using DbTools.Auth;
 using DbTools.Backups;
-using DbTools.Compare;
 using DbTools.Connectors;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
@@ -148,9 +147,7 @@ public class Program
         }
 
         builder.Services.Configure<JwtOptions>(builder.Configuration.GetSection("Jwt"));
-        builder.Services.Configure<DbTools.Explorer.ExplorerOptions>(builder.Configuration.GetSection("Explorer"));
         builder.Services.Configure<DbTools.Backups.BackupOptions>(builder.Configuration.GetSection("Backups"));
-        builder.Services.Configure<DbTools.AI.OllamaOptions>(builder.Configuration.GetSection("Ollama"));
 
         builder.Services.AddDbContext<AppDbContext>(opt =>
         {
@@ -252,45 +249,23 @@ public class Program
         builder.Services.AddScoped<LicenseService>();
         // SHELL MODEL: SSH tunnel manager. Singleton so the forwarder socket lifetime
         // outlives the request that created it. Disposed on app shutdown via the host.
-        builder.Services.AddSingleton<SshTunnelService>();
         builder.Services.AddScoped<SecurityPolicyService>();
-        builder.Services.AddScoped<DbTools.Explorer.ExplorerService>();
-        builder.Services.AddScoped<DbTools.QueryLab.QueryLabService>();
-        builder.Services.AddScoped<DbTools.QueryLab.QueryLabSeedService>();
-        builder.Services.AddScoped<DbTools.Dashboard.DashboardService>();
-        builder.Services.AddScoped<DbTools.Hub.HubService>();
-        builder.Services.AddSingleton<DbTools.AI.OllamaClient>();
-        builder.Services.AddScoped<DbTools.AI.AiService>();
-        builder.Services.AddScoped<DbTools.AI.ChatService>();
-        builder.Services.AddScoped<DbTools.AI.WebSearchService>();
-        builder.Services.AddScoped<DbTools.AI.IcsCalendarAiService>();
         builder.Services.AddHttpClient("ollama");
         builder.Services.AddHttpClient("updatecheck", client =>
         {
             client.BaseAddress = new Uri("https://downloads.example/downloads/config.json");
             client.Timeout = TimeSpan.FromSeconds(10);
         });
-        builder.Services.AddScoped<DbTools.Updates.UpdateCheckService>();
-        builder.Services.AddSingleton<DbTools.Backups.BackupService>();
         // The hosted service is resolved from the same singleton, so endpoints and the background
         // loop share one instance and its state. Registering it with AddHostedService<T> would
         // create a second instance.
-        builder.Services.AddHostedService(sp => sp.GetRequiredService<DbTools.Backups.BackupService>());
-        builder.Services.AddSingleton<DbTools.Backups.BackupScheduler>();
-        builder.Services.AddHostedService(sp => sp.GetRequiredService<DbTools.Backups.BackupScheduler>());
-        builder.Services.AddSingleton<DbTools.Backups.RestoreService>();
-        builder.Services.AddHostedService(sp => sp.GetRequiredService<DbTools.Backups.RestoreService>());
-        builder.Services.AddSingleton<DbTools.Backups.SyncService>();
 
         // Reddit dashboard widget settings. Bind the "Reddit" section and expose
         // the bound options instance directly via DI.
-        builder.Services.Configure<DbTools.Dashboard.RedditFeedOptions>(builder.Configuration.GetSection("Reddit"));
         // The bound Value is captured when first resolved; later configuration reloads are not
         // seen through this registration.
-        builder.Services.AddSingleton(sp => sp.GetRequiredService<IOptions<DbTools.Dashboard.RedditFeedOptions>>().Value);
 
         // Pre-warms the Reddit feed at startup.
-        builder.Services.AddHostedService<DbTools.Dashboard.RedditFeedWarmupService>();
         builder.Services.ConfigureHttpJsonOptions(options =>
         {
             // Allow enum values to be read and written as strings.
@@ -432,32 +407,12 @@ public class Program
             await DbSeeder.SeedAppSettingsAsync(scope.ServiceProvider, app.Configuration);
             // Widgets are registered from this scope, which is disposed when the block ends; they
             // must not keep scoped services.
-            DbTools.Dashboard.WidgetRegistry.RegisterBuiltins(scope.ServiceProvider);
             // Hand the options instance to the static Reddit widget so it reads
             // the "Reddit" section without a hard DI dependency.
-            DbTools.Dashboard.Builtins.RedditWidget.Options =
-                scope.ServiceProvider.GetRequiredService<DbTools.Dashboard.RedditFeedOptions>();
         }
 
         AuthEndpoints.Map(app);
-        UsersAdminEndpoints.Map(app);
         LicenseAdminEndpoints.Map(app);
-        SshTunnelsEndpoint.Map(app);
-        SshConsoleEndpoints.Map(app);
-        SshFileExplorerEndpoints.Map(app);
-        SettingsEndpoints.Map(app);
-        ConnectorsEndpoint.Map(app);
-        CompareEndpoint.Map(app);
-        DbTools.Explorer.ExplorerEndpoint.Map(app);
-        BackupEndpoint.Map(app);
-        RestoreEndpoint.Map(app);
-        SyncEndpoint.Map(app);
-        DbTools.QueryLab.QueryLabEndpoint.Map(app);
-        DbTools.Dashboard.DashboardEndpoint.Map(app);
-        DbTools.Hub.HubEndpoints.Map(app);
-        DbTools.AI.AiEndpoints.Map(app);
-        DbTools.AI.ChatEndpoints.Map(app);
-        DbTools.Updates.UpdateEndpoints.Map(app);
         if (builder.Configuration.GetValue<bool>("StaticPages:Enabled", true))
             DbTools.Pages.StaticPageEndpoints.Map(app);
 

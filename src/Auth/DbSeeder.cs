@@ -110,9 +110,10 @@ public static class DbSeeder
         await db.AppSettings.AddRangeAsync(settings);
         await db.SaveChangesAsync();
 
-        // Reload configuration so the new keys show up immediately
+        // Reload the settings provider so the new keys show up immediately. Only this provider is
+        // reloaded: a full reload would also drop the server URLs set on the builder before start.
         if (cfg is Microsoft.Extensions.Configuration.IConfigurationRoot root)
-            root.Reload();
+            foreach (var p in root.Providers.OfType<SqliteConfigurationProvider>()) p.Reload();
     }
 
     /// <summary>
@@ -333,7 +334,7 @@ public static class DbSeeder
             var changed = false;
             foreach (var entry in entries)
             {
-                var cleaned = SecurityPolicyService.SanitizeSshCommand(entry.ActionText, anonymize: false);
+                var cleaned = SecurityPolicyService.SanitizeSshCommand(entry.ActionText, isExplicitPasswordPrompt: false);
                 if (cleaned != entry.ActionText)
                 {
                     entry.ActionText = cleaned;

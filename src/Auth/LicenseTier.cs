@@ -10,7 +10,7 @@ public enum LicenseTier
     Pro   = 2,
 }
 
-public static class Roles
+public static class AppRoles
 {
     /// <summary>
     /// Role names are lowercase strings; comparisons against these must match exactly.
