@@ -1,5 +1,6 @@
 using DbTools.Auth;
 using DbTools.Backups;
+using DbTools.Compare;
 using DbTools.Connectors;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
@@ -147,7 +148,9 @@ public class Program
         }
 
         builder.Services.Configure<JwtOptions>(builder.Configuration.GetSection("Jwt"));
+        builder.Services.Configure<DbTools.Explorer.ExplorerOptions>(builder.Configuration.GetSection("Explorer"));
         builder.Services.Configure<DbTools.Backups.BackupOptions>(builder.Configuration.GetSection("Backups"));
+        builder.Services.Configure<DbTools.AI.OllamaOptions>(builder.Configuration.GetSection("Ollama"));
 
         builder.Services.AddDbContext<AppDbContext>(opt =>
         {
@@ -249,7 +252,11 @@ public class Program
         builder.Services.AddScoped<LicenseService>();
         // SHELL MODEL: SSH tunnel manager. Singleton so the forwarder socket lifetime
         // outlives the request that created it. Disposed on app shutdown via the host.
+        builder.Services.AddSingleton<SshTunnelService>();
         builder.Services.AddScoped<SecurityPolicyService>();
+        builder.Services.AddScoped<DbTools.Explorer.ExplorerService>();
+        builder.Services.AddSingleton<DbTools.AI.OllamaClient>();
+        builder.Services.AddScoped<DbTools.AI.ChatService>();
         builder.Services.AddHttpClient("ollama");
         builder.Services.AddHttpClient("updatecheck", client =>
         {
@@ -413,6 +420,9 @@ public class Program
 
         AuthEndpoints.Map(app);
         LicenseAdminEndpoints.Map(app);
+        ConnectorsEndpoint.Map(app);
+        CompareEndpoint.Map(app);
+        DbTools.Explorer.ExplorerEndpoint.Map(app);
         if (builder.Configuration.GetValue<bool>("StaticPages:Enabled", true))
             DbTools.Pages.StaticPageEndpoints.Map(app);
 

@@ -1,8 +1,5 @@
 namespace DbTools.Compare;
 
-public enum DiffKind { Schema, Table, Column, Index, Constraint, Rename }
-public enum DiffAction { Added, Removed, Changed }
-
 /// <summary>
 /// Diffs form a tree; a node's Children hold the finer-grained changes beneath it.
 /// </summary>

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using DbTools.Auth;
 using Renci.SshNet;
+using ConnectionInfo = Renci.SshNet.ConnectionInfo;
 
 namespace DbTools.Connectors;
 
