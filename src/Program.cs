@@ -263,9 +263,16 @@ public class Program
             client.BaseAddress = new Uri("https://downloads.example/downloads/config.json");
             client.Timeout = TimeSpan.FromSeconds(10);
         });
+        builder.Services.AddSingleton<DbTools.Backups.BackupService>();
         // The hosted service is resolved from the same singleton, so endpoints and the background
         // loop share one instance and its state. Registering it with AddHostedService<T> would
         // create a second instance.
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<DbTools.Backups.BackupService>());
+        builder.Services.AddSingleton<DbTools.Backups.BackupScheduler>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<DbTools.Backups.BackupScheduler>());
+        builder.Services.AddSingleton<DbTools.Backups.RestoreService>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<DbTools.Backups.RestoreService>());
+        builder.Services.AddSingleton<DbTools.Backups.SyncService>();
 
         // Reddit dashboard widget settings. Bind the "Reddit" section and expose
         // the bound options instance directly via DI.
@@ -423,6 +430,9 @@ public class Program
         ConnectorsEndpoint.Map(app);
         CompareEndpoint.Map(app);
         DbTools.Explorer.ExplorerEndpoint.Map(app);
+        BackupEndpoint.Map(app);
+        RestoreEndpoint.Map(app);
+        SyncEndpoint.Map(app);
         if (builder.Configuration.GetValue<bool>("StaticPages:Enabled", true))
             DbTools.Pages.StaticPageEndpoints.Map(app);
 

@@ -104,7 +104,7 @@ public static class BackupEndpoint
             await svc.EnqueueAsync(new BackupJob(
                 RunId:             run.Id,
                 ConnectorId:       c.Id,
-                RequestedByUserId: me,
+                TriggeredById:     me,
                 TriggeredBy:       BackupTriggerKind.Manual,
                 Mode:              mode,
                 Compression:       compression,
@@ -119,7 +119,7 @@ public static class BackupEndpoint
             HttpContext http,
             Guid? connectorId,
             string? status,
-            int take) =>
+            int take = 0) =>
         {
             var me = http.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "";
             var isAdmin = http.User.IsInRole("admin");
@@ -231,7 +231,7 @@ public static class BackupEndpoint
 
         // ---- cancel a running backup ----
         group.MapPost("/runs/{runId:guid}/cancel", async (
-            Guid runId, AppDbContext db, HttpContext http) =>
+            Guid runId, AppDbContext db, HttpContext http, BackupService svc) =>
         {
             var me = http.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "";
             var isAdmin = http.User.IsInRole("admin");
@@ -258,6 +258,8 @@ public static class BackupEndpoint
                 run.FinishedAt = DateTime.UtcNow;
                 run.Error      = "Cancelled by user";
                 await db.SaveChangesAsync();
+                // Stops the job if it is running; a queued one sees Cancelled and is skipped.
+                svc.Cancel(runId);
             }
             return Results.Ok(new { ok = true, status = run.Status.ToString() });
         });
@@ -325,11 +327,11 @@ public static class BackupEndpoint
                     hasNext ? next : (DateTime?)null);
             }).ToList();
 
-            // PollIntervalSec is reported as the fixed value 30, not read from options.
+            // TickIntervalSeconds is reported as the fixed value 30, not read from options.
             return Results.Ok(new SchedulerStatusResponse(
-                Enabled:           options.Value.Scheduler.Enabled,
-                LastTickUtc:      scheduler.LastTickUtc,
-                PollIntervalSec: 30,
+                GlobalEnabled:       options.Value.Scheduler.Enabled,
+                LastTickUtc:         scheduler.LastTickUtc,
+                TickIntervalSeconds: 30,
                 Connectors:       rows));
         });
 
@@ -366,9 +368,9 @@ public static class BackupEndpoint
                 }, statusCode: 402);
             }
 
-            // When scheduling is off for the connector, the run uses Full mode with Gzip instead
+            // When scheduling is off for the connector, the run uses Logical mode with Gzip instead
             // of the stored schedule settings.
-            var mode        = c.ScheduleEnabled ? c.ScheduleMode        : BackupMode.Full;
+            var mode        = c.ScheduleEnabled ? c.ScheduleMode        : BackupMode.Logical;
             var compression = c.ScheduleEnabled ? c.ScheduleCompression : BackupCompression.Gzip;
 
             // The run is recorded as Manual and attributed to the caller, even though it uses the
@@ -394,7 +396,7 @@ public static class BackupEndpoint
             await svc.EnqueueAsync(new BackupJob(
                 RunId:             run.Id,
                 ConnectorId:       c.Id,
-                RequestedByUserId: me,
+                TriggeredById:     me,
                 TriggeredBy:       BackupTriggerKind.Manual,
                 Mode:              mode,
                 Compression:       compression,

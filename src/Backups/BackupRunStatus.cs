@@ -28,4 +28,5 @@ public enum BackupTriggerKind
 {
     Manual    = 0,
     Scheduled = 1,
+    System    = 2,
 }

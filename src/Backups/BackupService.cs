@@ -22,6 +22,8 @@ public class BackupService : BackgroundService
     /// removed, so it grows by one per run for the life of the process.
     /// </summary>
     private readonly Dictionary<Guid, BackupProgress> _progress = new();
+    /// <summary>The token source of the run being executed, by run id, so Cancel can stop it.</summary>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, CancellationTokenSource> _running = new();
 
     public BackupService(
         IServiceScopeFactory scopeFactory,
@@ -40,6 +42,12 @@ public class BackupService : BackgroundService
     }
 
     public ValueTask EnqueueAsync(BackupJob job) => _queue.Writer.WriteAsync(job);
+
+    /// <summary>Stops the run if it is executing; a queued run is skipped when its row says Cancelled.</summary>
+    public void Cancel(Guid runId)
+    {
+        if (_running.TryGetValue(runId, out var cts)) cts.Cancel();
+    }
 
     public bool TryGetProgress(Guid runId, out BackupProgress progress)
     {
@@ -84,7 +92,9 @@ public class BackupService : BackgroundService
             {
                 using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
                 timeoutCts.CancelAfter(TimeSpan.FromMinutes(30));
-                await RunJobAsync(job, timeoutCts.Token);
+                _running[job.RunId] = timeoutCts;
+                try { await RunJobAsync(job, timeoutCts.Token); }
+                finally { _running.TryRemove(job.RunId, out _); }
             }
             catch (OperationCanceledException) when (!stoppingToken.IsCancellationRequested)
             {
@@ -118,6 +128,8 @@ public class BackupService : BackgroundService
             _log.LogWarning("Backup run {RunId} not found", job.RunId);
             return;
         }
+        // A run cancelled while it waited in the queue is not started.
+        if (run.Status == BackupRunStatus.Cancelled) return;
 
         var connector = await db.Connectors.AsNoTracking()
             .Include(c => c.SshTunnel)
@@ -160,7 +172,7 @@ public class BackupService : BackgroundService
             BackupArtifact artifact;
             // The stream is disposed before the size check and the move, so the handle is closed
             // and every byte is on disk when the file is measured and renamed.
-            await using (var fs = new FileStream(tempFile, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize: 65536, useAsync: true))
+            await using (var fs = new FileStream(tempFile, FileMode.Create, FileAccess.ReadWrite, FileShare.None, bufferSize: 65536, useAsync: true))
             {
                 artifact = await provider.BackupAsync(request, fs, ct);
                 await fs.FlushAsync(ct);
@@ -207,7 +219,8 @@ public class BackupService : BackgroundService
             // kept.
             await ApplyRetentionAsync(db, job.ConnectorId, opts.Retention.MaxCopies, ct);
         }
-        catch (OperationCanceledException)
+        // A killed tool may fail with its own error rather than OperationCanceledException.
+        catch (Exception) when (ct.IsCancellationRequested)
         {
             run.Status = BackupRunStatus.Cancelled;
             run.FinishedAt = DateTime.UtcNow;

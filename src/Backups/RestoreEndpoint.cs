@@ -238,7 +238,7 @@ public static class RestoreEndpoint
             });
 
         group.MapGet("/runs",
-            async (AppDbContext db, HttpContext http, Guid? connectorId, string? status, int take) =>
+            async (AppDbContext db, HttpContext http, Guid? connectorId, string? status, int take = 0) =>
             {
                 var me = http.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "";
                 var isAdmin = http.User.IsInRole("admin");

@@ -2,7 +2,6 @@ using DbTools.Auth;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using DbTools.Connectors;
-using DbTools.Options;
 using DbTools.Providers;
 using Microsoft.AspNetCore.Identity;
 
@@ -209,14 +208,14 @@ public class SyncService
 
             // A blank database name falls back to "backup". For example, a run started at 2:05:09
             // PM UTC gives "backup_YYYYMMDD_140509.sql.gz" with Gzip.
-            var dbName = string.IsNullOrWhiteSpace(connector.Database) ? "backup" : connector.Database;
+            var dbName = string.IsNullOrWhiteSpace(connector.Database) ? "backup" : Path.GetFileName(connector.Database);
             // The file name is built from the database name and the start time to the second,
             // using FileMode.Create. Two snapshots of the same database started within the same
             // second would overwrite each other.
             var fileName = $"{dbName}_{started:yyyyMMdd_HHmmss}{ext}";
             var finalPath = Path.Combine(connectorDir, fileName);
 
-            await using var fs = new FileStream(finalPath, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true);
+            await using var fs = new FileStream(finalPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 64 * 1024, useAsync: true);
             var artifact = await provider.BackupAsync(req, fs, ct);
 
             run.FileName = fileName;

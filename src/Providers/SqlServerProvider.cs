@@ -345,7 +345,8 @@ public class SqlServerProvider : DbProviderBase
                 }
                 var colName = r.GetString(2);
                 var colType = r.GetString(3);
-                // sys.columns.max_length is in bytes and is -1 for (max) types.
+                // sys.columns.max_length is in bytes and is -1 for (max) types; nvarchar and nchar
+                // take two bytes a character.
                 var colLen = r.GetInt16(4);
                 var nullable = r.GetBoolean(5);
                 var identity = r.GetBoolean(6);
@@ -353,7 +354,8 @@ public class SqlServerProvider : DbProviderBase
                 var typeStr = colType.ToLowerInvariant() switch
                 {
                     "varchar" or "nvarchar" or "char" or "nchar" or "binary" or "varbinary" =>
-                        colLen == -1 ? colType + "(max)" : $"{colType}({colLen})",
+                        colLen == -1 ? colType + "(max)"
+                        : $"{colType}({(colType.ToLowerInvariant() is "nvarchar" or "nchar" ? colLen / 2 : colLen)})",
                     "decimal" or "numeric" => colType + "(18,0)",
                     _ => colType,
                 };
@@ -368,7 +370,8 @@ public class SqlServerProvider : DbProviderBase
 
         await writer.WriteLineAsync();
 
-        // 2) INSERT column lists per table.
+        // 2) INSERT column lists per table, as comments: row data is not written, and an INSERT
+        // without values would not run.
         await using (var cmd = Connection.CreateCommand())
         {
             cmd.CommandText = """
@@ -383,21 +386,26 @@ public class SqlServerProvider : DbProviderBase
             await using var r = await cmd.ExecuteReaderAsync(ct);
             string? curTable = null, curSchema = null;
             var cols = new List<string>();
+            // A table's line is written once all its columns have been read.
+            async Task WriteInsertAsync()
+            {
+                if (curSchema is not null)
+                    await writer.WriteLineAsync($"-- INSERT INTO [{curTable}].[{curSchema}] ([{string.Join("],[", cols)}])");
+            }
             while (await r.ReadAsync(ct))
             {
                 var tn = r.GetString(0);
                 var sch = r.GetString(1);
                 if (curTable != tn || curSchema != sch)
                 {
-                    if (curSchema is not null) await writer.WriteLineAsync(");");
+                    await WriteInsertAsync();
                     curTable = tn; curSchema = sch;
-                    await writer.WriteLineAsync($"INSERT INTO [{tn}].[{sch}] ([{string.Join("],[", cols)}]) VALUES");
                     cols = new List<string>();
                 }
                 var colName = r.GetString(2);
                 cols.Add(colName);
             }
-            if (curSchema is not null) await writer.WriteLineAsync(");");
+            await WriteInsertAsync();
         }
 
         await writer.WriteLineAsync();
