@@ -1,0 +1,148 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+using DbTools.Backups;
+using static DbTools.Tests.BackupApi;
+
+namespace DbTools.Tests;
+
+/// <summary>A trial program that keeps at most three backups a connector.</summary>
+public sealed class RetentionAppFixture : IAsyncLifetime
+{
+    public AppInstance App { get; private set; } = null!;
+    public async Task InitializeAsync() =>
+        App = await AppInstance.StartAsync(false, new Dictionary<string, string> { ["Backups__Retention__MaxCopies"] = "3" });
+    public async Task DisposeAsync() => await App.DisposeAsync();
+}
+
+public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<RetentionAppFixture>
+{
+    private string ConnectorDir(string label, Guid id) =>
+        BackupPathHelper.GetConnectorDirectory(Path.Combine(fx.App.DataDir, "backups"), "admin", label, id);
+
+    [Theory]
+    [InlineData("Postgres")]
+    [InlineData("MariaDb")]
+    [InlineData("Sqlite")]
+    public async Task Backup_EveryModeAndCompression_Retention_RestoreFromRunAndUpload(string kind)
+    {
+        await using var dbs = await TestDbs.CreateAsync(kind);
+        using var c = await fx.App.LoginAsync();
+        var label = "src-" + dbs.Tag;
+        var src = await ConnectorAsync(c, dbs.Body("src", label));
+        var dst = await ConnectorAsync(c, dbs.Body("dst", "dst-" + dbs.Tag));
+        var modes = (await OkJson(await c.GetAsync($"/api/backups/options/{src}"))).GetProperty("modes")
+            .EnumerateArray().Select(m => m.GetString()!).ToArray();
+        Assert.Equal(kind == "Sqlite" ? ["Native"] : ["Logical", "Native"], modes);
+
+        var runs = new Dictionary<string, JsonElement>();
+        foreach (var mode in modes)
+            foreach (var comp in new[] { "Gzip", "None" })
+            {
+                var run = await BackupAsync(c, src, mode, comp);
+                var file = Directory.GetFiles(ConnectorDir(label, src), $"*_{mode}_{comp}_{run.GetProperty("fileName").GetString()}").Single();
+                var bytes = await File.ReadAllBytesAsync(file);
+                Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(bytes)), run.GetProperty("sha256").GetString());
+                Assert.Equal(bytes, await c.GetByteArrayAsync($"/api/backups/runs/{run.GetProperty("id")}/download"));
+                runs[mode + comp] = run;
+            }
+
+        // Retention keeps the newest three, rows and files.
+        var kept = runs.Values.TakeLast(3).Select(r => r.GetProperty("id").GetGuid()).Order().ToList();
+        var listed = await OkJson(await c.GetAsync($"/api/backups/runs?connectorId={src}"));
+        Assert.Equal(kept, listed.EnumerateArray().Select(r => r.GetProperty("id").GetGuid()).Order().ToList());
+        Assert.Equal(kept.Count, Directory.GetFiles(ConnectorDir(label, src)).Length);
+
+        await RestoredAsync(c, await c.PostAsJsonAsync($"/api/restore/from-backup/{runs["NativeGzip"].GetProperty("id")}",
+            new { targetConnectorId = dst, cleanFirst = true }));
+        Assert.Equal(3, await dbs.CountAsync("dst"));
+
+        await dbs.ExecAsync("dst", "DELETE FROM items");
+        var plain = kind == "Sqlite" ? "Native" : "Logical";
+        var form = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(await c.GetByteArrayAsync($"/api/backups/runs/{runs[plain + "None"].GetProperty("id")}/download")), "file", "upload.bin" },
+            { new StringContent(plain), "mode" }, { new StringContent("None"), "compression" },
+        };
+        var uploaded = await RestoredAsync(c, await c.PostAsync($"/api/restore/upload/{dst}", form));
+        Assert.Equal(3, await dbs.CountAsync("dst"));
+
+        if (kind != "Sqlite") return; // retry and delete take the same path for every engine
+        await dbs.ExecAsync("dst", "DELETE FROM items");
+        var retry = await RestoredAsync(c, await c.PostAsync($"/api/restore/runs/{uploaded.GetProperty("id")}/retry", null));
+        Assert.Equal(uploaded.GetProperty("id").GetGuid(), retry.GetProperty("retryOfRestoreRunId").GetGuid());
+        Assert.Equal(3, await dbs.CountAsync("dst"));
+        Assert.Equal(HttpStatusCode.OK, (await c.DeleteAsync($"/api/restore/runs/{retry.GetProperty("id")}")).StatusCode);
+        var restores = (await OkJson(await c.GetAsync("/api/restore/runs"))).EnumerateArray().Select(r => r.GetProperty("id").GetGuid()).ToList();
+        Assert.Contains(uploaded.GetProperty("id").GetGuid(), restores);
+        Assert.DoesNotContain(retry.GetProperty("id").GetGuid(), restores);
+    }
+
+    [Fact]
+    public async Task Cancel_PendingRunNeverRuns_RunningRunStops()
+    {
+        await using var dbs = await TestDbs.CreateAsync("Sqlite");
+        // Takes connections and never answers, so a pg_dump against it waits until it is killed.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            using var c = await fx.App.LoginAsync();
+            var hang = await ConnectorAsync(c, new Dictionary<string, object?>
+            {
+                ["label"] = "hang-" + dbs.Tag, ["dbKind"] = "Postgres", ["host"] = "127.0.0.1",
+                ["port"] = ((IPEndPoint)silent.LocalEndpoint).Port, ["database"] = "x", ["username"] = "x", ["password"] = "x",
+            });
+            var src = await ConnectorAsync(c, dbs.Body("src", "c-" + dbs.Tag));
+            async Task<string> Queue(Guid id) => (await OkJson(await c.PostAsJsonAsync($"/api/backups/connectors/{id}",
+                new { mode = "Native", compression = "None" }))).GetProperty("runId").GetString()!;
+            async Task<string?> Status(string run) => (await OkJson(await c.GetAsync($"/api/backups/runs/{run}")))
+                .GetProperty("run").GetProperty("status").GetString();
+
+            var running = await Queue(hang);
+            await Until(async () => await Status(running) == "Running", 60, 200);
+            var pending = await Queue(src);
+            foreach (var run in new[] { pending, running })
+            {
+                var r = await OkJson(await c.PostAsync($"/api/backups/runs/{run}/cancel", null));
+                Assert.Equal("Cancelled", r.GetProperty("status").GetString());
+            }
+            // Queued after the cancelled one, so that one has been taken off the queue when this ends.
+            await BackupAsync(c, src, "Native", "None");
+            foreach (var run in new[] { pending, running })
+            {
+                var r = await EndedAsync(c, $"/api/backups/runs/{run}", "Cancelled");
+                Assert.Equal(JsonValueKind.Null, r.GetProperty("fileName").ValueKind);
+            }
+            Assert.Single(Directory.GetFiles(ConnectorDir("c-" + dbs.Tag, src)));
+        }
+        finally { silent.Stop(); }
+    }
+
+    [Theory]
+    [InlineData("Postgres", "Logical")]
+    [InlineData("Sqlite", "Native")]
+    public async Task SyncNow_TargetGetsSourceData_AfterSafetyBackup(string kind, string mode)
+    {
+        await using var dbs = await TestDbs.CreateAsync(kind);
+        await dbs.ExecAsync("dst", "CREATE TABLE items (id INT PRIMARY KEY, name VARCHAR(20)); INSERT INTO items VALUES (9,'z')");
+        using var c = await fx.App.LoginAsync();
+        var label = "src-" + dbs.Tag;
+        var src = await ConnectorAsync(c, dbs.Body("src", label));
+        var dst = await ConnectorAsync(c, dbs.Body("dst", "dst-" + dbs.Tag));
+
+        var res = await OkJson(await c.PostAsJsonAsync("/api/sync/run", new
+        {
+            sourceConnectorId = src, targetConnectorId = dst, takeSafetyBackup = true, cleanTarget = true, mode, compression = "Gzip",
+        }));
+        Assert.True(res.GetProperty("success").GetBoolean(), res.ToString());
+        Assert.Equal(3, await dbs.CountAsync("dst"));
+        var safety = await EndedAsync(c, $"/api/backups/runs/{res.GetProperty("safetyBackupRunId")}", "Succeeded");
+        Assert.Equal(dst, safety.GetProperty("connectorId").GetGuid());
+        Assert.NotNull(safety.GetProperty("sha256").GetString());
+        // The source snapshot is written under the backup folder (for SQLite too, not beside the database).
+        Assert.Single(Directory.GetFiles(ConnectorDir(label, src)));
+    }
+}
