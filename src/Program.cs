@@ -418,6 +418,9 @@ public class Program
             var migrateDb = scope.ServiceProvider.GetRequiredService<AppDbContext>();
             // Migration runs before any seeding so the seeders see the current schema.
             await migrateDb.Database.MigrateAsync();
+            // Write-ahead logging lets a write commit while other requests read, so a background
+            // job's status save is not refused with "database is locked" while a page polls it.
+            await migrateDb.Database.ExecuteSqlRawAsync("PRAGMA journal_mode=WAL;");
             await DbSeeder.SeedAppSettingsAsync(scope.ServiceProvider, app.Configuration);
             // Widgets are registered from this scope, which is disposed when the block ends; they
             // must not keep scoped services.

@@ -332,7 +332,7 @@ public static class BackupEndpoint
                 GlobalEnabled:       options.Value.Scheduler.Enabled,
                 LastTickUtc:         scheduler.LastTickUtc,
                 TickIntervalSeconds: 30,
-                Connectors:       rows));
+                Connectors:          rows));
         });
 
         // ---- manually trigger an immediate backup with the connector's schedule settings ----

@@ -121,17 +121,17 @@ internal static class BackupApi
         {
             run = (await OkJson(await c.GetAsync(url))).GetProperty("run");
             return run.GetProperty("status").GetString() is not ("Pending" or "Running");
-        }, 120, 300);
+        }, 120, 300, () => run.ToString());
         Assert.True(run.GetProperty("status").GetString() == expected, run.ToString());
         return run;
     }
 
-    public static async Task Until(Func<Task<bool>> done, int seconds, int pollMs = 1000)
+    public static async Task Until(Func<Task<bool>> done, int seconds, int pollMs = 1000, Func<string>? state = null)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!await done())
         {
-            Assert.True(DateTime.UtcNow < deadline, $"not reached within {seconds} s");
+            Assert.True(DateTime.UtcNow < deadline, $"not reached within {seconds} s: {state?.Invoke()}");
             await Task.Delay(pollMs);
         }
     }
