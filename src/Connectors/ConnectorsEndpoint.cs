@@ -104,6 +104,8 @@ public static class ConnectorsEndpoint
                 DbKind = kind,
                 Host = req.Host,
                 Port = req.Port,
+                // PostgreSQL needs a database to connect to; without one it picks the user's name.
+                Database = kind == DbKind.Postgres ? "postgres" : null,
                 Username = req.Username,
                 PasswordProtected = Dpapi.Protect(req.Password),
                 SshTunnelId = req.SshTunnelId,

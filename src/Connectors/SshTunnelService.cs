@@ -56,7 +56,10 @@ public class SshTunnelService
 
         // Allocate an ephemeral local port for the DB driver to dial.
         var localPort = (uint)GetFreePort();
-        var forwarded = new ForwardedPortLocal("127.0.0.1", localPort, c.Host ?? "127.0.0.1", (uint)(c.Port ?? 0));
+        // An empty host or a missing port means the database server's own machine and its
+        // kind's default port.
+        var forwarded = new ForwardedPortLocal("127.0.0.1", localPort, string.IsNullOrWhiteSpace(c.Host) ? "127.0.0.1" : c.Host,
+            (uint)(c.Port ?? c.DbKind switch { DbTools.Providers.DbKind.SqlServer => 1433, DbTools.Providers.DbKind.Postgres => 5432, _ => 3306 }));
         client.AddForwardedPort(forwarded);
         forwarded.Start();
 

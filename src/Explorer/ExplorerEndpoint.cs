@@ -43,6 +43,16 @@ public static class ExplorerEndpoint
             }
         });
 
+        // The caller's queries (every user's for an admin), newest first.
+        g.MapGet("/history", async ([FromQuery] Guid? connectorId, [FromQuery] int? take, AppDbContext db, HttpContext http) =>
+        {
+            var userId = http.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "";
+            var q = db.QueryHistory.AsNoTracking().AsQueryable();
+            if (!http.User.IsInRole("admin")) q = q.Where(h => h.UserId == userId);
+            if (connectorId is Guid cid) q = q.Where(h => h.ConnectorId == cid);
+            return Results.Ok(await q.OrderByDescending(h => h.Id).Take(Math.Max(1, take ?? 100)).ToListAsync());
+        });
+
         g.MapDelete("/history/{id:long}", async (long id, AppDbContext db, HttpContext http) =>
         {
             if (!http.User.IsInRole("admin")) return Results.Forbid();

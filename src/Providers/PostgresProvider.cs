@@ -149,6 +149,8 @@ GROUP BY n.nspname, t.relname, i.relname, ix.indisunique, ix.indisprimary, ix.in
                 });
             }
         }
+        // The columns of the primary index are the key columns.
+        foreach (var t in db.Tables) foreach (var col in t.Columns) col.IsPrimary = t.Indexes.Any(i => i.IsPrimary && i.Columns.Contains(col.Name));
 
         // FK
         await using (var cmd = Connection.CreateCommand())
@@ -162,7 +164,7 @@ SELECT tc.table_schema, tc.table_name, tc.constraint_name,
 FROM information_schema.table_constraints tc
 JOIN information_schema.key_column_usage kcu ON kcu.constraint_name=tc.constraint_name AND kcu.table_schema=tc.table_schema
 JOIN information_schema.referential_constraints rc ON rc.constraint_name=tc.constraint_name
-JOIN information_schema.constraint_column_usage ccu ON ccu.constraint_name=tc.constraint_name
+JOIN information_schema.key_column_usage ccu ON ccu.constraint_schema=rc.unique_constraint_schema AND ccu.constraint_name=rc.unique_constraint_name AND ccu.ordinal_position=kcu.position_in_unique_constraint
 WHERE tc.constraint_type='FOREIGN KEY'
 GROUP BY tc.table_schema, tc.table_name, tc.constraint_name, ccu.table_schema, ccu.table_name, rc.delete_rule, rc.update_rule";
             cmd.CommandTimeout = 60;

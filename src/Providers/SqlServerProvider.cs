@@ -177,6 +177,8 @@ public class SqlServerProvider : DbProviderBase
                 });
             }
         }
+        // The columns of the primary index are the key columns.
+        foreach (var t in db.Tables) foreach (var col in t.Columns) col.IsPrimary = t.Indexes.Any(i => i.IsPrimary && i.Columns.Contains(col.Name));
 
         // Foreign keys
         await using (var cmd = Connection.CreateCommand())

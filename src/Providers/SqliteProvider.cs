@@ -69,7 +69,8 @@ public class SqliteProvider : DbProviderBase
                         IsNullable = r.GetInt32(3) == 0,
                         DefaultValue = r.IsDBNull(4) ? null : r.GetString(4),
                         Ordinal = ord++,
-                        IsPrimary = r.GetInt32(5) == 1,
+                        // pk is the column's position in the primary key, 0 outside it.
+                        IsPrimary = r.GetInt32(5) > 0,
                     });
                 }
             }
@@ -88,9 +89,9 @@ public class SqliteProvider : DbProviderBase
                     ic.CommandText = $"PRAGMA index_info({Q(name)})";
                     await using var icr = await ic.ExecuteReaderAsync(ct);
                     while (await icr.ReadAsync(ct)) ii.Columns.Add(icr.GetString(2));
-                    // SQLite names the indexes it creates implicitly for PRIMARY KEY and UNIQUE
-                    // constraints sqlite_autoindex_*. Only those are flagged as primary.
-                    ii.IsPrimary = name.StartsWith("sqlite_autoindex_", StringComparison.OrdinalIgnoreCase);
+                    // origin is "pk" for the index of a PRIMARY KEY constraint, "u" for UNIQUE and
+                    // "c" for CREATE INDEX.
+                    ii.IsPrimary = r.GetString(3) == "pk";
                     ti.Indexes.Add(ii);
                 }
             }
@@ -108,7 +109,8 @@ public class SqliteProvider : DbProviderBase
                         Name = $"fk_{t}_{r.GetString(3)}",
                         Columns = new() { r.GetString(3) },
                         ReferencedTable = r.GetString(2),
-                        ReferencedColumns = new() { r.GetString(4) },
+                        // A NULL "to" references the parent table's primary key, named by no column.
+                        ReferencedColumns = r.IsDBNull(4) ? new() : new() { r.GetString(4) },
                         OnDelete = r.IsDBNull(6) ? null : r.GetString(6),
                         OnUpdate = r.IsDBNull(5) ? null : r.GetString(5),
                     });

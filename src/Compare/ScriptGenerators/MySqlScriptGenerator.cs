@@ -9,6 +9,9 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
     private readonly bool _isMariaDb;
     public MySqlScriptGenerator(bool isMariaDb = false) { _isMariaDb = isMariaDb; }
 
+    /// <summary>MySQL and MariaDB quote names with backticks, not double quotes.</summary>
+    private static new string Q(string ident) => string.IsNullOrEmpty(ident) ? "" : "`" + ident.Replace("`", "``") + "`";
+
     public override string Generate(IReadOnlyList<DiffNode> diffs, DatabaseSchema source, DatabaseSchema target)
     {
         var sb = new StringBuilder();
@@ -98,7 +101,7 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
             var (sc, n) = Split(d.ObjectName);
             var v = source.Views.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase));
             if (v?.Definition == null) { sb.AppendLine($"-- {d.Detail}"); return; }
-            sb.AppendLine($"CREATE OR REPLACE VIEW {Q(n)} AS {v.Definition};");
+            sb.AppendLine($"CREATE OR REPLACE VIEW {Q(n)} AS {ViewBody(v.Definition)};");
         }
         else if (d.Kind == DiffKind.Index)
         {
@@ -146,9 +149,9 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
         {
             // Drop + re-create
             var (sc, t) = Split(d.ObjectName);
-            // The old index is always dropped. If the index is then missing from the source,
-            // nothing is re-created.
-            sb.AppendLine($"DROP INDEX {Q(d.SubName!)} ON {Q(t)};");
+            // The old index is dropped unless the diff adds it. If the index is then missing from
+            // the source, nothing is re-created.
+            if (d.Action != DiffAction.Add) sb.AppendLine($"DROP INDEX {Q(d.SubName!)} ON {Q(t)};");
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase));
             var idx = tbl?.Indexes.FirstOrDefault(i => i.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase));
             if (idx != null)
@@ -157,7 +160,7 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
         else if (d.Kind == DiffKind.ForeignKey)
         {
             var (sc, t) = Split(d.ObjectName);
-            sb.AppendLine($"ALTER TABLE {Q(t)} DROP FOREIGN KEY {Q(d.SubName!)};");
+            if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {Q(t)} DROP FOREIGN KEY {Q(d.SubName!)};");
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase));
             var fk = tbl?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase));
             if (fk != null)
@@ -173,7 +176,7 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
             var (sc, n) = Split(d.ObjectName);
             var v = source.Views.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase));
             sb.AppendLine($"DROP VIEW IF EXISTS {Q(n)};");
-            if (v?.Definition != null) sb.AppendLine($"CREATE VIEW {Q(n)} AS {v.Definition};");
+            if (v?.Definition != null) sb.AppendLine($"CREATE VIEW {Q(n)} AS {ViewBody(v.Definition)};");
         }
     }
 }

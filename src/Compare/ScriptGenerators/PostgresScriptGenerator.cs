@@ -93,7 +93,7 @@ public class PostgresScriptGenerator : ScriptGeneratorBase
             var (sch, n) = Split(d.ObjectName);
             var view = source.Views.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             if (view?.Definition == null) { sb.AppendLine("-- " + d.Detail); return; }
-            sb.AppendLine($"CREATE OR REPLACE VIEW {QDot(sch,n)} AS {view.Definition};");
+            sb.AppendLine($"CREATE OR REPLACE VIEW {QDot(sch,n)} AS {ViewBody(view.Definition)};");
         }
         else if (d.Kind == DiffKind.Index)
         {
@@ -162,9 +162,8 @@ public class PostgresScriptGenerator : ScriptGeneratorBase
         else if (d.Kind == DiffKind.ForeignKey)
         {
             var (sch, n) = Split(d.ObjectName);
-            // There is no IF EXISTS here, so the whole transaction fails if the constraint is not
-            // present. The re-added key has no ON DELETE rule.
-            sb.AppendLine($"ALTER TABLE {QDot(sch,n)} DROP CONSTRAINT \"{d.SubName}\";");
+            // A key the diff adds is not dropped first. The re-added key has no ON DELETE rule.
+            if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {QDot(sch,n)} DROP CONSTRAINT \"{d.SubName}\";");
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             var fk = tbl?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, System.StringComparison.OrdinalIgnoreCase));
             if (fk != null)
@@ -181,7 +180,7 @@ public class PostgresScriptGenerator : ScriptGeneratorBase
             // list may have changed. When the source definition is missing, the view is dropped
             // and not recreated.
             sb.AppendLine($"DROP VIEW IF EXISTS {QDot(sch,n)};");
-            if (view?.Definition != null) sb.AppendLine($"CREATE VIEW {QDot(sch,n)} AS {view.Definition};");
+            if (view?.Definition != null) sb.AppendLine($"CREATE VIEW {QDot(sch,n)} AS {ViewBody(view.Definition)};");
         }
     }
 }

@@ -69,7 +69,7 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
             var (s, n) = Split(d.ObjectName);
             var v = source.Views.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase));
             if (v?.Definition is null) { sb.AppendLine($"-- {d.Detail}"); return; }
-            sb.AppendLine($"CREATE VIEW {QDot(s, n)} AS {v.Definition};"); return;
+            sb.AppendLine($"CREATE VIEW {QDot(s, n)} AS {ViewBody(v.Definition)};"); return;
         }
         if (d.Kind == DiffKind.Index)
         {
@@ -86,9 +86,10 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
             var fk = t?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase));
             if (fk is null) { sb.AppendLine($"-- {d.Detail}"); return; }
             var (rs, rn) = Split(fk.ReferencedTable);
-            // NO_ACTION and an empty value both leave out the ON DELETE and ON UPDATE clauses. Any
-            // other value is pasted into the script exactly as stored.
-            sb.AppendLine($"ALTER TABLE {QDot(s, n)} ADD CONSTRAINT [{fk.Name}] FOREIGN KEY ({string.Join(",", fk.Columns.Select(x => "[" + x + "]"))}) REFERENCES {QDot(rs, rn)}({string.Join(",", fk.ReferencedColumns.Select(x => "[" + x + "]"))}){(string.IsNullOrEmpty(fk.OnDelete) || fk.OnDelete == "NO_ACTION" ? "" : " ON DELETE " + fk.OnDelete)}{(string.IsNullOrEmpty(fk.OnUpdate) || fk.OnUpdate == "NO_ACTION" ? "" : " ON UPDATE " + fk.OnUpdate)};");
+            // NO ACTION (NO_ACTION as SQL Server reads it) and an empty value both leave out the ON
+            // DELETE and ON UPDATE clauses. Other actions are written with a space for the
+            // underscore, so SET_NULL becomes SET NULL.
+            sb.AppendLine($"ALTER TABLE {QDot(s, n)} ADD CONSTRAINT [{fk.Name}] FOREIGN KEY ({string.Join(",", fk.Columns.Select(x => "[" + x + "]"))}) REFERENCES {QDot(rs, rn)}({string.Join(",", fk.ReferencedColumns.Select(x => "[" + x + "]"))}){(string.IsNullOrEmpty(fk.OnDelete) || fk.OnDelete.Replace('_', ' ') == "NO ACTION" ? "" : " ON DELETE " + fk.OnDelete.Replace('_', ' '))}{(string.IsNullOrEmpty(fk.OnUpdate) || fk.OnUpdate.Replace('_', ' ') == "NO ACTION" ? "" : " ON UPDATE " + fk.OnUpdate.Replace('_', ' '))};");
         }
     }
     private static void EmitModify(StringBuilder sb, DiffNode d, DatabaseSchema source)
@@ -99,18 +100,19 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
         if (d.Kind == DiffKind.Column)
         {
             var (s, n) = Split(d.ObjectName);
-            if (d.Action == DiffAction.Add) { sb.AppendLine($"ALTER TABLE {QDot(s, n)} ADD [{d.SubName}] {d.Detail};"); return; }
+            if (d.Action == DiffAction.Add) { var col = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase))?.Columns.FirstOrDefault(x => x.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); sb.AppendLine(col is null ? $"-- {d.Detail}" : $"ALTER TABLE {QDot(s, n)} ADD [{col.Name}] {col.DataType} {(col.IsNullable ? "NULL" : "NOT NULL")}{(string.IsNullOrEmpty(col.DefaultValue) ? "" : " DEFAULT " + col.DefaultValue)};"); return; }
             if (d.Action == DiffAction.Remove) { sb.AppendLine($"ALTER TABLE {QDot(s, n)} DROP COLUMN [{d.SubName}];"); return; }
             // The altered column gets its type and nullability from the source schema. Its default
             // is not carried over, and if the column is not found nothing is written.
             if (d.Action == DiffAction.Modify) { var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); var c = t?.Columns.FirstOrDefault(c => c.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); if (c != null) sb.AppendLine($"ALTER TABLE {QDot(s, n)} ALTER COLUMN [{c.Name}] {c.DataType} {(c.IsNullable ? "NULL" : "NOT NULL")};"); }
             return;
         }
-        // An index cannot be changed in place, so it is dropped and then rebuilt from the source
-        // definition. If the source has no such index, only the drop is written.
-        if (d.Kind == DiffKind.Index) { var (s, n) = Split(d.ObjectName); sb.AppendLine($"DROP INDEX [{d.SubName}] ON {QDot(s, n)};"); var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); var ix = t?.Indexes.FirstOrDefault(i => i.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); if (ix != null) sb.AppendLine($"CREATE {(ix.IsUnique ? "UNIQUE " : "")}INDEX [{ix.Name}] ON {QDot(s, n)} ({string.Join(",", ix.Columns.Select(x => "[" + x + "]"))});"); return; }
-        if (d.Kind == DiffKind.ForeignKey) { var (s, n) = Split(d.ObjectName); sb.AppendLine($"ALTER TABLE {QDot(s, n)} DROP CONSTRAINT [{d.SubName}];"); var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); var fk = t?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); if (fk != null) { var (rs, rn) = Split(fk.ReferencedTable); sb.AppendLine($"ALTER TABLE {QDot(s, n)} ADD CONSTRAINT [{fk.Name}] FOREIGN KEY ({string.Join(",", fk.Columns.Select(x => "[" + x + "]"))}) REFERENCES {QDot(rs, rn)}({string.Join(",", fk.ReferencedColumns.Select(x => "[" + x + "]"))});"); } return; }
-        if (d.Kind == DiffKind.View) { var (s, n) = Split(d.ObjectName); var v = source.Views.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); sb.AppendLine($"DROP VIEW {QDot(s, n)};"); if (v?.Definition != null) sb.AppendLine($"CREATE VIEW {QDot(s, n)} AS {v.Definition};"); }
+        // An index cannot be changed in place, so it is dropped (unless the diff adds it) and then
+        // rebuilt from the source definition. If the source has no such index, only the drop is
+        // written. Foreign keys go the same way.
+        if (d.Kind == DiffKind.Index) { var (s, n) = Split(d.ObjectName); if (d.Action != DiffAction.Add) sb.AppendLine($"DROP INDEX [{d.SubName}] ON {QDot(s, n)};"); var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); var ix = t?.Indexes.FirstOrDefault(i => i.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); if (ix != null) sb.AppendLine($"CREATE {(ix.IsUnique ? "UNIQUE " : "")}INDEX [{ix.Name}] ON {QDot(s, n)} ({string.Join(",", ix.Columns.Select(x => "[" + x + "]"))});"); return; }
+        if (d.Kind == DiffKind.ForeignKey) { var (s, n) = Split(d.ObjectName); if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {QDot(s, n)} DROP CONSTRAINT [{d.SubName}];"); var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); var fk = t?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); if (fk != null) { var (rs, rn) = Split(fk.ReferencedTable); sb.AppendLine($"ALTER TABLE {QDot(s, n)} ADD CONSTRAINT [{fk.Name}] FOREIGN KEY ({string.Join(",", fk.Columns.Select(x => "[" + x + "]"))}) REFERENCES {QDot(rs, rn)}({string.Join(",", fk.ReferencedColumns.Select(x => "[" + x + "]"))});"); } return; }
+        if (d.Kind == DiffKind.View) { var (s, n) = Split(d.ObjectName); var v = source.Views.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); sb.AppendLine($"DROP VIEW {QDot(s, n)};"); if (v?.Definition != null) sb.AppendLine($"CREATE VIEW {QDot(s, n)} AS {ViewBody(v.Definition)};"); }
     }
 }
 public static class TableInfoExt { public static IndexInfo? PrimaryKey(this TableInfo t) => t.Indexes.FirstOrDefault(i => i.IsPrimary); }

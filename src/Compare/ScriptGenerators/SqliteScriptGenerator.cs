@@ -59,16 +59,18 @@ public class SqliteScriptGenerator : ScriptGeneratorBase
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             if (tbl == null) { sb.AppendLine("-- " + d.Detail); return; }
             sb.AppendLine($"CREATE TABLE {Q(tbl.Name)} (");
-            // AUTOINCREMENT is only accepted by SQLite on an INTEGER PRIMARY KEY column. Nullable
+            // AUTOINCREMENT is only accepted by SQLite on an INTEGER PRIMARY KEY column. A key of
+            // several columns is written as a table constraint after the columns. Nullable
             // columns add nothing, because SQLite columns are nullable by default.
-            sb.AppendLine(string.Join(",\n", tbl.Columns.Select(c => $"  {Q(c.Name)} {c.DataType} {(c.IsNullable?"":"NOT NULL")}{(string.IsNullOrEmpty(c.DefaultValue)?"":" DEFAULT "+c.DefaultValue)}{(c.IsPrimary?" PRIMARY KEY":"")}{(c.IsIdentity?" AUTOINCREMENT":"")}")));
+            sb.AppendLine(string.Join(",\n", tbl.Columns.Select(c => $"  {Q(c.Name)} {c.DataType} {(c.IsNullable?"":"NOT NULL")}{(string.IsNullOrEmpty(c.DefaultValue)?"":" DEFAULT "+c.DefaultValue)}{(c.IsPrimary && tbl.Columns.Count(x => x.IsPrimary) == 1?" PRIMARY KEY":"")}{(c.IsIdentity?" AUTOINCREMENT":"")}")));
+            if (tbl.Columns.Count(x => x.IsPrimary) > 1) sb.AppendLine($",  PRIMARY KEY ({string.Join(",", tbl.Columns.Where(x => x.IsPrimary).Select(x => Q(x.Name)))})");
             sb.AppendLine(");");
         }
         else if (d.Kind == DiffKind.View)
         {
             var view = source.Views.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             if (view?.Definition == null) { sb.AppendLine("-- " + d.Detail); return; }
-            sb.AppendLine($"CREATE VIEW {Q(view.Name)} AS {view.Definition};");
+            sb.AppendLine($"CREATE VIEW {Q(view.Name)} AS {ViewBody(view.Definition)};");
         }
         else if (d.Kind == DiffKind.Index)
         {
@@ -98,7 +100,8 @@ public class SqliteScriptGenerator : ScriptGeneratorBase
             // "orders".
             var newTable = "_new_" + tbl.Name;
             sb.AppendLine($"CREATE TABLE {Q(newTable)} (");
-            sb.AppendLine(string.Join(",\n", tbl.Columns.Select(c => $"  {Q(c.Name)} {c.DataType} {(c.IsNullable?"":"NOT NULL")}{(string.IsNullOrEmpty(c.DefaultValue)?"":" DEFAULT "+c.DefaultValue)}{(c.IsPrimary?" PRIMARY KEY":"")}{(c.IsIdentity?" AUTOINCREMENT":"")}")));
+            sb.AppendLine(string.Join(",\n", tbl.Columns.Select(c => $"  {Q(c.Name)} {c.DataType} {(c.IsNullable?"":"NOT NULL")}{(string.IsNullOrEmpty(c.DefaultValue)?"":" DEFAULT "+c.DefaultValue)}{(c.IsPrimary && tbl.Columns.Count(x => x.IsPrimary) == 1?" PRIMARY KEY":"")}{(c.IsIdentity?" AUTOINCREMENT":"")}")));
+            if (tbl.Columns.Count(x => x.IsPrimary) > 1) sb.AppendLine($",  PRIMARY KEY ({string.Join(",", tbl.Columns.Where(x => x.IsPrimary).Select(x => Q(x.Name)))})");
             sb.AppendLine(");");
             // SELECT * copies by column position, so this only works when the old and new tables
             // have the same number of columns in matching order.
@@ -122,7 +125,7 @@ public class SqliteScriptGenerator : ScriptGeneratorBase
         {
             sb.AppendLine($"DROP VIEW IF EXISTS {Q(d.ObjectName)};");
             var view = source.Views.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
-            if (view?.Definition != null) sb.AppendLine($"CREATE VIEW {Q(view.Name)} AS {view.Definition};");
+            if (view?.Definition != null) sb.AppendLine($"CREATE VIEW {Q(view.Name)} AS {ViewBody(view.Definition)};");
         }
     }
 }
