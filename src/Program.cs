@@ -255,6 +255,9 @@ public class Program
         builder.Services.AddSingleton<SshTunnelService>();
         builder.Services.AddScoped<SecurityPolicyService>();
         builder.Services.AddScoped<DbTools.Explorer.ExplorerService>();
+        builder.Services.AddScoped<DbTools.QueryLab.QueryLabService>();
+        builder.Services.AddScoped<DbTools.QueryLab.QueryLabSeedService>();
+        builder.Services.AddScoped<DbTools.Hub.HubService>();
         builder.Services.AddSingleton<DbTools.AI.OllamaClient>();
         builder.Services.AddScoped<DbTools.AI.ChatService>();
         builder.Services.AddHttpClient("ollama");
@@ -423,6 +426,8 @@ public class Program
         ConnectorsEndpoint.Map(app);
         CompareEndpoint.Map(app);
         DbTools.Explorer.ExplorerEndpoint.Map(app);
+        DbTools.QueryLab.QueryLabEndpoint.Map(app);
+        DbTools.Hub.HubEndpoints.Map(app);
         if (builder.Configuration.GetValue<bool>("StaticPages:Enabled", true))
             DbTools.Pages.StaticPageEndpoints.Map(app);
 

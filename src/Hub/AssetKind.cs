@@ -10,4 +10,6 @@ public enum AssetKind
     Widget,
     Backup,
     SqlScript,
+    None,
+    JsProject,
 }

@@ -159,12 +159,12 @@ public class HubService
         long totalBackupSize = backupRuns.Sum(r => r.BytesWritten);
 
         return new HubStatsDto(
-            TotalFiles: all.Count + totalBackups,
+            TotalAssets: all.Count + totalBackups,
             TotalSizeBytes: all.Sum(a => a.SizeBytes) + totalBackupSize,
-            CalendarsCount: all.Count(a => a.Kind == AssetKind.Calendar),
-            WidgetsCount: all.Count(a => a.Kind == AssetKind.Widget),
-            BackupsCount: all.Count(a => a.Kind == AssetKind.Backup) + totalBackups,
-            ScriptsCount: all.Count(a => a.Kind == AssetKind.SqlScript)
+            CalendarCount: all.Count(a => a.Kind == AssetKind.Calendar),
+            WidgetCount: all.Count(a => a.Kind == AssetKind.Widget),
+            BackupCount: all.Count(a => a.Kind == AssetKind.Backup) + totalBackups,
+            ScriptCount: all.Count(a => a.Kind == AssetKind.SqlScript)
         );
     }
 
@@ -251,11 +251,20 @@ public class HubService
             syncedAt = DateTime.UtcNow
         });
 
+        // Without a display name the feed is named after its URL: the file name, else the host.
+        var name = req.DisplayName;
+        if (string.IsNullOrWhiteSpace(name))
+        {
+            var isUri = Uri.TryCreate(req.FeedUrl.Trim(), UriKind.Absolute, out var uri);
+            name = isUri ? Path.GetFileNameWithoutExtension(uri!.AbsolutePath.TrimEnd('/')) : "";
+            if (name.Length == 0) name = isUri ? uri!.Host : req.FeedUrl.Trim();
+        }
+
         var asset = new UserAsset
         {
             UserId = userId,
-            FileName = $"{req.DisplayName}.ics",
-            DisplayName = req.DisplayName,
+            FileName = $"{name}.ics",
+            DisplayName = name,
             SubFolder = "calendars",
             Kind = AssetKind.Calendar,
             ContentType = "text/calendar",
