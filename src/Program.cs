@@ -250,12 +250,14 @@ public class Program
         // SHELL MODEL: SSH tunnel manager. Singleton so the forwarder socket lifetime
         // outlives the request that created it. Disposed on app shutdown via the host.
         builder.Services.AddScoped<SecurityPolicyService>();
+        builder.Services.AddScoped<DbTools.AI.WebSearchService>();
         builder.Services.AddHttpClient("ollama");
         builder.Services.AddHttpClient("updatecheck", client =>
         {
             client.BaseAddress = new Uri("https://downloads.example/downloads/config.json");
             client.Timeout = TimeSpan.FromSeconds(10);
         });
+        builder.Services.AddScoped<DbTools.Updates.UpdateCheckService>();
         // The hosted service is resolved from the same singleton, so endpoints and the background
         // loop share one instance and its state. Registering it with AddHostedService<T> would
         // create a second instance.
@@ -412,7 +414,10 @@ public class Program
         }
 
         AuthEndpoints.Map(app);
+        UsersAdminEndpoints.Map(app);
         LicenseAdminEndpoints.Map(app);
+        SettingsEndpoints.Map(app);
+        DbTools.Updates.UpdateEndpoints.Map(app);
         if (builder.Configuration.GetValue<bool>("StaticPages:Enabled", true))
             DbTools.Pages.StaticPageEndpoints.Map(app);
 

@@ -91,6 +91,14 @@ public static class DbSeeder
         ["Backups:Scheduler:AtMinuteOfHour"]         = "0",
         ["Backups:Restore:MaxUploadBytes"]           = "5368709120",  // 5 GB
         ["Backups:Restore:AllowNonAdmin"]            = "false",
+
+        // Update check and web search (off until a search server is set)
+        ["Updates:ManifestUrl"]                      = DbTools.Updates.UpdateCheckService.ManifestUrl,
+        ["Search:Enabled"]                           = "false",
+        ["Search:BaseUrl"]                           = "",
+        ["Search:ApiKey"]                            = "",
+        ["Search:MaxResults"]                        = "5",
+        ["Search:TimeoutSeconds"]                    = "10",
     };
 
     /// <summary>Inserts default settings if the table is empty.</summary>

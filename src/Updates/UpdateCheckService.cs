@@ -14,10 +14,12 @@ public sealed class UpdateCheckService
     public const string DownloadsUrl = "https://updates.example/downloads";
 
     private readonly IHttpClientFactory _httpFactory;
+    private readonly IConfiguration _cfg;
 
-    public UpdateCheckService(IHttpClientFactory httpFactory)
+    public UpdateCheckService(IHttpClientFactory httpFactory, IConfiguration cfg)
     {
         _httpFactory = httpFactory;
+        _cfg = cfg;
     }
 
     public async Task<UpdateInfo> CheckAsync(CancellationToken ct)
@@ -45,7 +47,7 @@ public sealed class UpdateCheckService
             using var http = _httpFactory.CreateClient("updatecheck");
             // The response is read as a stream once headers arrive, without buffering the whole
             // body first.
-            using var response = await http.GetAsync(ManifestUrl, HttpCompletionOption.ResponseHeadersRead, ct);
+            using var response = await http.GetAsync(_cfg["Updates:ManifestUrl"] ?? ManifestUrl, HttpCompletionOption.ResponseHeadersRead, ct);
             if (!response.IsSuccessStatusCode)
                 return null;
 
