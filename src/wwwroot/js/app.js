@@ -15,7 +15,8 @@ function esc(v) {
 
 /** Calls the API with a JSON body; resolves to {ok, status, data}. data is the parsed JSON or text. */
 async function api(method, url, body) {
-  const opt = { method, headers: {}, credentials: 'same-origin' };
+  // X-Requested-With makes the cookie handler answer 401/403 instead of redirecting.
+  const opt = { method, headers: { 'X-Requested-With': 'XMLHttpRequest' }, credentials: 'same-origin' };
   if (body instanceof FormData) opt.body = body;
   else if (body !== undefined) { opt.headers['Content-Type'] = 'application/json'; opt.body = JSON.stringify(body); }
   const res = await fetch(url, opt);
