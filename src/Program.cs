@@ -260,12 +260,14 @@ public class Program
         builder.Services.AddScoped<DbTools.Hub.HubService>();
         builder.Services.AddSingleton<DbTools.AI.OllamaClient>();
         builder.Services.AddScoped<DbTools.AI.ChatService>();
+        builder.Services.AddScoped<DbTools.AI.WebSearchService>();
         builder.Services.AddHttpClient("ollama");
         builder.Services.AddHttpClient("updatecheck", client =>
         {
             client.BaseAddress = new Uri("https://downloads.example/downloads/config.json");
             client.Timeout = TimeSpan.FromSeconds(10);
         });
+        builder.Services.AddScoped<DbTools.Updates.UpdateCheckService>();
         // The hosted service is resolved from the same singleton, so endpoints and the background
         // loop share one instance and its state. Registering it with AddHostedService<T> would
         // create a second instance.
@@ -422,12 +424,15 @@ public class Program
         }
 
         AuthEndpoints.Map(app);
+        UsersAdminEndpoints.Map(app);
         LicenseAdminEndpoints.Map(app);
+        SettingsEndpoints.Map(app);
         ConnectorsEndpoint.Map(app);
         CompareEndpoint.Map(app);
         DbTools.Explorer.ExplorerEndpoint.Map(app);
         DbTools.QueryLab.QueryLabEndpoint.Map(app);
         DbTools.Hub.HubEndpoints.Map(app);
+        DbTools.Updates.UpdateEndpoints.Map(app);
         if (builder.Configuration.GetValue<bool>("StaticPages:Enabled", true))
             DbTools.Pages.StaticPageEndpoints.Map(app);
 
