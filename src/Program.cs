@@ -255,6 +255,7 @@ public class Program
         builder.Services.AddSingleton<SshTunnelService>();
         builder.Services.AddScoped<SecurityPolicyService>();
         builder.Services.AddScoped<DbTools.Explorer.ExplorerService>();
+        builder.Services.AddScoped<DbTools.Dashboard.DashboardService>();
         builder.Services.AddSingleton<DbTools.AI.OllamaClient>();
         builder.Services.AddScoped<DbTools.AI.ChatService>();
         builder.Services.AddHttpClient("ollama");
@@ -269,10 +270,13 @@ public class Program
 
         // Reddit dashboard widget settings. Bind the "Reddit" section and expose
         // the bound options instance directly via DI.
+        builder.Services.Configure<DbTools.Dashboard.RedditFeedOptions>(builder.Configuration.GetSection("Reddit"));
         // The bound Value is captured when first resolved; later configuration reloads are not
         // seen through this registration.
+        builder.Services.AddSingleton(sp => sp.GetRequiredService<IOptions<DbTools.Dashboard.RedditFeedOptions>>().Value);
 
         // Pre-warms the Reddit feed at startup.
+        builder.Services.AddHostedService<DbTools.Dashboard.RedditFeedWarmupService>();
         builder.Services.ConfigureHttpJsonOptions(options =>
         {
             // Allow enum values to be read and written as strings.
@@ -414,8 +418,11 @@ public class Program
             await DbSeeder.SeedAppSettingsAsync(scope.ServiceProvider, app.Configuration);
             // Widgets are registered from this scope, which is disposed when the block ends; they
             // must not keep scoped services.
+            DbTools.Dashboard.WidgetRegistry.RegisterBuiltins(scope.ServiceProvider);
             // Hand the options instance to the static Reddit widget so it reads
             // the "Reddit" section without a hard DI dependency.
+            DbTools.Dashboard.Builtins.RedditWidget.Options =
+                scope.ServiceProvider.GetRequiredService<DbTools.Dashboard.RedditFeedOptions>();
         }
 
         AuthEndpoints.Map(app);
@@ -423,6 +430,7 @@ public class Program
         ConnectorsEndpoint.Map(app);
         CompareEndpoint.Map(app);
         DbTools.Explorer.ExplorerEndpoint.Map(app);
+        DbTools.Dashboard.DashboardEndpoint.Map(app);
         if (builder.Configuration.GetValue<bool>("StaticPages:Enabled", true))
             DbTools.Pages.StaticPageEndpoints.Map(app);
 

@@ -76,6 +76,9 @@ public static class DbSeeder
         ["Reddit:Presets:todayilearned:Name"]      = "r/todayilearned",
         ["Reddit:Presets:todayilearned:Url"]       = "https://www.reddit.com/r/todayilearned/hot/.rss",
 
+        // Stocks: the quote service of the india-stock widget (symbol search and quotes)
+        ["Stocks:BaseUrl"]                         = "",
+
         // Backups
         ["Backups:StorageRoot"]                      = "./backups",
         ["Backups:MaxFileBytes"]                     = "5368709120",  // 5 GB

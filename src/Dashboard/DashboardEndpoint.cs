@@ -161,7 +161,7 @@ public static class DashboardEndpoint
 
         g.MapGet("/widgets/{widgetId:guid}/render", async (Guid widgetId, [FromQuery] bool? force, DashboardService svc, HttpContext http, CancellationToken ct) =>
         {
-            var render = await svc.RenderAsync(widgetId, UserId(http), IsAdmin(http), ct, refreshData: force == true);
+            var render = await svc.RenderAsync(widgetId, UserId(http), IsAdmin(http), ct, forceRefresh: force == true);
             return render is null ? Results.NotFound() : Results.Ok(render);
         });
 

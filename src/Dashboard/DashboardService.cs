@@ -286,7 +286,7 @@ public class DashboardService
         if (req.H.HasValue) w.H = req.H.Value;
         if (req.ConfigJson is not null)
         {
-            w.ConfigJson = await WidgetScriptStorage.ProcessAndSaveScriptAsync(userId, widgetId, req.ConfigJson, ct);
+            w.ConfigJson = await WidgetScriptStorage.ProcessAndSaveScriptAsync(w.OwnerUserId, widgetId, req.ConfigJson, ct);
         }
         if (req.RefreshSeconds.HasValue) w.RefreshSeconds = req.RefreshSeconds.Value;
         if (req.Borderless.HasValue) w.Borderless = req.Borderless.Value;
@@ -327,7 +327,7 @@ public class DashboardService
         await _db.SaveChangesAsync(ct);
         // The script is deleted only after the row removal has been saved, so a failed save leaves
         // the script in place.
-        WidgetScriptStorage.DeleteScript(userId, widgetId);
+        WidgetScriptStorage.DeleteScript(w.OwnerUserId, widgetId);
         return true;
     }
 
@@ -399,7 +399,7 @@ public class DashboardService
         // The format marker is "1". Type is exported as its integer value, which import casts back
         // to WidgetType.
         return new ExportBoardResponse(
-            Format: "1",
+            SchemaVersion: "1",
             Name: b.Name,
             IsDefault: b.IsDefault,
             Widgets: b.Widgets.Select(w => new ExportWidgetDto(
@@ -498,8 +498,8 @@ public class DashboardService
                 DefaultRefreshSeconds: p.DefaultRefreshSeconds,
                 ConfigSchema: p.ConfigSchema,
                 IsPublished: false,
-                PublishedId: null,
-                CanEdit: false));
+                PublishedWidgetId: null,
+                IsOwnedByCaller: false));
         }
 
         var customBuiltIns = new[] {
@@ -527,8 +527,8 @@ public class DashboardService
                     DefaultRefreshSeconds: cb.Item9,
                     ConfigSchema: cb.Item10,
                     IsPublished: false,
-                    PublishedId: null,
-                    CanEdit: false));
+                    PublishedWidgetId: null,
+                    IsOwnedByCaller: false));
             }
         }
 
@@ -541,7 +541,7 @@ public class DashboardService
 
         foreach (var w in custom)
         {
-            // CanEdit needs a non-empty user id, so anonymous callers never get edit rights.
+            // IsOwnedByCaller needs a non-empty user id, so anonymous callers never get edit rights.
             var isMine = !string.IsNullOrEmpty(userId) && w.OwnerUserId == userId;
             table.Add(new WidgetCatalogResponse(
                 Kind: w.Kind,
@@ -555,8 +555,8 @@ public class DashboardService
                 DefaultRefreshSeconds: w.RefreshSeconds,
                 ConfigSchema: w.ConfigJson,
                 IsPublished: w.IsPublished,
-                PublishedId: w.Id,
-                CanEdit: isMine));
+                PublishedWidgetId: w.Id,
+                IsOwnedByCaller: isMine));
         }
 
         var assets = _db.UserAssets.AsNoTracking()
@@ -565,8 +565,8 @@ public class DashboardService
 
         foreach (var asset in assets)
         {
-            // PublishedId holds the asset id here. CreateWidgetAsync resolves it through its asset
-            // fallback rather than as a widget id.
+            // PublishedWidgetId holds the asset id here. CreateWidgetAsync resolves it through its
+            // asset fallback rather than as a widget id.
             table.Add(new WidgetCatalogResponse(
                 Kind: "js",
                 Type: (int)WidgetType.Custom,
@@ -577,8 +577,8 @@ public class DashboardService
                 DefaultW: 4, DefaultH: 3, DefaultRefreshSeconds: 0,
                 ConfigSchema: asset.MetadataJson,
                 IsPublished: false,
-                PublishedId: asset.Id,
-                CanEdit: true));
+                PublishedWidgetId: asset.Id,
+                IsOwnedByCaller: true));
         }
 
         return table;
@@ -677,7 +677,7 @@ public class DashboardService
             w.RefreshSeconds, w.IsPublished, w.Borderless, w.Order,
             w.CreatedAt, w.UpdatedAt,
             HasOverride: o != null,
-            OverrideForMe: o != null && o.UserId == currentUserId,
+            IsOverrideOwner: o != null && o.UserId == currentUserId,
             w.PublishedWidgetId,
             PublishedUpdatedAt: publishedUpdatedAt);
 
