@@ -477,7 +477,7 @@ public class HubService
         {
             BoardId = board.Id,
             Type = WidgetType.Custom,
-            Kind = "custom-js",
+            Kind = "js",
             Title = finalTitle,
             Subtitle = req.Package.Subtitle,
             Tone = string.IsNullOrWhiteSpace(req.Package.Tone) ? "indigo" : req.Package.Tone,
