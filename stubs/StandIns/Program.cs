@@ -5,6 +5,7 @@
 //                                words of the query: {"results":[{title, url, content}]}
 //   POST /api/chat               an Ollama server's non-streamed chat, the reply computed from the
 //                                last user message
+// and, in DashboardFeeds.cs, a subreddit RSS feed and a stock quote service for the dashboard.
 // Start: dotnet run --project stubs/StandIns -- --urls http://127.0.0.1:8890 (or bash stubs/run).
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -43,6 +44,8 @@ app.MapPost("/api/chat", (JsonElement body) =>
     var reply = single.Success ? single.Groups[1].Value : string.Join(' ', text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Reverse());
     return Results.Ok(new { model, created_at = DateTime.UtcNow, message = new { role = "assistant", content = reply }, done = true });
 });
+
+app.MapDashboardFeeds();
 
 app.Run();
 

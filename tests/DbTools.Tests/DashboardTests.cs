@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 
 namespace DbTools.Tests;
 
@@ -35,6 +34,15 @@ public class DashboardTests(AppFixture fx) : IClassFixture<AppFixture>
         (await Ok(c.GetAsync($"{D}/widgets/{widget}/render{(force ? "?force=true" : "")}"))).GetProperty("data");
 
     /// <summary>The starter and Revenue boards in list order, the default one marked with *.</summary>
+    /// <summary>A new signed-in user with role "user", asking for 403 answers as the pages do.</summary>
+    private async Task<HttpClient> NewUserAsync(string name)
+    {
+        await fx.App.AddUserAsync(name, name + "-pw");
+        var c = await fx.App.LoginAsync(name, name + "-pw");
+        c.DefaultRequestHeaders.Add("X-Requested-With", "XMLHttpRequest");
+        return c;
+    }
+
     private static string Names(JsonElement boards) => string.Join(",", boards.EnumerateArray().Where(b => b.GetProperty("name").GetString() is "My Dashboard" or "Revenue")
         .Select(b => b.GetProperty("name").GetString() + (b.GetProperty("isDefault").GetBoolean() ? "*" : "")));
 
@@ -105,8 +113,15 @@ public class DashboardTests(AppFixture fx) : IClassFixture<AppFixture>
         Assert.Equal(("Tokyo (copy)", 3, "{\"timeZone\":\"Asia/Tokyo\"}"), (copy.GetProperty("title").GetString(), copy.GetProperty("row").GetInt32(), copy.GetProperty("configJson").GetString()));
 
         // A widget made from a published one takes its config; reset undoes later edits.
+        using var viewer = await NewUserAsync("viewer");
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.PutAsJsonAsync($"{D}/widgets/{id}/publish", new { isPublished = true })).StatusCode);
+        bool InCatalog(JsonElement cat) => cat.EnumerateArray().Any(x => x.GetProperty("publishedWidgetId").ToString() == id.ToString() && x.GetProperty("isPublished").GetBoolean() && !x.GetProperty("isOwnedByCaller").GetBoolean());
+        Assert.False(InCatalog(await Ok(viewer.GetAsync(D + "/catalog"))));
         await Ok(c.PutAsJsonAsync($"{D}/widgets/{id}/publish", new { isPublished = true }));
-        Assert.Contains((await Ok(c.GetAsync(D + "/catalog"))).EnumerateArray(), x => x.GetProperty("publishedWidgetId").ToString() == id.ToString() && x.GetProperty("isPublished").GetBoolean());
+        Assert.True(InCatalog(await Ok(viewer.GetAsync(D + "/catalog"))));
+        var viewerBoard = await NewBoardAsync(viewer, "From the catalog");
+        var taken = await WidgetAsync(viewer, viewerBoard, await AddWidgetAsync(viewer, viewerBoard, "datetime", publishedWidgetId: id));
+        Assert.Equal(("Tokyo", "{\"timeZone\":\"Asia/Tokyo\"}"), (taken.GetProperty("title").GetString(), taken.GetProperty("configJson").GetString()));
         var linked = await AddWidgetAsync(c, board, "datetime", publishedWidgetId: id);
         await Ok(c.PutAsJsonAsync($"{D}/boards/{board}/widgets/{linked}", new { title = "Mine", configJson = "{}" }));
         await Ok(c.PostAsync($"{D}/boards/{board}/widgets/{linked}/reset", null));
@@ -120,7 +135,7 @@ public class DashboardTests(AppFixture fx) : IClassFixture<AppFixture>
     }
 
     [Fact]
-    public async Task DateTime_RendersTheConfiguredZone_AndNamesAnUnknownOne()
+    public async Task Render_DateTimeInTheConfiguredZone_AnUnknownZoneAndAMissingQuoteServiceAreNamed()
     {
         using var c = await fx.App.LoginAsync();
         var board = await NewBoardAsync(c, "Clocks");
@@ -128,6 +143,8 @@ public class DashboardTests(AppFixture fx) : IClassFixture<AppFixture>
         Assert.Equal("+05:30", kolkata.GetProperty("utcOffset").GetString());
         var nowhere = await RenderAsync(c, await AddWidgetAsync(c, board, "datetime", "{\"timeZone\":\"Nowhere/City\"}"));
         Assert.Equal("Unknown time zone 'Nowhere/City'.", nowhere.GetProperty("error").GetString());
+        var stock = await RenderAsync(c, await AddWidgetAsync(c, board, "india-stock", "{\"symbols\":[\"TCS\"]}"));
+        Assert.Equal("The setting Stocks:BaseUrl is not set.", stock.GetProperty("error").GetString());
     }
 
     [Fact]
@@ -146,7 +163,7 @@ public class DashboardTests(AppFixture fx) : IClassFixture<AppFixture>
     }
 
     [Fact]
-    public async Task JsWidget_LongSourceIsKeptInAFileAndComesBackWhole()
+    public async Task JsWidget_LongSourceIsKeptInAFileAndComesBackWhole_AnAdminsEditIsWhatTheOwnerSees()
     {
         using var c = await fx.App.LoginAsync();
         var board = await NewBoardAsync(c, "JS");
@@ -166,16 +183,22 @@ public class DashboardTests(AppFixture fx) : IClassFixture<AppFixture>
         Assert.True(File.Exists(file));
         await Ok(c.DeleteAsync($"{D}/boards/{board}/widgets/{id}"));
         Assert.False(File.Exists(file));
+
+        using var owner = await NewUserAsync("jsowner");
+        var ownerBoard = await NewBoardAsync(owner, "Owner JS");
+        var owned = await AddWidgetAsync(owner, ownerBoard, "js", JsonSerializer.Serialize(new { source }));
+        var edited = source.Replace("'hi'", "'edited by the admin'");
+        await Ok(c.PutAsJsonAsync($"{D}/boards/{ownerBoard}/widgets/{owned}", new { configJson = JsonSerializer.Serialize(new { source = edited }) }));
+        var seen = (await WidgetAsync(owner, ownerBoard, owned)).GetProperty("configJson").GetString()!;
+        Assert.Equal(edited, JsonDocument.Parse(seen).RootElement.GetProperty("source").GetString());
+        await Ok(c.DeleteAsync($"{D}/boards/{ownerBoard}/widgets/{owned}"));
+        Assert.Empty(Directory.GetFiles(Path.Combine(fx.App.DataDir, "widget-scripts"), "*.js", SearchOption.AllDirectories));
     }
 
     private string? StoredConfig(Guid widget)
     {
-        using var conn = new SqliteConnection($"Data Source={fx.App.DbPath};Mode=ReadOnly;Pooling=false");
-        conn.Open();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = "SELECT ConfigJson FROM DashboardWidgets WHERE Id = $id";
-        cmd.Parameters.AddWithValue("$id", widget.ToString().ToUpperInvariant());
-        return cmd.ExecuteScalar() as string;
+        using var db = fx.App.Db();
+        return db.DashboardWidgets.Single(w => w.Id == widget).ConfigJson;
     }
 
     [Fact]
@@ -192,7 +215,9 @@ public class DashboardTests(AppFixture fx) : IClassFixture<AppFixture>
 
         Assert.Equal("{\"allowed\":[],\"strict\":false}", (await Ok(c.GetAsync(D + "/embed-allowlist"))).GetRawText());
         await Ok(c.PutAsJsonAsync(D + "/embed-allowlist", new { allowed = new[] { "example.org" }, strict = true }));
-        Assert.Equal("{\"allowed\":[\"example.org\"],\"strict\":true}", (await Ok(c.GetAsync(D + "/embed-allowlist"))).GetRawText());
+        using var user = await NewUserAsync("embedder");
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PutAsJsonAsync(D + "/embed-allowlist", new { allowed = new[] { "evil.example" }, strict = false })).StatusCode);
+        Assert.Equal("{\"allowed\":[\"example.org\"],\"strict\":true}", (await Ok(user.GetAsync(D + "/embed-allowlist"))).GetRawText());
     }
 }
 
@@ -209,5 +234,78 @@ public class DashboardFreeTests(FreeAppFixture fx) : IClassFixture<FreeAppFixtur
             Assert.Equal(HttpStatusCode.PaymentRequired, r.StatusCode);
             Assert.True((await AppInstance.JsonAsync(r)).GetProperty("upgradeRequired").GetBoolean());
         }
+    }
+}
+
+/// <summary>The stand-ins, and a program whose Reddit presets and quote service point at them.</summary>
+public class FeedsAppFixture : IAsyncLifetime
+{
+    public static readonly string[] SeededPresets = ["technology", "dotnet", "devops", "ollama", "opencode", "saas", "science", "worldnews", "personalfinance", "fitness", "cooking", "books", "todayilearned"];
+    public StandIns Stubs { get; private set; } = null!;
+    public AppInstance App { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        Stubs = await StandIns.StartAsync();
+        var env = new Dictionary<string, string>
+        {
+            ["Reddit__Enabled"] = "true", ["Reddit__DelayMs"] = "0", ["Reddit__MaxRetries"] = "0",
+            ["Reddit__Presets__down__Name"] = "r/down", ["Reddit__Presets__down__Url"] = $"http://127.0.0.1:{AppInstance.FreePort()}/r/down/hot/.rss",
+            ["Stocks__BaseUrl"] = Stubs.BaseUrl + "/stocks",
+        };
+        foreach (var p in SeededPresets) env[$"Reddit__Presets__{p}__Url"] = $"{Stubs.BaseUrl}/r/{p}/hot/.rss";
+        App = await AppInstance.StartAsync(false, env);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await App.DisposeAsync();
+        await Stubs.DisposeAsync();
+    }
+}
+
+public class DashboardFeedTests(FeedsAppFixture fx) : IClassFixture<FeedsAppFixture>
+{
+    [Fact]
+    public async Task Reddit_WarmUpFillsTheCache_RenderListsItsItems_ForceRefetches_AFailingFeedShowsItsError()
+    {
+        using var c = await fx.App.LoginAsync();
+        var presets = await DashboardTests.Ok(c.GetAsync(DashboardTests.D + "/reddit-presets"));
+        Assert.Equal(fx.Stubs.BaseUrl + "/r/dotnet/hot/.rss", presets.EnumerateArray().Single(p => p.GetProperty("key").GetString() == "dotnet").GetProperty("url").GetString());
+
+        var board = await DashboardTests.NewBoardAsync(c, "Reddit");
+        var dotnet = await DashboardTests.AddWidgetAsync(c, board, "reddit", "{\"preset\":\"dotnet\",\"limit\":2}");
+        var down = await DashboardTests.AddWidgetAsync(c, board, "reddit", "{\"preset\":\"down\"}");
+        JsonElement data = default, failed = default;
+        for (var i = 0; i < 120; i++)
+        {
+            data = await DashboardTests.RenderAsync(c, dotnet);
+            failed = await DashboardTests.RenderAsync(c, down);
+            if (data.GetProperty("items").GetArrayLength() > 0 && failed.GetProperty("lastError").ValueKind == JsonValueKind.String) break;
+            await Task.Delay(250);
+        }
+        Assert.Equal("r/dotnet", data.GetProperty("name").GetString());
+        Assert.Equal(["A faster JSON parser in pure C#", "What does your homelab run?"], data.GetProperty("items").EnumerateArray().Select(x => x.GetProperty("title").GetString()));
+        Assert.Equal(fx.Stubs.BaseUrl + "/r/dotnet/comments/1/", data.GetProperty("items")[0].GetProperty("link").GetString());
+        Assert.Equal(0, failed.GetProperty("items").GetArrayLength());
+        Assert.NotNull(failed.GetProperty("lastError").GetString());
+
+        var forced = await DashboardTests.RenderAsync(c, dotnet, force: true);
+        Assert.True(forced.GetProperty("fetchedAt").GetDateTime() > data.GetProperty("fetchedAt").GetDateTime());
+        Assert.Equal(2, forced.GetProperty("items").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task IndiaStock_QuotesAndSymbolSearch_ThroughTheQuoteService()
+    {
+        using var c = await fx.App.LoginAsync();
+        var all = await DashboardTests.Ok(c.GetAsync(DashboardTests.D + "/stocks/search?q=tata"));
+        Assert.Equal(["TCS:NSE", "532540:BSE"], all.EnumerateArray().Select(x => x.GetProperty("symbol").GetString() + ":" + x.GetProperty("exchange").GetString()));
+        Assert.Equal(1, (await DashboardTests.Ok(c.GetAsync(DashboardTests.D + "/stocks/search?q=tata&exchange=BSE"))).GetArrayLength());
+
+        var board = await DashboardTests.NewBoardAsync(c, "Stocks");
+        var quotes = (await DashboardTests.RenderAsync(c, await DashboardTests.AddWidgetAsync(c, board, "india-stock", "{\"exchange\":\"NSE\",\"symbols\":[\"TCS\",\"NOPE\",\"RELIANCE\"]}"))).GetProperty("quotes");
+        Assert.Equal(["TCS 3800.00 -200.00 -5", "RELIANCE 2950.50 50.50 1.74"], quotes.EnumerateArray().Select(q =>
+            $"{q.GetProperty("symbol").GetString()} {q.GetProperty("price").GetDecimal()} {q.GetProperty("change").GetDecimal()} {q.GetProperty("changePercent").GetDecimal()}"));
     }
 }
