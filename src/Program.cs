@@ -255,7 +255,10 @@ public class Program
         builder.Services.AddSingleton<SshTunnelService>();
         builder.Services.AddScoped<SecurityPolicyService>();
         builder.Services.AddScoped<DbTools.Explorer.ExplorerService>();
+        builder.Services.AddScoped<DbTools.QueryLab.QueryLabService>();
+        builder.Services.AddScoped<DbTools.QueryLab.QueryLabSeedService>();
         builder.Services.AddScoped<DbTools.Dashboard.DashboardService>();
+        builder.Services.AddScoped<DbTools.Hub.HubService>();
         builder.Services.AddSingleton<DbTools.AI.OllamaClient>();
         builder.Services.AddScoped<DbTools.AI.ChatService>();
         builder.Services.AddScoped<DbTools.AI.WebSearchService>();
@@ -434,7 +437,9 @@ public class Program
         ConnectorsEndpoint.Map(app);
         CompareEndpoint.Map(app);
         DbTools.Explorer.ExplorerEndpoint.Map(app);
+        DbTools.QueryLab.QueryLabEndpoint.Map(app);
         DbTools.Dashboard.DashboardEndpoint.Map(app);
+        DbTools.Hub.HubEndpoints.Map(app);
         DbTools.Updates.UpdateEndpoints.Map(app);
         if (builder.Configuration.GetValue<bool>("StaticPages:Enabled", true))
             DbTools.Pages.StaticPageEndpoints.Map(app);
