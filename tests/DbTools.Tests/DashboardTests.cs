@@ -195,6 +195,21 @@ public class DashboardTests(AppFixture fx) : IClassFixture<AppFixture>
         Assert.Empty(Directory.GetFiles(Path.Combine(fx.App.DataDir, "widget-scripts"), "*.js", SearchOption.AllDirectories));
     }
 
+    [Fact]
+    public async Task HubWidgetExport_ImportedIntoABoard_IsAJsWidgetWithTheSameConfig()
+    {
+        using var c = await fx.App.LoginAsync();
+        var config = "{\"source\":\"PolyWidget.on('init', function (e) { document.getElementById('root').textContent = e.config.greeting; });\",\"greeting\":\"hello\"}";
+        var id = await AddWidgetAsync(c, await NewBoardAsync(c, "Hub source"), "js", config);
+        var package = await Ok(c.GetAsync($"/api/hub/widgets/{id}/export"));
+        Assert.Equal("polywidget/v1", package.GetProperty("schema").GetString());
+
+        var target = await NewBoardAsync(c, "Hub target");
+        var imported = await Ok(c.PostAsJsonAsync("/api/hub/widgets/import", new { boardId = target, package }));
+        var w = await WidgetAsync(c, target, imported.GetProperty("widgetId").GetGuid());
+        Assert.Equal(("js", config), (w.GetProperty("kind").GetString(), w.GetProperty("configJson").GetString()));
+    }
+
     private string? StoredConfig(Guid widget)
     {
         using var db = fx.App.Db();
