@@ -420,6 +420,9 @@ public class Program
 
         AuthEndpoints.Map(app);
         LicenseAdminEndpoints.Map(app);
+        SshTunnelsEndpoint.Map(app);
+        SshConsoleEndpoints.Map(app);
+        SshFileExplorerEndpoints.Map(app);
         ConnectorsEndpoint.Map(app);
         CompareEndpoint.Map(app);
         DbTools.Explorer.ExplorerEndpoint.Map(app);

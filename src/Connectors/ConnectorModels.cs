@@ -11,3 +11,11 @@ public record UpdateConnectorRequest(string? Label, string? DbKind, string? Host
 /// LatencyMs is nullable.
 /// </summary>
 public record TestConnectorResponse(bool Ok, string Message, int? LatencyMs);
+/// <summary>
+/// Port defaults to 22; a tunnel signs in with the password, or with the key file and its passphrase.
+/// </summary>
+public record CreateSshTunnelRequest(string Label, string Host, int Port = 22, string Username = "", string? Password = null, string? PrivateKeyPath = null, string? Passphrase = null);
+/// <summary>
+/// Every field is nullable: null leaves it as it is.
+/// </summary>
+public record UpdateSshTunnelRequest(string? Label, string? Host, int? Port, string? Username, string? Password, string? PrivateKeyPath, string? Passphrase);

@@ -45,3 +45,14 @@ public record ConnectorDetail(
     string ScheduleMode,
     string ScheduleCompression,
     bool Active = true);
+
+/// <summary>
+/// Row returned by GET /api/ssh-tunnels: identity and endpoint, no secret.
+/// </summary>
+public record SshTunnelListItem(Guid Id, string Label, string Host, int Port, string Username);
+
+/// <summary>
+/// Row returned by GET /api/ssh-tunnels/{id} for the Edit screen: the list fields and the key
+/// path, never the password or passphrase.
+/// </summary>
+public record SshTunnelDetail(Guid Id, string Label, string Host, int Port, string Username, string? PrivateKeyPath);
