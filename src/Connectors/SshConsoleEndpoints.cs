@@ -93,6 +93,9 @@ public static class SshConsoleEndpoints
                 var readTask = Task.Run(async () =>
                 {
                     var buffer = new byte[4096];
+                    // Keeps the bytes of a character cut at the end of one read for the next read.
+                    var decoder = Encoding.UTF8.GetDecoder();
+                    var chars = new char[4096];
 
                     while (!cts.Token.IsCancellationRequested && webSocket.State == WebSocketState.Open && client.IsConnected)
                     {
@@ -101,10 +104,10 @@ public static class SshConsoleEndpoints
                             int bytesRead = stream.Read(buffer, 0, buffer.Length);
                             if (bytesRead > 0)
                             {
-                                await webSocket.SendAsync(new ArraySegment<byte>(buffer, 0, bytesRead), WebSocketMessageType.Text, true, cts.Token);
+                                string chunk = new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
+                                await webSocket.SendAsync(Encoding.UTF8.GetBytes(chunk), WebSocketMessageType.Text, true, cts.Token);
 
                                 // ★ Scan output for text indicating the server is prompting for a password
-                                string chunk = Encoding.UTF8.GetString(buffer, 0, bytesRead);
                                 terminalOutputBuffer.Append(chunk);
                                 if (terminalOutputBuffer.Length > 2000)
                                     terminalOutputBuffer.Remove(0, terminalOutputBuffer.Length - 1000);
@@ -169,7 +172,7 @@ public static class SshConsoleEndpoints
                                                 host: tunnel.Host,
                                                 actionText: "[REDACTED_PASSWORD]",
                                                 status: "Allowed",
-                                                ipAddress: clientIp
+                                                clientIp: clientIp
                                             );
                                             outgoing.Append(c);
                                             continue;
@@ -194,7 +197,7 @@ public static class SshConsoleEndpoints
                                                 host: tunnel.Host,
                                                 actionText: sanitizedCmd,
                                                 status: "DeniedByPolicy",
-                                                ipAddress: clientIp
+                                                clientIp: clientIp
                                             );
 
                                             // Discard the pending line on the remote shell instead of submitting it
@@ -213,7 +216,7 @@ public static class SshConsoleEndpoints
                                                 host: tunnel.Host,
                                                 actionText: sanitizedCmd,
                                                 status: "Allowed",
-                                                ipAddress: clientIp
+                                                clientIp: clientIp
                                             );
                                         }
                                     }

@@ -133,12 +133,13 @@ public static class SshFileExplorerEndpoints
             var fileAttrs = client.Get(path);
             if (fileAttrs.IsDirectory) return Results.BadRequest("Path points to a directory, not a file.");
 
-            var isTruncated = fileAttrs.Length > 1024 * 1024;
             using var stream = client.OpenRead(path);
             using var reader = new StreamReader(stream, System.Text.Encoding.UTF8);
             
             var content = new char[1024 * 512];
-            var readCount = await reader.ReadAsync(content, 0, content.Length);
+            var readCount = await reader.ReadBlockAsync(content, 0, content.Length);
+            // One more character after a full buffer means the file goes on past what was read.
+            var isTruncated = await reader.ReadAsync(new char[1], 0, 1) > 0;
             var contentStr = new string(content, 0, readCount);
 
             return Results.Ok(new
@@ -216,7 +217,7 @@ public static class SshFileExplorerEndpoints
             await policyService.LogAuditAsync("SftpFile", userIdClaim, username, tunnel.Id, tunnel.Label, tunnel.Host, "UPLOAD: " + remoteFilePath, "Allowed", ipAddress);
 
             return Results.Ok(new { Message = "File uploaded successfully." });
-        });
+        }).DisableAntiforgery();
 
         // POST /api/ssh-tunnels/{id}/files/mkdir
         group.MapPost("/mkdir", async (Guid id, [FromBody] CreateFolderRequest req, AppDbContext db, SshTunnelService sshService, SecurityPolicyService policyService, HttpContext http) =>
