@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text;
-using Microsoft.Data.Sqlite;
 
 namespace DbTools.Tests;
 
@@ -66,18 +65,10 @@ public class SshConsoleTests(AppFixture fx) : IClassFixture<AppFixture>
         }
     }
 
-    private List<(string Action, string Status)> Audit(Guid tunnel)
-    {
-        using var conn = new SqliteConnection($"Data Source={fx.App.DbPath}");
-        conn.Open();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = "SELECT ActionText, Status FROM SecurityAuditLogs WHERE Category = 'SshCommand' AND upper(TargetId) = upper($t)";
-        cmd.Parameters.AddWithValue("$t", tunnel.ToString());
-        using var r = cmd.ExecuteReader();
-        var rows = new List<(string, string)>();
-        while (r.Read()) rows.Add((r.GetString(0), r.GetString(1)));
-        return rows;
-    }
+    private static async Task<List<(string Action, string Status)>> AuditAsync(HttpClient c, Guid tunnel) =>
+        (await AppInstance.JsonAsync(await c.GetAsync("/api/settings/audit-logs?category=SshCommand&limit=500"))).EnumerateArray()
+            .Where(l => l.GetProperty("targetId").GetString() == tunnel.ToString())
+            .Select(l => (l.GetProperty("actionText").GetString()!, l.GetProperty("status").GetString()!)).ToList();
 
     private async Task<(HttpClient, Guid)> TunnelAsync(string label)
     {
@@ -94,7 +85,7 @@ public class SshConsoleTests(AppFixture fx) : IClassFixture<AppFixture>
             await t.SendAsync("echo out-$((6*7))\r");
             await t.WaitForAsync("out-42");
         }
-        Assert.Contains(("echo out-$((6*7))", "Allowed"), Audit(id));
+        Assert.Contains(("echo out-$((6*7))", "Allowed"), await AuditAsync(c, id));
         var history = await AppInstance.JsonAsync(await c.GetAsync($"/api/ssh-tunnels/{id}/history"));
         Assert.Contains("echo out-$((6*7))", history.EnumerateArray().Select(h => h.GetString()));
     }
@@ -102,13 +93,9 @@ public class SshConsoleTests(AppFixture fx) : IClassFixture<AppFixture>
     [Fact]
     public async Task StrictGlobalAllowlist_DeniesCommand_WithBannerAndCtrlC()
     {
-        var (_, id) = await TunnelAsync("strict");
-        using var db = new SqliteConnection($"Data Source={fx.App.DbPath}");
-        db.Open();
-        using var ins = db.CreateCommand();
-        ins.CommandText = "INSERT INTO SecurityPolicies (Id, Category, Scope, AllowedRulesJson, EnforceStrictAllowlist, CreatedById, UpdatedAt) " +
-                          "VALUES ('6A8E4A67-0000-4000-8000-000000000001', 'SshCommand', 'Global', '[\"echo allowed*\"]', 1, '', '2024-01-01 00:00:00')";
-        ins.ExecuteNonQuery();
+        var (c, id) = await TunnelAsync("strict");
+        object Policy(bool strict) => new { category = "SshCommand", scope = "Global", allowedRules = new[] { "echo allowed*" }, enforceStrictAllowlist = strict };
+        Assert.Equal(HttpStatusCode.OK, (await c.PostAsJsonAsync("/api/settings/policies", Policy(true))).StatusCode);
         try
         {
             await using var t = await Term.OpenAsync(fx.App, id);
@@ -119,13 +106,8 @@ public class SshConsoleTests(AppFixture fx) : IClassFixture<AppFixture>
             await t.WaitForAsync("allowed-ok");
             Assert.DoesNotContain("denied-42", t.Text);
         }
-        finally
-        {
-            using var del = db.CreateCommand();
-            del.CommandText = "DELETE FROM SecurityPolicies";
-            del.ExecuteNonQuery();
-        }
-        Assert.Contains(("echo denied-$((6*7))", "DeniedByPolicy"), Audit(id));
+        finally { await c.PostAsJsonAsync("/api/settings/policies", Policy(false)); }
+        Assert.Contains(("echo denied-$((6*7))", "DeniedByPolicy"), await AuditAsync(c, id));
     }
 
     [Fact]
@@ -140,7 +122,7 @@ public class SshConsoleTests(AppFixture fx) : IClassFixture<AppFixture>
             await t.SendAsync("hunter2-secret\r");
             await t.WaitForAsync("len-14");
         }
-        var audit = Audit(id);
+        var audit = await AuditAsync(c, id);
         Assert.Contains(("[REDACTED_PASSWORD]", "Allowed"), audit);
         Assert.DoesNotContain(audit, a => a.Action.Contains("hunter2"));
         var history = (await AppInstance.JsonAsync(await c.GetAsync($"/api/ssh-tunnels/{id}/history"))).ToString();
