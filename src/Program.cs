@@ -433,6 +433,9 @@ public class Program
         AuthEndpoints.Map(app);
         UsersAdminEndpoints.Map(app);
         LicenseAdminEndpoints.Map(app);
+        SshTunnelsEndpoint.Map(app);
+        SshConsoleEndpoints.Map(app);
+        SshFileExplorerEndpoints.Map(app);
         SettingsEndpoints.Map(app);
         ConnectorsEndpoint.Map(app);
         CompareEndpoint.Map(app);
