@@ -76,6 +76,9 @@ public static class DbSeeder
         ["Reddit:Presets:todayilearned:Name"]      = "r/todayilearned",
         ["Reddit:Presets:todayilearned:Url"]       = "https://www.reddit.com/r/todayilearned/hot/.rss",
 
+        // Stocks: the quote service of the india-stock widget (symbol search and quotes)
+        ["Stocks:BaseUrl"]                         = "",
+
         // Backups
         ["Backups:StorageRoot"]                      = "./backups",
         ["Backups:MaxFileBytes"]                     = "5368709120",  // 5 GB
@@ -91,6 +94,14 @@ public static class DbSeeder
         ["Backups:Scheduler:AtMinuteOfHour"]         = "0",
         ["Backups:Restore:MaxUploadBytes"]           = "5368709120",  // 5 GB
         ["Backups:Restore:AllowNonAdmin"]            = "false",
+
+        // Update check and web search (off until a search server is set)
+        ["Updates:ManifestUrl"]                      = DbTools.Updates.UpdateCheckService.ManifestUrl,
+        ["Search:Enabled"]                           = "false",
+        ["Search:BaseUrl"]                           = "",
+        ["Search:ApiKey"]                            = "",
+        ["Search:MaxResults"]                        = "5",
+        ["Search:TimeoutSeconds"]                    = "10",
     };
 
     /// <summary>Inserts default settings if the table is empty.</summary>
