@@ -87,38 +87,25 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
         // Takes connections and never answers, so a pg_dump against it waits until it is killed.
         var silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
-        try
-        {
-            using var c = await fx.App.LoginAsync();
-            var hang = await ConnectorAsync(c, new Dictionary<string, object?>
-            {
-                ["label"] = "hang-" + dbs.Tag, ["dbKind"] = "Postgres", ["host"] = "127.0.0.1",
-                ["port"] = ((IPEndPoint)silent.LocalEndpoint).Port, ["database"] = "x", ["username"] = "x", ["password"] = "x",
-            });
-            var src = await ConnectorAsync(c, dbs.Body("src", "c-" + dbs.Tag));
-            async Task<string> Queue(Guid id) => (await OkJson(await c.PostAsJsonAsync($"/api/backups/connectors/{id}",
-                new { mode = "Native", compression = "None" }))).GetProperty("runId").GetString()!;
-            async Task<string?> Status(string run) => (await OkJson(await c.GetAsync($"/api/backups/runs/{run}")))
-                .GetProperty("run").GetProperty("status").GetString();
+        using var c = await fx.App.LoginAsync();
+        var hang = await ConnectorAsync(c, new { label = "hang-" + dbs.Tag, dbKind = "Postgres", host = "127.0.0.1",
+            port = ((IPEndPoint)silent.LocalEndpoint).Port, database = "x", username = "x", password = "x" });
+        var src = await ConnectorAsync(c, dbs.Body("src", "c-" + dbs.Tag));
+        async Task<string> Queue(Guid id) => (await OkJson(await c.PostAsJsonAsync($"/api/backups/connectors/{id}",
+            new { mode = "Native", compression = "None" }))).GetProperty("runId").GetString()!;
 
-            var running = await Queue(hang);
-            await Until(async () => await Status(running) == "Running", 60, 200);
-            var pending = await Queue(src);
-            foreach (var run in new[] { pending, running })
-            {
-                var r = await OkJson(await c.PostAsync($"/api/backups/runs/{run}/cancel", null));
-                Assert.Equal("Cancelled", r.GetProperty("status").GetString());
-            }
-            // Queued after the cancelled one, so that one has been taken off the queue when this ends.
-            await BackupAsync(c, src, "Native", "None");
-            foreach (var run in new[] { pending, running })
-            {
-                var r = await EndedAsync(c, $"/api/backups/runs/{run}", "Cancelled");
-                Assert.Equal(JsonValueKind.Null, r.GetProperty("fileName").ValueKind);
-            }
-            Assert.Single(Directory.GetFiles(ConnectorDir("c-" + dbs.Tag, src)));
-        }
-        finally { silent.Stop(); }
+        var running = await Queue(hang);
+        await Until(async () => (await OkJson(await c.GetAsync($"/api/backups/runs/{running}")))
+            .GetProperty("run").GetProperty("status").GetString() == "Running", 60, 200);
+        var pending = await Queue(src);
+        foreach (var run in new[] { pending, running })
+            Assert.Equal("Cancelled", (await OkJson(await c.PostAsync($"/api/backups/runs/{run}/cancel", null))).GetProperty("status").GetString());
+        // Queued after the cancelled one, so that one has been taken off the queue when this ends.
+        await BackupAsync(c, src, "Native", "None");
+        silent.Stop();
+        foreach (var run in new[] { pending, running })
+            Assert.Equal(JsonValueKind.Null, (await EndedAsync(c, $"/api/backups/runs/{run}", "Cancelled")).GetProperty("fileName").ValueKind);
+        Assert.Single(Directory.GetFiles(ConnectorDir("c-" + dbs.Tag, src)));
     }
 
     [Theory]

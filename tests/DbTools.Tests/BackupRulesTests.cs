@@ -1,5 +1,6 @@
 using System.Data;
 using System.Data.Common;
+using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Text;
 using DbTools.Backups;
@@ -27,15 +28,12 @@ public class BackupRulesTests
         Assert.Null(CronExpression.Parse("0 0 30 2 *").NextAfter(Utc(2024, 1, 1, 0, 0)));
     }
 
-    [Theory]
-    [InlineData("")]
-    [InlineData("* * * *")]
-    [InlineData("60 * * * *")]
-    [InlineData("*/0 * * * *")]
-    [InlineData("5-2 * * * *")]
-    [InlineData("* * * * 7")]
-    [InlineData("x * * * *")]
-    public void Cron_RejectsMalformed(string expr) => Assert.Throws<ArgumentException>(() => CronExpression.Parse(expr));
+    [Fact]
+    public void Cron_RejectsMalformed()
+    {
+        foreach (var expr in new[] { "", "* * * *", "60 * * * *", "*/0 * * * *", "5-2 * * * *", "* * * * 7", "x * * * *" })
+            Assert.Throws<ArgumentException>(() => CronExpression.Parse(expr));
+    }
 
     [Fact]
     public void BackupPath_ConnectorDirectory_AndResolve()
@@ -115,7 +113,7 @@ public class BackupRulesTests
     private sealed class FakeConnection(params DataTable[] results) : DbConnection
     {
         private int _next;
-        [System.Diagnostics.CodeAnalysis.AllowNull] public override string ConnectionString { get; set; } = "";
+        [AllowNull] public override string ConnectionString { get; set; } = "";
         public override string Database => "shop";
         public override string DataSource => "";
         public override string ServerVersion => "";
@@ -129,7 +127,7 @@ public class BackupRulesTests
 
     private sealed class FakeCommand(DataTable result) : DbCommand
     {
-        [System.Diagnostics.CodeAnalysis.AllowNull] public override string CommandText { get; set; } = "";
+        [AllowNull] public override string CommandText { get; set; } = "";
         public override int CommandTimeout { get; set; }
         public override CommandType CommandType { get; set; }
         public override bool DesignTimeVisible { get; set; }

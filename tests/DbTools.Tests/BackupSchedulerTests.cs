@@ -37,9 +37,10 @@ public class BackupSchedulerTests
         Assert.Equal(HttpStatusCode.OK, (await c.DeleteAsync($"/api/sync/schedules/{nightly}")).StatusCode);
 
         await dbs.ExecAsync("dst", "DELETE FROM items");
-        var due = (await OkJson(await c.PostAsJsonAsync("/api/sync/schedules", Schedule("* * * * *")))).GetProperty("id").GetGuid();
+        await OkJson(await c.PostAsJsonAsync("/api/sync/schedules", Schedule("* * * * *")));
 
-        // Within a minute and a tick or two: a Scheduled backup, NextFireUtc moved on, the due sync run.
+        // Within a minute and a tick or two: a Scheduled backup, NextFireUtc moved on, the due sync run
+        // (the only schedule left, so the deleted one is gone).
         DateTime? firstNext = null;
         JsonElement status = default, schedule = default;
         await Until(async () =>
@@ -51,9 +52,7 @@ public class BackupSchedulerTests
             var runs = await OkJson(await c.GetAsync($"/api/backups/runs?connectorId={src}"));
             var scheduled = runs.EnumerateArray().Any(r =>
                 r.GetProperty("triggeredBy").GetString() == "Scheduled" && r.GetProperty("status").GetString() == "Succeeded");
-            var schedules = await OkJson(await c.GetAsync("/api/sync/schedules"));
-            Assert.DoesNotContain(schedules.EnumerateArray(), s => s.GetProperty("id").GetGuid() == nightly);
-            schedule = schedules.EnumerateArray().Single(s => s.GetProperty("id").GetGuid() == due);
+            schedule = (await OkJson(await c.GetAsync("/api/sync/schedules"))).EnumerateArray().Single();
             return scheduled && next > firstNext && schedule.GetProperty("lastSyncStatus").GetString() == "Succeeded";
         }, 150, 2000);
 

@@ -32,17 +32,10 @@ internal sealed class TestDbs : IAsyncDisposable
     public string Name(string which) => Kind == "Sqlite" ? Path.Combine(Dir, which + ".db") : $"bk_{which}_{Tag}";
 
     /// <summary>The POST /api/connectors body for one of the two databases.</summary>
-    public Dictionary<string, object?> Body(string which, string label)
-    {
-        var p = Kind == "Postgres" ? "TEST_PG_" : "TEST_MARIADB_";
-        var server = Kind != "Sqlite";
-        return new()
-        {
-            ["label"] = label, ["dbKind"] = Kind, ["database"] = Name(which), ["allowWrites"] = true,
-            ["host"] = server ? Env(p + "HOST") : "", ["port"] = server ? int.Parse(Env(p + "PORT")) : null,
-            ["username"] = server ? Env(p + "USER") : "", ["password"] = server ? Env(p + "PASSWORD") : "",
-        };
-    }
+    public Dictionary<string, object?> Body(string which, string label) => Kind == "Sqlite"
+        ? new() { ["label"] = label, ["dbKind"] = Kind, ["database"] = Name(which), ["host"] = "", ["username"] = "", ["password"] = "" }
+        : new() { ["label"] = label, ["dbKind"] = Kind, ["database"] = Name(which), ["host"] = Srv("HOST"),
+                  ["port"] = int.Parse(Srv("PORT")), ["username"] = Srv("USER"), ["password"] = Srv("PASSWORD") };
 
     public Task ExecAsync(string which, string sql) => RunAsync(Name(which), sql);
 
@@ -65,20 +58,23 @@ internal sealed class TestDbs : IAsyncDisposable
     /// <summary>db null is the server's own test database.</summary>
     private DbConnection Open(string? db)
     {
+        var server = $"Host={Srv("HOST")};Port={Srv("PORT")};Username={Srv("USER")};Password={Srv("PASSWORD")};Database={db ?? Srv("DATABASE")};Pooling=false";
         DbConnection c = Kind switch
         {
-            "Postgres" => new NpgsqlConnection($"Host={Env("TEST_PG_HOST")};Port={Env("TEST_PG_PORT")};Username={Env("TEST_PG_USER")};" +
-                                              $"Password={Env("TEST_PG_PASSWORD")};Database={db ?? Env("TEST_PG_DATABASE")};Pooling=false"),
-            "MariaDb" => new MySqlConnection($"Server={Env("TEST_MARIADB_HOST")};Port={Env("TEST_MARIADB_PORT")};User ID={Env("TEST_MARIADB_USER")};" +
-                                            $"Password={Env("TEST_MARIADB_PASSWORD")};Database={db ?? Env("TEST_MARIADB_DATABASE")};Pooling=false"),
+            "Postgres" => new NpgsqlConnection(server),
+            "MariaDb" => new MySqlConnection(server),
             _ => new SqliteConnection($"Data Source={db};Pooling=False"),
         };
         c.Open();
         return c;
     }
 
-    private static string Env(string name) =>
-        Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException($"{name} is not set: run the tests through tests/run");
+    /// <summary>The server's address setting from tests/run; missing means the test fails.</summary>
+    private string Srv(string part)
+    {
+        var name = (Kind == "Postgres" ? "TEST_PG_" : "TEST_MARIADB_") + part;
+        return Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException($"{name} is not set: run the tests through tests/run");
+    }
 
     public async ValueTask DisposeAsync()
     {
