@@ -4,7 +4,7 @@
 //   GET  /search?q=..&format=json a JSON web search server, searching data/documents.json by the
 //                                words of the query: {"results":[{title, url, content}]}
 //   POST /api/chat               an Ollama server's non-streamed chat, the reply computed from the
-//                                last user message
+//                                system prompt and the last user message (OllamaReplies.cs)
 // Start: dotnet run --project stubs/StandIns -- --urls http://127.0.0.1:8890 (or bash stubs/run).
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -31,16 +31,18 @@ app.MapGet("/search", (string? q) =>
     return Results.Ok(new { results = hits });
 });
 
-// "Reply with the single word: X" is answered with X; anything else with the words of the message
-// in reverse order.
+// The program's AI jobs are answered by OllamaReplies from their system prompt and user message;
+// otherwise "Reply with the single word: X" is answered with X, anything else with the words of the
+// message in reverse order.
 app.MapPost("/api/chat", (JsonElement body) =>
 {
     var model = body.TryGetProperty("model", out var m) ? m.GetString() ?? "" : "";
-    var last = body.GetProperty("messages").EnumerateArray()
-        .LastOrDefault(x => x.GetProperty("role").GetString() == "user");
-    var text = last.ValueKind == JsonValueKind.Object ? last.GetProperty("content").GetString() ?? "" : "";
+    string Last(string role) => body.GetProperty("messages").EnumerateArray()
+        .LastOrDefault(x => x.GetProperty("role").GetString() == role) is { ValueKind: JsonValueKind.Object } x ? x.GetProperty("content").GetString() ?? "" : "";
+    var text = Last("user");
     var single = Regex.Match(text, @"single word:\s*(\S+)", RegexOptions.IgnoreCase);
-    var reply = single.Success ? single.Groups[1].Value : string.Join(' ', text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Reverse());
+    var reply = OllamaReplies.Reply(Last("system"), text)
+        ?? (single.Success ? single.Groups[1].Value : string.Join(' ', text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Reverse()));
     return Results.Ok(new { model, created_at = DateTime.UtcNow, message = new { role = "assistant", content = reply }, done = true });
 });
 
