@@ -130,7 +130,7 @@ public static class AiEndpoints
 
             try
             {
-                var (analysis, optimized) = await ai.OptimizeAsync(req.ConnectorId, req.Sql, http, ct);
+                var (optimized, analysis) = await ai.OptimizeAsync(req.ConnectorId, req.Sql, http, ct);
                 return Results.Ok(new { analysis, optimized });
             }
             catch (UnauthorizedAccessException) { return Results.Forbid(); }
@@ -147,7 +147,7 @@ public static class AiEndpoints
 
             try
             {
-                var (analysis, fixedSql) = await ai.FixSqlAsync(req.ConnectorId, req.Sql, req.Error, req.Guidance, http, ct);
+                var (fixedSql, analysis) = await ai.FixSqlAsync(req.ConnectorId, req.Sql, req.Error, req.Guidance, http, ct);
                 return Results.Ok(new { analysis, optimized = fixedSql });
             }
             catch (UnauthorizedAccessException) { return Results.Forbid(); }

@@ -39,11 +39,11 @@ public static class ChatEndpoints
             catch (Exception ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
 
-        group.MapGet("/history", async ([FromQuery] Guid connectorId, [FromQuery] int limit,
+        group.MapGet("/history", async ([FromQuery] Guid connectorId, [FromQuery] int? limit,
             ChatService svc, HttpContext http, CancellationToken ct) =>
         {
             var userId = http.User.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? "";
-            var items = await svc.GetHistoryAsync(userId, connectorId, limit > 0 ? limit : 100, ct);
+            var items = await svc.GetHistoryAsync(userId, connectorId, limit > 0 ? limit.Value : 100, ct);
             return Results.Ok(items);
         });
 

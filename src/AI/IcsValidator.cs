@@ -167,7 +167,7 @@ public static class IcsValidator
         var uidIdx = FindIndex(ev, "UID");
         var uid = uidIdx >= 0 ? SplitValue(ev[uidIdx]) : null;
         string eventUid;
-        if (string.IsNullOrWhiteSpace(uid) || LooksLikeGarbage(uid))
+        if (string.IsNullOrWhiteSpace(uid))
         {
             // A fresh GUID makes the UID unique, so it is not added to seenUids.
             eventUid = $"repaired-{Guid.NewGuid():N}@polydb.local";
@@ -271,9 +271,7 @@ public static class IcsValidator
     {
         if (string.IsNullOrWhiteSpace(val)) return true;
         var v = val.Trim();
-        // A space with no 'T' or an angle bracket marks prose or markup, not an identifier or
-        // date. UIDs go through this check too, so any UID containing letters other than T and Z
-        // is regenerated.
+        // A space with no 'T' or an angle bracket marks prose or markup, not a date.
         if (v.Contains('<') || (v.Contains(' ') && !v.Contains('T'))) return true;
         // must be only digits / TZ chars
         return !v.All(c => char.IsDigit(c) || c == 'T' || c == 'Z' || c == '-' || c == ':');
