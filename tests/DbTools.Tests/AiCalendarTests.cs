@@ -1,0 +1,72 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace DbTools.Tests;
+
+/// <summary>AI calendars (/api/ai/ics), through the Ollama and web search stand-ins.</summary>
+[Collection("AI")]
+public class AiCalendarTests(AiFixture fx)
+{
+    private static List<(string Uid, string Summary, string Start)> Events(JsonElement cal) =>
+        cal.GetProperty("events").EnumerateArray().Select(e => (e.GetProperty("id").GetString()!, e.GetProperty("summary").GetString()!, e.GetProperty("startIso").GetString()![..10])).ToList();
+
+    [Fact]
+    public async Task Generate_WithWebSearch_TakesTheDatesOfTheResults()
+    {
+        var cal = await fx.PostOk("/api/ai/ics/generate", new { prompt = "public holidays 2026", enableWebSearch = true, calendarName = "Holidays", timezone = "Europe/Oslo" });
+        Assert.Equal("Holidays", cal.GetProperty("calendarName").GetString());
+        Assert.Equal("Europe/Oslo", cal.GetProperty("timezone").GetString());
+        Assert.Contains("https://docs.example/holidays/2026", cal.GetProperty("sources").EnumerateArray().Select(s => s.GetString()));
+        var events = Events(cal);
+        Assert.Contains(events, e => e.Summary == "Christmas Day" && e.Start == "2026-12-25");
+        Assert.Contains(events, e => e.Summary == "world cup" && e.Start == "2026-06-11");
+    }
+
+    [Fact]
+    public async Task Generate_WithoutSearch_ModifyAndEventEdits_OnTheText()
+    {
+        var cal = await fx.PostOk("/api/ai/ics/generate", new { prompt = "Team offsite on 2026-09-15 and sprint review on 29 September 2026 at 14:00", enableWebSearch = false });
+        Assert.Equal(0, cal.GetProperty("sources").GetArrayLength());
+        Assert.Equal([("Team offsite", "2026-09-15"), ("sprint review", "2026-09-29")], Events(cal).Select(e => (e.Summary, e.Start)));
+
+        var renamed = await fx.PostOk("/api/ai/ics/modify", new { assetId = "", rawIcs = cal.GetProperty("rawIcs").GetString(), modificationPrompt = "Rename sprint review to Sprint demo" });
+        Assert.Equal(Events(cal).Select(e => e.Uid), Events(renamed).Select(e => e.Uid));
+        Assert.Equal("Sprint demo", Events(renamed)[1].Summary);
+
+        var raw = renamed.GetProperty("rawIcs").GetString();
+        var added = await fx.PostOk("/api/ai/ics/events", new { rawIcs = raw, @event = new { summary = "Retro", start = "2026-10-01" } });
+        Assert.Equal(3, added.GetProperty("eventCount").GetInt32());
+        var uid = Events(renamed)[0].Uid;
+        var gone = await AppInstance.JsonAsync(await fx.C.SendAsync(new HttpRequestMessage(HttpMethod.Delete, "/api/ai/ics/events/" + Uri.EscapeDataString(uid)) { Content = JsonContent.Create(new { rawIcs = added.GetProperty("rawIcs").GetString() }) }));
+        Assert.Equal(["Sprint demo", "Retro"], Events(gone).Select(e => e.Summary));
+    }
+
+    /// <summary>Mend: the model's UIDs survive validation, so a saved calendar's events are found by UID and reading leaves the file alone.</summary>
+    [Fact]
+    public async Task SavedCalendar_ListOpenAddUpdateDeleteEventsByUid_AndDelete()
+    {
+        var cal = await fx.PostOk("/api/ai/ics/generate", new { prompt = "Board meeting on 2026-03-02", enableWebSearch = false });
+        var asset = await fx.PostOk("/api/ai/ics/save", new { displayName = "Board dates", rawIcs = cal.GetProperty("rawIcs").GetString() });
+        var id = asset.GetProperty("id").GetGuid();
+        Assert.Equal("Boarddates.ics", asset.GetProperty("fileName").GetString());
+        var listed = await AppInstance.JsonAsync(await fx.C.GetAsync("/api/ai/ics/user-calendars"));
+        Assert.Contains(id, listed.EnumerateArray().Select(a => a.GetProperty("id").GetGuid()));
+
+        var open = await AppInstance.JsonAsync(await fx.C.GetAsync($"/api/ai/ics/content/{id}"));
+        Assert.Equal(Events(cal), Events(open));
+        var issues = open.GetProperty("validationIssues");
+        Assert.True(issues.ValueKind == JsonValueKind.Null || issues.GetArrayLength() == 0, issues.ToString());
+
+        var added = await fx.PostOk($"/api/ai/ics/{id}/events", new { summary = "Budget review", start = "2026-03-09", location = "Room 4" });
+        var uid = Events(added).Single(e => e.Summary == "Budget review").Uid;
+        var put = await fx.C.PutAsJsonAsync($"/api/ai/ics/{id}/events/{Uri.EscapeDataString(uid)}", new { summary = "Budget review (moved)", start = "2026-03-10" });
+        Assert.Contains((uid, "Budget review (moved)", "2026-03-10"), Events(await AppInstance.JsonAsync(put)));
+        var del = await fx.C.DeleteAsync($"/api/ai/ics/{id}/events/{Uri.EscapeDataString(uid)}");
+        Assert.Equal(Events(cal), Events(await AppInstance.JsonAsync(del)));
+        Assert.Equal(Events(cal), Events(await AppInstance.JsonAsync(await fx.C.GetAsync($"/api/ai/ics/content/{id}"))));
+
+        Assert.True((await AppInstance.JsonAsync(await fx.C.DeleteAsync($"/api/ai/ics/{id}"))).GetProperty("deleted").GetBoolean());
+        listed = await AppInstance.JsonAsync(await fx.C.GetAsync("/api/ai/ics/user-calendars"));
+        Assert.DoesNotContain(id, listed.EnumerateArray().Select(a => a.GetProperty("id").GetGuid()));
+    }
+}
