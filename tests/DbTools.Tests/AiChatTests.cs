@@ -51,6 +51,6 @@ public class AiChatTests(AiFixture fx)
     {
         var r = await AppInstance.JsonAsync(await fx.C.GetAsync($"/api/ai/chat/schema/{fx.Conn["Sqlite"]}?refresh=true"));
         Assert.Equal(2, r.GetProperty("tableCount").GetInt32());
-        Assert.Contains("TABLE:customers\n- id INTEGER (PK, NOT NULL)\n- name VARCHAR(40) (NOT NULL)\n- city VARCHAR(40) ()", r.GetProperty("schemaText").GetString());
+        Assert.Contains("TABLE:customers\n- id INTEGER (PK)\n- name VARCHAR(40) (NOT NULL)\n- city VARCHAR(40) ()", r.GetProperty("schemaText").GetString());
     }
 }

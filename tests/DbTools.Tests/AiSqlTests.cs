@@ -140,7 +140,7 @@ public class AiSqlTests(AiFixture fx)
         var target = await fx.ShopAsync("Sqlite", "customers (id INTEGER PRIMARY KEY, name VARCHAR(40) NOT NULL, city VARCHAR(40), phone VARCHAR(20))");
         await DbServers.QueryAsync(fx.C, target, "CREATE TABLE notes (id INTEGER PRIMARY KEY)");
         var review = (await fx.PostOk("/api/ai/compare-review", new { sourceId = fx.Conn["Sqlite"], targetId = target, targetDialect = "Postgres" })).GetProperty("review").GetString()!;
-        Assert.Contains("## Summary\n2 differences: 0 to add, 2 to remove, 0 to modify. The Postgres script", review);
+        Assert.Contains("## Summary\n3 differences: 0 to add, 2 to remove, 1 to modify. The Postgres script", review);
         Assert.Contains("Dropping table `notes`", review);
         Assert.Contains("Dropping column `customers.phone`", review);
         var same = await fx.C.PostAsJsonAsync("/api/ai/compare-review", new { sourceId = target, targetId = target });

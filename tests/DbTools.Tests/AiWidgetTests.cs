@@ -1,4 +1,6 @@
 using System.Net.Http.Json;
+using System.Text.Json;
+using DbTools.Hub;
 
 namespace DbTools.Tests;
 
@@ -32,5 +34,33 @@ public class AiWidgetTests(AiFixture fx)
         var broken = source.Replace("PolyWidget.setHeight", "PolyWidgte.setHeight");
         var fixedSource = await fx.PostOk("/api/ai/fix-widget", new { source = broken, error = "Uncaught ReferenceError: PolyWidgte is not defined", consoleLog = "" });
         Assert.Equal(source, fixedSource.GetProperty("source").GetString());
+    }
+
+    /// <summary>Hub JS assets have no route that makes them; the test stores one as a saved widget would be.</summary>
+    [Fact]
+    public async Task UserWidgets_ListsTheCallersBoardsWidgetsAndHubJsAssets_NotOthers()
+    {
+        await fx.C.GetAsync("/api/dashboard/boards");
+        var uid = await fx.App.AddUserAsync("wendy", "wendy-pass1");
+        using var c = await fx.App.LoginAsync("wendy", "wendy-pass1");
+        var board = Assert.Single((await AppInstance.JsonAsync(await c.GetAsync("/api/dashboard/boards"))).EnumerateArray()).GetProperty("id").GetGuid();
+        var source = "PolyWidget.on('init', function () {});" + new string(' ', 17000);
+        var r = await c.PostAsJsonAsync($"/api/dashboard/boards/{board}/widgets", new { kind = "js", title = "Mine", configJson = JsonSerializer.Serialize(new { source }) });
+        Assert.True(r.IsSuccessStatusCode);
+        var file = Path.Combine(fx.App.DataDir, "clock.json");
+        await File.WriteAllTextAsync(file, "{\"source\":\"x\"}");
+        await using (var db = fx.App.Db())
+        {
+            db.UserAssets.Add(new UserAsset { UserId = uid, Kind = AssetKind.JsProject, DisplayName = "Saved clock", FileName = "clock.json", FilePath = file });
+            await db.SaveChangesAsync();
+        }
+
+        var list = await AppInstance.JsonAsync(await c.GetAsync("/api/ai/widget/user-widgets"));
+        Assert.Equal(board, Assert.Single(list.GetProperty("boards").EnumerateArray()).GetProperty("id").GetGuid());
+        Assert.All(list.GetProperty("widgets").EnumerateArray(), w => Assert.Equal(board, w.GetProperty("boardId").GetGuid()));
+        var mine = list.GetProperty("widgets").EnumerateArray().Single(w => w.GetProperty("title").GetString() == "Mine");
+        Assert.Equal(source, JsonDocument.Parse(mine.GetProperty("config").GetString()!).RootElement.GetProperty("source").GetString());
+        var hub = Assert.Single(list.GetProperty("hubWidgets").EnumerateArray());
+        Assert.Equal(("Saved clock", "Studio Hub", "{\"source\":\"x\"}"), (hub.GetProperty("title").GetString(), hub.GetProperty("boardName").GetString(), hub.GetProperty("config").GetString()));
     }
 }
