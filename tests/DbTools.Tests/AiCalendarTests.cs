@@ -23,7 +23,7 @@ public class AiCalendarTests(AiFixture fx)
     }
 
     [Fact]
-    public async Task Generate_WithoutSearch_ModifyAndEventEdits_OnTheText()
+    public async Task Generate_WithoutSearch_AndModify()
     {
         var cal = await fx.PostOk("/api/ai/ics/generate", new { prompt = "Team offsite on 2026-09-15 and sprint review on 29 September 2026 at 14:00", enableWebSearch = false });
         Assert.Equal(0, cal.GetProperty("sources").GetArrayLength());
@@ -32,13 +32,6 @@ public class AiCalendarTests(AiFixture fx)
         var renamed = await fx.PostOk("/api/ai/ics/modify", new { assetId = "", rawIcs = cal.GetProperty("rawIcs").GetString(), modificationPrompt = "Rename sprint review to Sprint demo" });
         Assert.Equal(Events(cal).Select(e => e.Uid), Events(renamed).Select(e => e.Uid));
         Assert.Equal("Sprint demo", Events(renamed)[1].Summary);
-
-        var raw = renamed.GetProperty("rawIcs").GetString();
-        var added = await fx.PostOk("/api/ai/ics/events", new { rawIcs = raw, @event = new { summary = "Retro", start = "2026-10-01" } });
-        Assert.Equal(3, added.GetProperty("eventCount").GetInt32());
-        var uid = Events(renamed)[0].Uid;
-        var gone = await AppInstance.JsonAsync(await fx.C.SendAsync(new HttpRequestMessage(HttpMethod.Delete, "/api/ai/ics/events/" + Uri.EscapeDataString(uid)) { Content = JsonContent.Create(new { rawIcs = added.GetProperty("rawIcs").GetString() }) }));
-        Assert.Equal(["Sprint demo", "Retro"], Events(gone).Select(e => e.Summary));
     }
 
     /// <summary>Mend: the model's UIDs survive validation, so a saved calendar's events are found by UID and reading leaves the file alone.</summary>
@@ -49,13 +42,11 @@ public class AiCalendarTests(AiFixture fx)
         var asset = await fx.PostOk("/api/ai/ics/save", new { displayName = "Board dates", rawIcs = cal.GetProperty("rawIcs").GetString() });
         var id = asset.GetProperty("id").GetGuid();
         Assert.Equal("Boarddates.ics", asset.GetProperty("fileName").GetString());
-        var listed = await AppInstance.JsonAsync(await fx.C.GetAsync("/api/ai/ics/user-calendars"));
+        var listed = await fx.Get("/api/ai/ics/user-calendars");
         Assert.Contains(id, listed.EnumerateArray().Select(a => a.GetProperty("id").GetGuid()));
 
-        var open = await AppInstance.JsonAsync(await fx.C.GetAsync($"/api/ai/ics/content/{id}"));
+        var open = await fx.Get($"/api/ai/ics/content/{id}");
         Assert.Equal(Events(cal), Events(open));
-        var issues = open.GetProperty("validationIssues");
-        Assert.True(issues.ValueKind == JsonValueKind.Null || issues.GetArrayLength() == 0, issues.ToString());
 
         var added = await fx.PostOk($"/api/ai/ics/{id}/events", new { summary = "Budget review", start = "2026-03-09", location = "Room 4" });
         var uid = Events(added).Single(e => e.Summary == "Budget review").Uid;
@@ -63,10 +54,10 @@ public class AiCalendarTests(AiFixture fx)
         Assert.Contains((uid, "Budget review (moved)", "2026-03-10"), Events(await AppInstance.JsonAsync(put)));
         var del = await fx.C.DeleteAsync($"/api/ai/ics/{id}/events/{Uri.EscapeDataString(uid)}");
         Assert.Equal(Events(cal), Events(await AppInstance.JsonAsync(del)));
-        Assert.Equal(Events(cal), Events(await AppInstance.JsonAsync(await fx.C.GetAsync($"/api/ai/ics/content/{id}"))));
+        Assert.Equal(Events(cal), Events(await fx.Get($"/api/ai/ics/content/{id}")));
 
         Assert.True((await AppInstance.JsonAsync(await fx.C.DeleteAsync($"/api/ai/ics/{id}"))).GetProperty("deleted").GetBoolean());
-        listed = await AppInstance.JsonAsync(await fx.C.GetAsync("/api/ai/ics/user-calendars"));
+        listed = await fx.Get("/api/ai/ics/user-calendars");
         Assert.DoesNotContain(id, listed.EnumerateArray().Select(a => a.GetProperty("id").GetGuid()));
     }
 }

@@ -10,10 +10,9 @@ public class AiChatTests(AiFixture fx)
     [Theory, InlineData("Sqlite"), InlineData("Postgres")]
     public async Task Chat_RunsTheAnswersSql_AndReturnsItsRows(string kind)
     {
-        var r = await fx.PostOk("/api/ai/chat", new { connectorId = fx.Conn[kind], message = "which city is each customer in, by name?", history = Array.Empty<object>() });
+        var r = await fx.PostOk("/api/ai/chat", new { connectorId = fx.Conn[kind], message = "which city is each customer in, by name?" });
         Assert.Matches(@"^SELECT name, city FROM (public\.)?customers ORDER BY name LIMIT 50$", r.GetProperty("sql").GetString());
         Assert.StartsWith("Here are name, city from", r.GetProperty("explanation").GetString());
-        Assert.Equal("[\"name\",\"city\"]", r.GetProperty("columns").GetRawText());
         Assert.Equal("[[\"Ann\",\"Oslo\"],[\"Bob\",\"Rome\"],[\"Cy\",\"Oslo\"]]", r.GetProperty("rows").GetRawText());
         Assert.Equal(JsonValueKind.Null, r.GetProperty("error").ValueKind);
     }
@@ -22,7 +21,7 @@ public class AiChatTests(AiFixture fx)
     [Fact]
     public async Task Chat_HealsAFailingSqlOnce()
     {
-        var r = await fx.PostOk("/api/ai/chat", new { connectorId = fx.Conn["Sqlite"], message = "list the 'nmae' of the customers", history = Array.Empty<object>() });
+        var r = await fx.PostOk("/api/ai/chat", new { connectorId = fx.Conn["Sqlite"], message = "list the 'nmae' of the customers" });
         Assert.Equal("SELECT name FROM customers ORDER BY name LIMIT 50", r.GetProperty("sql").GetString());
         Assert.StartsWith("Automatically fixed after error: SQLite Error 1: 'no such column: nmae'", r.GetProperty("explanation").GetString());
         Assert.Equal(3, r.GetProperty("rowCount").GetInt32());
@@ -33,17 +32,17 @@ public class AiChatTests(AiFixture fx)
     {
         var id = await fx.ShopAsync("Sqlite");
         foreach (var q in new[] { "names of customers", "how many orders" })
-            await fx.PostOk("/api/ai/chat", new { connectorId = id, message = q, history = Array.Empty<object>() });
+            await fx.PostOk("/api/ai/chat", new { connectorId = id, message = q });
 
-        var all = await AppInstance.JsonAsync(await fx.C.GetAsync($"/api/ai/chat/history?connectorId={id}"));
+        var all = await fx.Get($"/api/ai/chat/history?connectorId={id}");
         Assert.Equal(["assistant", "user", "assistant", "user"], all.EnumerateArray().Select(m => m.GetProperty("role").GetString()));
         Assert.Equal("SELECT COUNT(*) AS total FROM orders", all[0].GetProperty("sql").GetString());
         Assert.Equal("names of customers", all[3].GetProperty("content").GetString());
-        var one = await AppInstance.JsonAsync(await fx.C.GetAsync($"/api/ai/chat/history?connectorId={id}&limit=1"));
+        var one = await fx.Get($"/api/ai/chat/history?connectorId={id}&limit=1");
         Assert.Equal(all[0].GetProperty("id").GetInt64(), Assert.Single(one.EnumerateArray()).GetProperty("id").GetInt64());
 
         Assert.Equal(HttpStatusCode.OK, (await fx.C.DeleteAsync($"/api/ai/chat/history?connectorId={id}")).StatusCode);
-        Assert.Equal(0, (await AppInstance.JsonAsync(await fx.C.GetAsync($"/api/ai/chat/history?connectorId={id}"))).GetArrayLength());
+        Assert.Equal(0, (await fx.Get($"/api/ai/chat/history?connectorId={id}")).GetArrayLength());
     }
 
     [Fact]

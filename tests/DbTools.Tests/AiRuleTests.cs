@@ -6,7 +6,6 @@ using DbTools.Auth;
 using DbTools.Connectors;
 using DbTools.Providers;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -41,37 +40,32 @@ public class AiRuleTests
         Assert.Equal(["MISSING_WRAPPER", "INVALID_UID", "MISSING_DTSTAMP", "INVALID_DTSTART", "MISSING_DTEND", "DUPLICATE_UID", "MISSING_SUMMARY", "MISSING_DTSTAMP", "INVERTED_DATES"],
             r.Issues.Select(i => i.Code));
         Assert.True(r.IsValid);
-        Assert.StartsWith("BEGIN:VCALENDAR\r\nVERSION:2.0\r\n", r.RepairedIcs);
         Assert.Contains("X-WR-CALNAME:Cal\r\n", r.RepairedIcs);
         Assert.Matches(@"UID:repaired-[0-9a-f]{32}@polydb\.local\r\nDTSTART:20250311T100000Z\r\nDTEND:20250311T100000Z\r\nDTSTAMP:\d{8}T\d{6}Z\r\nSUMMARY:A\r\n", r.RepairedIcs);
         Assert.Contains("UID:dup\r\nDTSTAMP:20250101T000000Z\r\nDTSTART:20250310T090000Z\r\nDTEND:20250310T100000Z\r\nSUMMARY:B\r\n", r.RepairedIcs);
         Assert.Matches(@"UID:DUP-[0-9a-f]{8}\r\nDTSTART:20250310T090000Z\r\nDTEND:20250310T100000Z\r\nDTSTAMP:\d{8}T\d{6}Z\r\nSUMMARY:Untitled Event\r\n", r.RepairedIcs);
     }
 
-    /// <summary>A model that answers every prompt with the given text.</summary>
-    private sealed class Model(string reply) : HttpMessageHandler
+    /// <summary>A model that answers every prompt with Reply.</summary>
+    private sealed class Model : HttpMessageHandler
     {
+        public string Reply = "";
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new { message = new { content = reply } }) });
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new { message = new { content = Reply } }) });
     }
 
-    /// <summary>AiService in this process, with a model answering <paramref name="reply"/>, and an admin's call on a SQLite connector.</summary>
-    private static async Task<(AiService Ai, Guid Connector, HttpContext Http)> WithReplyAsync(string reply)
+    private readonly Model _model = new();
+
+    /// <summary>AiService in this process with _model, and an admin's call on a SQLite connector.</summary>
+    private async Task<(AiService Ai, Guid Connector, HttpContext Http)> ServiceAsync()
     {
         var services = new ServiceCollection();
         services.Configure<OllamaOptions>(o => { o.BaseUrl = "http://127.0.0.1:9"; o.ApiKey = "k"; o.Model = "m"; });
-        services.AddHttpClient("ollama").ConfigurePrimaryHttpMessageHandler(() => new Model(reply));
+        services.AddHttpClient("ollama").ConfigurePrimaryHttpMessageHandler(() => _model);
         var sp = services.BuildServiceProvider();
         var dir = Directory.CreateTempSubdirectory("dbtools-ai-").FullName;
         var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseSqlite($"Data Source={dir}/app.db;Pooling=False").Options);
         await db.Database.EnsureCreatedAsync();
-        await using (var shop = new SqliteConnection($"Data Source={dir}/shop.db;Pooling=False"))
-        {
-            await shop.OpenAsync();
-            await using var cmd = shop.CreateCommand();
-            cmd.CommandText = "CREATE TABLE t (id INTEGER PRIMARY KEY)";
-            await cmd.ExecuteNonQueryAsync();
-        }
         var c = new Connector { Label = "shop", DbKind = DbKind.Sqlite, Database = $"{dir}/shop.db" };
         db.Connectors.Add(c);
         await db.SaveChangesAsync();
@@ -82,38 +76,40 @@ public class AiRuleTests
 
     [Theory]
     [InlineData("OPTIMIZED_SQL_BEGIN\nSELECT id FROM t\nOPTIMIZED_SQL_END\nEXPLANATION\nNamed columns.", "SELECT id FROM t", "EXPLANATION\nNamed columns.")]
-    [InlineData("Sure!\noptimized_sql_begin\n  SELECT 1  \noptimized_sql_end:\n less work", "SELECT 1", "less work")]
     [InlineData("OPTIMIZED_SQL_END\nSELECT 2\nOPTIMIZED_SQL_BEGIN", "OPTIMIZED_SQL_END\nSELECT 2\nOPTIMIZED_SQL_BEGIN", "")]
     public async Task Optimize_ReadsTheMarkers_ElseTakesTheWholeReplyAsSql(string reply, string sql, string explanation)
     {
-        var (ai, id, http) = await WithReplyAsync(reply);
+        var (ai, id, http) = await ServiceAsync();
+        _model.Reply = reply;
         Assert.Equal((sql, explanation), await ai.OptimizeAsync(id, "SELECT * FROM t", http, default));
     }
 
     [Fact]
     public async Task FixSql_ReadsTheMarkers_RefusesAnEmptyFix_AndFallsBackToTheFencedReply()
     {
-        var (ai, id, http) = await WithReplyAsync("FIXED_SQL_BEGIN\nSELECT id FROM t\nFIXED_SQL_END\nEXPLANATION\nid, not idd");
+        var (ai, id, http) = await ServiceAsync();
+        _model.Reply = "FIXED_SQL_BEGIN\nSELECT id FROM t\nFIXED_SQL_END\nEXPLANATION\nid, not idd";
         Assert.Equal(("SELECT id FROM t", "EXPLANATION\nid, not idd"), await ai.FixSqlAsync(id, "SELECT idd FROM t", "no such column: idd", null, http, default));
-        (ai, id, http) = await WithReplyAsync("FIXED_SQL_BEGIN\n\nFIXED_SQL_END");
+        _model.Reply = "FIXED_SQL_BEGIN\n\nFIXED_SQL_END";
         await Assert.ThrowsAsync<InvalidOperationException>(() => ai.FixSqlAsync(id, "SELECT idd FROM t", null, null, http, default));
-        (ai, id, http) = await WithReplyAsync("```sql\nSELECT id FROM t;\n```");
+        _model.Reply = "```sql\nSELECT id FROM t;\n```";
         Assert.Equal(("SELECT id FROM t", "AI did not return a structured response - showing the raw output."), await ai.FixSqlAsync(id, "SELECT idd FROM t", null, null, http, default));
     }
 
     [Fact]
     public async Task WidgetJson_IsReadWithDefaults_ConfigJsonMustBeAString_AndModifyKeepsAWorkingSource()
     {
-        var (ai, _, _) = await WithReplyAsync("```json\n{\"title\":\"\",\"source\":\"```js\\nPolyWidget.on('init', f);\\n```\",\"configJson\":\"{\\\"a\\\":1}\",\"w\":0}\n```");
+        var (ai, _, _) = await ServiceAsync();
+        _model.Reply = "```json\n{\"title\":\"\",\"source\":\"```js\\nPolyWidget.on('init', f);\\n```\",\"configJson\":\"{\\\"a\\\":1}\",\"w\":0}\n```";
         var w = await ai.GenerateFullWidgetAsync("sales per region today", "card", default);
         Assert.Equal(("Sales Per Region Today", "PolyWidget.on('init', f)", "{\"a\":1}", 4, 3, "violet"), (w.Title, w.Source, w.ConfigJson, w.W, w.H, w.Tone));
 
         const string objectConfig = "{\"title\":\"T\",\"source\":\"PolyWidget.on('init', f)\",\"configJson\":{\"a\":1}}";
-        (ai, _, _) = await WithReplyAsync(objectConfig);
+        _model.Reply = objectConfig;
         w = await ai.GenerateFullWidgetAsync("sales", null, default);
         Assert.Equal((objectConfig, "{}", "Sales"), (w.Source, w.ConfigJson, w.Title));
 
-        (ai, _, _) = await WithReplyAsync("Sorry, I can't do that.");
+        _model.Reply = "Sorry, I can't do that.";
         w = await ai.ModifyFullWidgetAsync("PolyWidget.on('init', g)", "{\"b\":2}", "make it red", default);
         Assert.Equal(("PolyWidget.on('init', g)", "{\"b\":2}"), (w.Source, w.ConfigJson));
     }

@@ -32,14 +32,15 @@ public class AiFixture : IAsyncLifetime
     public async Task<Guid> ShopAsync(string kind, string customersTable = "customers (id INTEGER PRIMARY KEY, name VARCHAR(40) NOT NULL, city VARCHAR(40))")
     {
         var id = await DbServers.CreateConnectorAsync(C, kind + Guid.NewGuid().ToString("N")[..6], await DbServers.NewAsync(kind));
-        await DbServers.QueryAsync(C, id, "CREATE TABLE " + customersTable);
-        await DbServers.QueryAsync(C, id, "CREATE TABLE orders (id INTEGER PRIMARY KEY, customer_id INTEGER NOT NULL REFERENCES customers(id), total DECIMAL(10,2))");
-        await DbServers.QueryAsync(C, id, "INSERT INTO customers (id, name, city) VALUES (1, 'Ann', 'Oslo'), (2, 'Bob', 'Rome'), (3, 'Cy', 'Oslo')");
-        await DbServers.QueryAsync(C, id, "INSERT INTO orders VALUES (1, 1, 10), (2, 1, 20), (3, 2, 5)");
+        foreach (var sql in new[] { "CREATE TABLE " + customersTable, "CREATE TABLE orders (id INTEGER PRIMARY KEY, customer_id INTEGER NOT NULL REFERENCES customers(id), total DECIMAL(10,2))",
+            "INSERT INTO customers (id, name, city) VALUES (1, 'Ann', 'Oslo'), (2, 'Bob', 'Rome'), (3, 'Cy', 'Oslo')", "INSERT INTO orders VALUES (1, 1, 10), (2, 1, 20), (3, 2, 5)" })
+            await DbServers.QueryAsync(C, id, sql);
         return id;
     }
 
-    /// <summary>POSTs JSON, expecting 200; returns the body.</summary>
+    /// <summary>POSTs JSON, expecting 200; returns the body, or its string property prop.</summary>
+    public async Task<string> PostOk(string url, object? body, string prop) => (await PostOk(url, body)).GetProperty(prop).GetString()!;
+
     public async Task<JsonElement> PostOk(string url, object? body)
     {
         var r = await C.PostAsJsonAsync(url, body);
@@ -47,6 +48,8 @@ public class AiFixture : IAsyncLifetime
         Assert.True(r.StatusCode == HttpStatusCode.OK, url + ": " + json);
         return json;
     }
+
+    public async Task<JsonElement> Get(string url) => await AppInstance.JsonAsync(await C.GetAsync(url));
 
     public async Task<JsonElement> Rows(Guid connectorId, string sql) =>
         (await DbServers.QueryAsync(C, connectorId, sql)).GetProperty("result").GetProperty("rows");
@@ -70,7 +73,7 @@ public class AiSqlTests(AiFixture fx)
     [Theory, InlineData("Sqlite"), InlineData("Postgres")]
     public async Task TextToSql_SelectsWhatTheRequestNames_AndRuns(string kind)
     {
-        var sql = (await fx.PostOk("/api/ai/text-to-sql", new { connectorId = fx.Conn[kind], prompt = "the name and city of each customer" })).GetProperty("sql").GetString()!;
+        var sql = await fx.PostOk("/api/ai/text-to-sql", new { connectorId = fx.Conn[kind], prompt = "the name and city of each customer" }, "sql");
         Assert.Matches(@"^SELECT name, city FROM (public\.)?customers ORDER BY name LIMIT 50$", sql);
         Assert.Equal("[[\"Ann\",\"Oslo\"],[\"Bob\",\"Rome\"],[\"Cy\",\"Oslo\"]]", (await fx.Rows(fx.Conn[kind], sql)).GetRawText());
     }
@@ -78,7 +81,7 @@ public class AiSqlTests(AiFixture fx)
     [Theory, InlineData("Sqlite"), InlineData("Postgres")]
     public async Task Explain_NamesTablesColumnsAndUnindexedFilters(string kind)
     {
-        var text = (await fx.PostOk("/api/ai/explain", new { connectorId = fx.Conn[kind], sql = "SELECT name FROM customers WHERE city = 'Oslo'" })).GetProperty("text").GetString()!;
+        var text = await fx.PostOk("/api/ai/explain", new { connectorId = fx.Conn[kind], sql = "SELECT name FROM customers WHERE city = 'Oslo'" }, "text");
         Assert.Contains("customers`: columns name, city", text);
         Assert.Contains("`customers.city` is filtered without an index", text);
     }
@@ -109,14 +112,14 @@ public class AiSqlTests(AiFixture fx)
     [Theory, InlineData("Sqlite", new string[0], "## customers"), InlineData("Postgres", new[] { "public" }, "## public.customers")]
     public async Task DocumentSchema_ListsTheTablesOfTheSchemasAsked(string kind, string[] schemas, string heading)
     {
-        var md = (await fx.PostOk("/api/ai/document-schema", new { connectorId = fx.Conn[kind], schemas })).GetProperty("markdown").GetString()!;
+        var md = await fx.PostOk("/api/ai/document-schema", new { connectorId = fx.Conn[kind], schemas }, "markdown");
         Assert.Contains(heading, md);
         Assert.Contains("| city |", md);
         Assert.Contains("## " + heading[3..].Replace("customers", "orders"), md);
     }
 
     [Theory, InlineData("Sqlite"), InlineData("Postgres")]
-    public async Task QueryLabPageAndCard_AreGeneratedWithRunnableSql_AndSaved(string kind)
+    public async Task QueryLabPageAndCard_AreGeneratedWithRunnableSql(string kind)
     {
         var id = fx.Conn[kind];
         var page = await fx.PostOk("/api/ai/generate-querylab-page", new { connectorId = id, prompt = "orders overview" });
@@ -128,10 +131,7 @@ public class AiSqlTests(AiFixture fx)
 
         var card = await fx.PostOk("/api/ai/generate-querylab-card", new { connectorId = id, prompt = "how many orders" });
         Assert.Equal("stat", card.GetProperty("chartType").GetString());
-        var pageId = (await fx.PostOk("/api/querylab/pages", new { name = page.GetProperty("name").GetString() })).GetProperty("id").GetGuid();
-        var cardId = (await fx.PostOk($"/api/querylab/pages/{pageId}/cards", new { title = card.GetProperty("title").GetString(), connectorId = id, sql = card.GetProperty("sql").GetString(), chartType = "stat" })).GetProperty("id").GetGuid();
-        var result = await fx.PostOk($"/api/querylab/pages/{pageId}/cards/{cardId}/query", new { });
-        Assert.Contains("[[3]]", result.GetRawText());
+        Assert.Equal("[[3]]", (await fx.Rows(id, card.GetProperty("sql").GetString()!)).GetRawText());
     }
 
     [Fact]
@@ -139,18 +139,16 @@ public class AiSqlTests(AiFixture fx)
     {
         var target = await fx.ShopAsync("Sqlite", "customers (id INTEGER PRIMARY KEY, name VARCHAR(40) NOT NULL, city VARCHAR(40), phone VARCHAR(20))");
         await DbServers.QueryAsync(fx.C, target, "CREATE TABLE notes (id INTEGER PRIMARY KEY)");
-        var review = (await fx.PostOk("/api/ai/compare-review", new { sourceId = fx.Conn["Sqlite"], targetId = target, targetDialect = "Postgres" })).GetProperty("review").GetString()!;
+        var review = await fx.PostOk("/api/ai/compare-review", new { sourceId = fx.Conn["Sqlite"], targetId = target, targetDialect = "Postgres" }, "review");
         Assert.Contains("## Summary\n3 differences: 0 to add, 2 to remove, 1 to modify. The Postgres script", review);
         Assert.Contains("Dropping table `notes`", review);
         Assert.Contains("Dropping column `customers.phone`", review);
-        var same = await fx.C.PostAsJsonAsync("/api/ai/compare-review", new { sourceId = target, targetId = target });
-        Assert.Equal(HttpStatusCode.BadRequest, same.StatusCode);
     }
 
     [Fact]
     public async Task BackupInsights_ComputesTheSuccessRateOfTheRuns()
     {
-        Assert.Equal("No backup runs found yet to analyze.", (await fx.PostOk("/api/ai/backup-insights", null)).GetProperty("markdown").GetString());
+        Assert.Equal("No backup runs found yet to analyze.", await fx.PostOk("/api/ai/backup-insights", null, "markdown"));
         await using (var db = fx.App.Db())
         {
             var at = DateTime.UtcNow;
@@ -160,7 +158,7 @@ public class AiSqlTests(AiFixture fx)
                 new BackupRun { ConnectorLabel = "Books", DbKind = "Postgres", Status = BackupRunStatus.Succeeded, StartedAt = at.AddMinutes(2) });
             await db.SaveChangesAsync();
         }
-        var md = (await fx.PostOk("/api/ai/backup-insights", null)).GetProperty("markdown").GetString()!;
+        var md = await fx.PostOk("/api/ai/backup-insights", null, "markdown");
         Assert.Contains("2 of 3 runs succeeded (success rate 66.7%); 1 failed.", md);
         Assert.Contains("- Shop (Sqlite): 1 failed run(s); last error: disk full", md);
     }

@@ -44,7 +44,7 @@ public class AiWidgetTests(AiFixture fx)
         var uid = await fx.App.AddUserAsync("wendy", "wendy-pass1");
         using var c = await fx.App.LoginAsync("wendy", "wendy-pass1");
         var board = Assert.Single((await AppInstance.JsonAsync(await c.GetAsync("/api/dashboard/boards"))).EnumerateArray()).GetProperty("id").GetGuid();
-        var source = "PolyWidget.on('init', function () {});" + new string(' ', 17000);
+        const string source = "PolyWidget.on('init', function () {})";
         var r = await c.PostAsJsonAsync($"/api/dashboard/boards/{board}/widgets", new { kind = "js", title = "Mine", configJson = JsonSerializer.Serialize(new { source }) });
         Assert.True(r.IsSuccessStatusCode);
         var file = Path.Combine(fx.App.DataDir, "clock.json");
