@@ -412,7 +412,7 @@ class Schema
         var words = Regex.Matches(request.ToLowerInvariant(), @"\w+").Select(m => m.Value).ToHashSet();
         if (Regex.IsMatch(request, @"\b(how many|count|number of)\b", RegexOptions.IgnoreCase))
             return ($"SELECT COUNT(*) AS total FROM {Ref(t)}", t, ["total"]);
-        var cols = t.Cols.Where(c => words.Contains(c.Name.ToLowerInvariant())).Select(c => c.Name)
+        var cols = t.Cols.Where(c => words.Any(w => Same(w, c.Name.ToLowerInvariant()))).Select(c => c.Name)
             .Concat(Regex.Matches(request, @"[""'`](\w+)[""'`]").Select(m => m.Groups[1].Value)).Distinct().ToList();
         if (cols.Count == 0) cols = t.Cols.Select(c => c.Name).ToList();
         var list = string.Join(", ", cols.Select(Q));
