@@ -257,10 +257,13 @@ public class Program
         builder.Services.AddScoped<DbTools.Explorer.ExplorerService>();
         builder.Services.AddScoped<DbTools.QueryLab.QueryLabService>();
         builder.Services.AddScoped<DbTools.QueryLab.QueryLabSeedService>();
+        builder.Services.AddScoped<DbTools.Dashboard.DashboardService>();
         builder.Services.AddScoped<DbTools.Hub.HubService>();
         builder.Services.AddSingleton<DbTools.AI.OllamaClient>();
+        builder.Services.AddScoped<DbTools.AI.AiService>();
         builder.Services.AddScoped<DbTools.AI.ChatService>();
         builder.Services.AddScoped<DbTools.AI.WebSearchService>();
+        builder.Services.AddScoped<DbTools.AI.IcsCalendarAiService>();
         builder.Services.AddHttpClient("ollama");
         builder.Services.AddHttpClient("updatecheck", client =>
         {
@@ -274,10 +277,13 @@ public class Program
 
         // Reddit dashboard widget settings. Bind the "Reddit" section and expose
         // the bound options instance directly via DI.
+        builder.Services.Configure<DbTools.Dashboard.RedditFeedOptions>(builder.Configuration.GetSection("Reddit"));
         // The bound Value is captured when first resolved; later configuration reloads are not
         // seen through this registration.
+        builder.Services.AddSingleton(sp => sp.GetRequiredService<IOptions<DbTools.Dashboard.RedditFeedOptions>>().Value);
 
         // Pre-warms the Reddit feed at startup.
+        builder.Services.AddHostedService<DbTools.Dashboard.RedditFeedWarmupService>();
         builder.Services.ConfigureHttpJsonOptions(options =>
         {
             // Allow enum values to be read and written as strings.
@@ -419,19 +425,28 @@ public class Program
             await DbSeeder.SeedAppSettingsAsync(scope.ServiceProvider, app.Configuration);
             // Widgets are registered from this scope, which is disposed when the block ends; they
             // must not keep scoped services.
+            DbTools.Dashboard.WidgetRegistry.RegisterBuiltins(scope.ServiceProvider);
             // Hand the options instance to the static Reddit widget so it reads
             // the "Reddit" section without a hard DI dependency.
+            DbTools.Dashboard.Builtins.RedditWidget.Options =
+                scope.ServiceProvider.GetRequiredService<DbTools.Dashboard.RedditFeedOptions>();
         }
 
         AuthEndpoints.Map(app);
         UsersAdminEndpoints.Map(app);
         LicenseAdminEndpoints.Map(app);
+        SshTunnelsEndpoint.Map(app);
+        SshConsoleEndpoints.Map(app);
+        SshFileExplorerEndpoints.Map(app);
         SettingsEndpoints.Map(app);
         ConnectorsEndpoint.Map(app);
         CompareEndpoint.Map(app);
         DbTools.Explorer.ExplorerEndpoint.Map(app);
         DbTools.QueryLab.QueryLabEndpoint.Map(app);
+        DbTools.Dashboard.DashboardEndpoint.Map(app);
         DbTools.Hub.HubEndpoints.Map(app);
+        DbTools.AI.AiEndpoints.Map(app);
+        DbTools.AI.ChatEndpoints.Map(app);
         DbTools.Updates.UpdateEndpoints.Map(app);
         if (builder.Configuration.GetValue<bool>("StaticPages:Enabled", true))
             DbTools.Pages.StaticPageEndpoints.Map(app);
