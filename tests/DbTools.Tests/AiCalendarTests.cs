@@ -34,7 +34,7 @@ public class AiCalendarTests(AiFixture fx)
         Assert.Equal("Sprint demo", Events(renamed)[1].Summary);
     }
 
-    /// <summary>Mend: the model's UIDs survive validation, so a saved calendar's events are found by UID and reading leaves the file alone.</summary>
+    /// <summary>Mend: the model's UIDs survive validation, so events are found by UID.</summary>
     [Fact]
     public async Task SavedCalendar_ListOpenAddUpdateDeleteEventsByUid_AndDelete()
     {

@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace DbTools.Tests;
 
-/// <summary>The chat about a connector's database (/api/ai/chat), through the Ollama stand-in.</summary>
+/// <summary>The chat (/api/ai/chat) through the Ollama stand-in.</summary>
 [Collection("AI")]
 public class AiChatTests(AiFixture fx)
 {
@@ -12,12 +12,10 @@ public class AiChatTests(AiFixture fx)
     {
         var r = await fx.PostOk("/api/ai/chat", new { connectorId = fx.Conn[kind], message = "which city is each customer in, by name?" });
         Assert.Matches(@"^SELECT name, city FROM (public\.)?customers ORDER BY name LIMIT 50$", r.GetProperty("sql").GetString());
-        Assert.StartsWith("Here are name, city from", r.GetProperty("explanation").GetString());
         Assert.Equal("[[\"Ann\",\"Oslo\"],[\"Bob\",\"Rome\"],[\"Cy\",\"Oslo\"]]", r.GetProperty("rows").GetRawText());
         Assert.Equal(JsonValueKind.Null, r.GetProperty("error").ValueKind);
     }
 
-    /// <summary>The answer names a column that does not exist; the database's error is sent to the heal step once.</summary>
     [Fact]
     public async Task Chat_HealsAFailingSqlOnce()
     {

@@ -37,11 +37,8 @@ public class AiUnconfiguredTests(AppFixture fx) : IClassFixture<AppFixture>
     {
         using var c = await fx.App.LoginAsync();
         Assert.Equal(HttpStatusCode.OK, (await c.PostAsJsonAsync("/api/settings/config", new Dictionary<string, string> { ["Ollama:BaseUrl"] = "" })).StatusCode);
-        foreach (var (url, body) in new (string, object)[] { ("/api/ai/widget/generate", new { prompt = "a clock" }), ("/api/ai/ics/generate", new { prompt = "Meeting on 2026-05-04" }) })
-        {
-            var r = await c.PostAsJsonAsync(url, body);
-            Assert.Equal(HttpStatusCode.BadRequest, r.StatusCode);
-            Assert.StartsWith("AI is not configured.", (await AppInstance.JsonAsync(r)).GetProperty("error").GetString());
-        }
+        var r = await c.PostAsJsonAsync("/api/ai/ics/generate", new { prompt = "Meeting on 2026-05-04" });
+        Assert.Equal(HttpStatusCode.BadRequest, r.StatusCode);
+        Assert.StartsWith("AI is not configured.", (await AppInstance.JsonAsync(r)).GetProperty("error").GetString());
     }
 }

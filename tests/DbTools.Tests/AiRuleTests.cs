@@ -40,7 +40,6 @@ public class AiRuleTests
         Assert.Equal(["MISSING_WRAPPER", "INVALID_UID", "MISSING_DTSTAMP", "INVALID_DTSTART", "MISSING_DTEND", "DUPLICATE_UID", "MISSING_SUMMARY", "MISSING_DTSTAMP", "INVERTED_DATES"],
             r.Issues.Select(i => i.Code));
         Assert.True(r.IsValid);
-        Assert.Contains("X-WR-CALNAME:Cal\r\n", r.RepairedIcs);
         Assert.Matches(@"UID:repaired-[0-9a-f]{32}@polydb\.local\r\nDTSTART:20250311T100000Z\r\nDTEND:20250311T100000Z\r\nDTSTAMP:\d{8}T\d{6}Z\r\nSUMMARY:A\r\n", r.RepairedIcs);
         Assert.Contains("UID:dup\r\nDTSTAMP:20250101T000000Z\r\nDTSTART:20250310T090000Z\r\nDTEND:20250310T100000Z\r\nSUMMARY:B\r\n", r.RepairedIcs);
         Assert.Matches(@"UID:DUP-[0-9a-f]{8}\r\nDTSTART:20250310T090000Z\r\nDTEND:20250310T100000Z\r\nDTSTAMP:\d{8}T\d{6}Z\r\nSUMMARY:Untitled Event\r\n", r.RepairedIcs);

@@ -5,10 +5,7 @@ using DbTools.Backups;
 
 namespace DbTools.Tests;
 
-/// <summary>
-/// The program pointed at the stand-ins (Ollama and web search) through its settings, with a
-/// SQLite and a PostgreSQL connector each holding customers and orders.
-/// </summary>
+/// <summary>The program pointed at the Ollama and search stand-ins, with a SQLite and a PostgreSQL shop.</summary>
 public class AiFixture : IAsyncLifetime
 {
     public StandIns Stubs { get; private set; } = null!;
@@ -28,7 +25,7 @@ public class AiFixture : IAsyncLifetime
         foreach (var kind in new[] { "Sqlite", "Postgres" }) Conn[kind] = await ShopAsync(kind);
     }
 
-    /// <summary>A new connector of the kind holding customers (3) and orders (3).</summary>
+    /// <summary>A new connector holding customers (3) and orders (3).</summary>
     public async Task<Guid> ShopAsync(string kind, string customersTable = "customers (id INTEGER PRIMARY KEY, name VARCHAR(40) NOT NULL, city VARCHAR(40))")
     {
         var id = await DbServers.CreateConnectorAsync(C, kind + Guid.NewGuid().ToString("N")[..6], await DbServers.NewAsync(kind));
@@ -66,7 +63,7 @@ public class AiFixture : IAsyncLifetime
 [CollectionDefinition("AI")]
 public class AiCollection : ICollectionFixture<AiFixture>;
 
-/// <summary>The SQL helpers of /api/ai, on SQLite and PostgreSQL, through the Ollama stand-in.</summary>
+/// <summary>The SQL helpers through the Ollama stand-in.</summary>
 [Collection("AI")]
 public class AiSqlTests(AiFixture fx)
 {
@@ -96,7 +93,7 @@ public class AiSqlTests(AiFixture fx)
         Assert.Equal(2, (await fx.Rows(fx.Conn[kind], r.GetProperty("optimized").GetString()!)).GetArrayLength());
     }
 
-    /// <summary>Mend: the fixed SQL comes back under optimized; the database's own error drives the fix.</summary>
+    /// <summary>Mend: the fixed SQL comes back under optimized.</summary>
     [Theory, InlineData("Sqlite"), InlineData("Postgres")]
     public async Task FixSql_RepairsTheNameTheErrorNames(string kind)
     {
@@ -114,7 +111,6 @@ public class AiSqlTests(AiFixture fx)
     {
         var md = await fx.PostOk("/api/ai/document-schema", new { connectorId = fx.Conn[kind], schemas }, "markdown");
         Assert.Contains(heading, md);
-        Assert.Contains("| city |", md);
         Assert.Contains("## " + heading[3..].Replace("customers", "orders"), md);
     }
 

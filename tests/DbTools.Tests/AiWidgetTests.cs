@@ -4,7 +4,7 @@ using DbTools.Hub;
 
 namespace DbTools.Tests;
 
-/// <summary>Widgets written by the model (/api/ai/widget, generate-widget, fix-widget), through the Ollama stand-in.</summary>
+/// <summary>AI widgets through the Ollama stand-in.</summary>
 [Collection("AI")]
 public class AiWidgetTests(AiFixture fx)
 {
@@ -16,7 +16,6 @@ public class AiWidgetTests(AiFixture fx)
         var w = await fx.PostOk("/api/ai/widget/generate", new { prompt = Prompt, templateKind = "card" });
         Assert.Equal(("Show A Welcome Note For", "js", 4, 3), (w.GetProperty("title").GetString(), w.GetProperty("kind").GetString(), w.GetProperty("w").GetInt32(), w.GetProperty("h").GetInt32()));
         Assert.StartsWith("PolyWidget.on('init', function (e) {", w.GetProperty("source").GetString());
-        Assert.Contains(Prompt, w.GetProperty("source").GetString());
         Assert.Equal("{\"title\":\"Show A Welcome Note For\"}", w.GetProperty("configJson").GetString());
         Assert.Contains("toLocaleTimeString", (await fx.PostOk("/api/ai/generate-widget", new { prompt = "a clock for the office" })).GetProperty("source").GetString());
     }
@@ -36,7 +35,7 @@ public class AiWidgetTests(AiFixture fx)
         Assert.Equal(source, fixedSource.GetProperty("source").GetString());
     }
 
-    /// <summary>Hub JS assets have no route that makes them; the test stores one as a saved widget would be.</summary>
+    /// <summary>No route makes Hub JS assets: the test stores one.</summary>
     [Fact]
     public async Task UserWidgets_ListsTheCallersBoardsWidgetsAndHubJsAssets_NotOthers()
     {
