@@ -260,8 +260,10 @@ public class Program
         builder.Services.AddScoped<DbTools.Dashboard.DashboardService>();
         builder.Services.AddScoped<DbTools.Hub.HubService>();
         builder.Services.AddSingleton<DbTools.AI.OllamaClient>();
+        builder.Services.AddScoped<DbTools.AI.AiService>();
         builder.Services.AddScoped<DbTools.AI.ChatService>();
         builder.Services.AddScoped<DbTools.AI.WebSearchService>();
+        builder.Services.AddScoped<DbTools.AI.IcsCalendarAiService>();
         builder.Services.AddHttpClient("ollama");
         builder.Services.AddHttpClient("updatecheck", client =>
         {
@@ -456,6 +458,8 @@ public class Program
         DbTools.QueryLab.QueryLabEndpoint.Map(app);
         DbTools.Dashboard.DashboardEndpoint.Map(app);
         DbTools.Hub.HubEndpoints.Map(app);
+        DbTools.AI.AiEndpoints.Map(app);
+        DbTools.AI.ChatEndpoints.Map(app);
         DbTools.Updates.UpdateEndpoints.Map(app);
         if (builder.Configuration.GetValue<bool>("StaticPages:Enabled", true))
             DbTools.Pages.StaticPageEndpoints.Map(app);
