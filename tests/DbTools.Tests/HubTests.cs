@@ -83,4 +83,17 @@ public class HubTests(AppFixture fx) : IClassFixture<AppFixture>
         var listed = await AssetsAsync(c, "?kind=Calendar&search=holidays");
         Assert.Equal("calendars", Assert.Single(listed).GetProperty("subFolder").GetString());
     }
+
+    [Fact]
+    public async Task SucceededBackupRun_IsListedAsBackupAsset_AndDownloads()
+    {
+        using var c = await fx.App.LoginAsync();
+        await using var dbs = await TestDbs.CreateAsync("Sqlite");
+        var connector = await BackupApi.ConnectorAsync(c, dbs.Body("src", "hub-backup-" + dbs.Tag));
+        var run = await BackupApi.BackupAsync(c, connector, "Native", "None");
+
+        var asset = Assert.Single(await AssetsAsync(c, "?kind=Backup"), a => a.GetProperty("id").GetString() == run.GetProperty("id").GetString());
+        var bytes = await c.GetByteArrayAsync($"/api/hub/assets/{asset.GetProperty("id").GetString()}/download");
+        Assert.Equal(run.GetProperty("bytesWritten").GetInt64(), bytes.LongLength);
+    }
 }
