@@ -14,7 +14,8 @@ public class CompareRuleTests
     private static IndexInfo Pk(params string[] cols) => new() { Name = "pk", IsPrimary = true, IsUnique = true, Columns = cols.ToList() };
 
     // The source has what the target lacks: a table, a column, an index, a foreign key (SQL Server's
-    // SET_NULL) and a view whose definition already says CREATE VIEW; qty differs only as written.
+    // SET_NULL) and a view whose definition already says CREATE VIEW. Only the target has fax; qty
+    // differs only as written.
     private static readonly DatabaseSchema Source = new()
     {
         DbKind = "SqlServer",
@@ -33,7 +34,7 @@ public class CompareRuleTests
         DbKind = "SqlServer",
         Tables =
         {
-            new() { Schema = "dbo", Name = "Orders", Columns = { Col("id", "INT", pk: true), Col("qty", "int", def: "((0))"), Col("cust_id", "bigint", nullable: true) }, Indexes = { Pk("id") } },
+            new() { Schema = "dbo", Name = "Orders", Columns = { Col("id", "INT", pk: true), Col("qty", "int", def: "((0))"), Col("cust_id", "bigint", nullable: true), Col("fax", "text", nullable: true) }, Indexes = { Pk("id") } },
             new() { Schema = "dbo", Name = "gone", Columns = { Col("id", "int") } },
         },
     };
@@ -45,7 +46,7 @@ public class CompareRuleTests
     {
         Assert.Equal(["Table Modify dbo.orders", "Table Add dbo.lines", "Table Remove dbo.gone", "View Add dbo.v"],
             Diffs.Select(d => $"{d.Kind} {d.Action} {d.ObjectName}"));
-        Assert.Equal(["Column Add note", "Column Modify cust_id", "Index Add ix_qty", "ForeignKey Add fk_cust"],
+        Assert.Equal(["Column Add note", "Column Modify cust_id", "Column Remove fax", "Index Add ix_qty", "ForeignKey Add fk_cust"],
             Diffs[0].Children.Select(d => $"{d.Kind} {d.Action} {d.SubName}"));
         Assert.Empty(new SchemaComparer().Compare(Source, Source));
     }
@@ -54,7 +55,7 @@ public class CompareRuleTests
     [Theory]
     [InlineData("SqlServer", "ADD [note] nvarchar(50) NULL;|ALTER COLUMN [cust_id] int NULL;|CREATE INDEX [ix_qty] ON \"dbo\".\"orders\" ([qty]);|CREATE VIEW \"dbo\".\"v\" AS SELECT 1 AS x;|PRIMARY KEY ([a],[b])|REFERENCES \"dbo\".\"customers\"([id]) ON DELETE SET NULL;",
         "DROP INDEX|DROP CONSTRAINT|SET_NULL|NO_ACTION|AS CREATE")]
-    [InlineData("MariaDb", "ADD COLUMN `note` nvarchar(50);|CREATE INDEX `ix_qty` ON `orders` (`qty`);|ADD CONSTRAINT `fk_cust` FOREIGN KEY (`cust_id`) REFERENCES `customers`(`id`);|CREATE OR REPLACE VIEW `v` AS SELECT 1 AS x;|PRIMARY KEY (`a`,`b`)",
+    [InlineData("MariaDb", "ADD COLUMN `note` nvarchar(50);|DROP COLUMN `fax`;|CREATE INDEX `ix_qty` ON `orders` (`qty`);|ADD CONSTRAINT `fk_cust` FOREIGN KEY (`cust_id`) REFERENCES `customers`(`id`);|CREATE OR REPLACE VIEW `v` AS SELECT 1 AS x;|PRIMARY KEY (`a`,`b`)",
         "\"|DROP INDEX|DROP FOREIGN KEY|AS CREATE")]
     [InlineData("Postgres", "ADD CONSTRAINT \"fk_cust\" FOREIGN KEY (\"cust_id\") REFERENCES \"dbo\".\"customers\"(\"id\");|CREATE OR REPLACE VIEW \"dbo\".\"v\" AS SELECT 1 AS x;", "DROP CONSTRAINT|AS CREATE")]
     [InlineData("Sqlite", "CREATE VIEW \"v\" AS SELECT 1 AS x;|,  PRIMARY KEY (\"a\",\"b\")", "int  PRIMARY KEY|AS CREATE")]

@@ -23,11 +23,21 @@ public class CompareTests(AppFixture fx) : IClassFixture<AppFixture>
     {
         using var c = await fx.App.LoginAsync();
         var pg = await DbServers.CreateConnectorAsync(c, "cmp pg", await DbServers.NewPgAsync());
-        await DbServers.QueryAsync(c, pg, """
-            CREATE TABLE customers(id INT PRIMARY KEY, name VARCHAR(50) NOT NULL, total NUMERIC(10,2));
+        const string Shop = """
+            CREATE TABLE customers(id INT PRIMARY KEY, name VARCHAR(50) NOT NULL, {0});
             CREATE TABLE orders(id INT, line INT, customer_id INT REFERENCES customers(id) ON DELETE CASCADE, PRIMARY KEY (id, line));
             CREATE VIEW v_customers AS SELECT id, name FROM customers
-            """);
+            """;
+        await DbServers.QueryAsync(c, pg, string.Format(Shop, "total NUMERIC(10,2)") + "; CREATE INDEX ix_customers_name ON customers(name)");
+
+        // PostgreSQL to PostgreSQL: the target lacks total and the index, and has fax.
+        var pgTarget = await DbServers.CreateConnectorAsync(c, "cmp pg target fax", await DbServers.NewPgAsync());
+        await DbServers.QueryAsync(c, pgTarget, string.Format(Shop, "fax TEXT") + "; INSERT INTO customers VALUES (1, 'kept', '555')");
+        var toFax = await CompareAsync(c, pg, pgTarget);
+        Assert.Equal(["Table Modify public.customers", "Column Add public.customers/total", "Column Remove public.customers/fax", "Index Add public.customers/ix_customers_name"], Diffs(toFax));
+        await DbServers.QueryAsync(c, pgTarget, toFax.GetProperty("script").GetString()!);
+        Assert.Empty(Diffs(await CompareAsync(c, pg, pgTarget)));
+        Assert.Equal("[[\"kept\"]]", DbServers.Rows(await DbServers.QueryAsync(c, pgTarget, "SELECT name FROM customers")));
         var mariaDb = await DbServers.NewMariaAsync();
         var maria = await DbServers.CreateConnectorAsync(c, "cmp maria", mariaDb);
         await DbServers.QueryAsync(c, maria, "CREATE TABLE legacy(code VARCHAR(20) PRIMARY KEY, note TEXT, amount DECIMAL(10,2))");
@@ -59,18 +69,19 @@ public class CompareTests(AppFixture fx) : IClassFixture<AppFixture>
         var src = await DbServers.CreateConnectorAsync(c, "cmp lite src", DbServers.NewSqlite());
         var tgt = await DbServers.CreateConnectorAsync(c, "cmp lite tgt", DbServers.NewSqlite());
         await DbServers.QueryAsync(c, src, """
-            CREATE TABLE a(id INTEGER PRIMARY KEY, name TEXT NOT NULL);
+            CREATE TABLE a(id INTEGER PRIMARY KEY, name TEXT NOT NULL, email TEXT);
+            CREATE INDEX ix_a_name ON a(name);
             CREATE TABLE b(x INTEGER, y INTEGER, a_id INTEGER REFERENCES a, PRIMARY KEY (x, y));
             CREATE VIEW v AS SELECT id, name FROM a
             """);
-        await DbServers.QueryAsync(c, tgt, "CREATE TABLE a(id INTEGER PRIMARY KEY, name TEXT); CREATE TABLE old(id INTEGER); INSERT INTO a(name) VALUES ('kept')");
+        await DbServers.QueryAsync(c, tgt, "CREATE TABLE a(id INTEGER PRIMARY KEY, name TEXT, fax TEXT); CREATE TABLE old(id INTEGER); INSERT INTO a(name) VALUES ('kept')");
 
         var cmp = await CompareAsync(c, src, tgt);
-        Assert.Equal(["Table Modify a", "Column Modify a/name", "Table Add b", "Table Remove old", "View Add v"], Diffs(cmp));
+        Assert.Equal(["Table Modify a", "Column Modify a/name", "Column Add a/email", "Column Remove a/fax", "Index Add a/ix_a_name", "Table Add b", "Table Remove old", "View Add v"], Diffs(cmp));
         await DbServers.QueryAsync(c, tgt, cmp.GetProperty("script").GetString()!);
 
         var again = await CompareAsync(c, src, tgt);
-        Assert.DoesNotContain(Diffs(again), d => d.StartsWith("Column") || d.StartsWith("Table Add") || d.StartsWith("Table Remove"));
+        Assert.DoesNotContain(Diffs(again), d => d.StartsWith("Column") || d.StartsWith("Index") || d.StartsWith("Table Add") || d.StartsWith("Table Remove"));
         Assert.Equal("[[\"kept\"]]", DbServers.Rows(await DbServers.QueryAsync(c, tgt, "SELECT name FROM v")));
         Assert.Equal(HttpStatusCode.BadRequest, (await DbServers.RunAsync(c, tgt, "INSERT INTO a(name) VALUES (NULL)")).StatusCode);
     }

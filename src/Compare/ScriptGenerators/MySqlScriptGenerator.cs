@@ -137,7 +137,7 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
             var (sc, t) = Split(d.ObjectName);
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase));
             var col = tbl?.Columns.FirstOrDefault(c => c.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase));
-            if (col == null) { sb.AppendLine($"-- {d.Detail}"); return; }
+            if (col == null && d.Action != DiffAction.Remove) { sb.AppendLine($"-- {d.Detail}"); return; }
 
             // A column's ObjectName is its table's full name, which is why the table lookup
             // matches it against FullName.

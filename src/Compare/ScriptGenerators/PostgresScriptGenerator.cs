@@ -132,7 +132,7 @@ public class PostgresScriptGenerator : ScriptGeneratorBase
             var (sch, n) = Split(d.ObjectName);
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             var col = tbl?.Columns.FirstOrDefault(c => c.Name.Equals(d.SubName, System.StringComparison.OrdinalIgnoreCase));
-            if (col == null) { sb.AppendLine("-- " + d.Detail); return; }
+            if (col == null && d.Action != DiffAction.Remove) { sb.AppendLine("-- " + d.Detail); return; }
             if (d.Action == DiffAction.Add)
                 sb.AppendLine($"ALTER TABLE {QDot(sch,n)} ADD COLUMN \"{col.Name}\" {col.DataType} {(col.IsNullable?"":"NOT ")}NULL{(string.IsNullOrEmpty(col.DefaultValue)?"":" DEFAULT "+col.DefaultValue)};");
             else if (d.Action == DiffAction.Remove)

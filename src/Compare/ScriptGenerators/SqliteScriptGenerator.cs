@@ -103,11 +103,15 @@ public class SqliteScriptGenerator : ScriptGeneratorBase
             sb.AppendLine(string.Join(",\n", tbl.Columns.Select(c => $"  {Q(c.Name)} {c.DataType} {(c.IsNullable?"":"NOT NULL")}{(string.IsNullOrEmpty(c.DefaultValue)?"":" DEFAULT "+c.DefaultValue)}{(c.IsPrimary && tbl.Columns.Count(x => x.IsPrimary) == 1?" PRIMARY KEY":"")}{(c.IsIdentity?" AUTOINCREMENT":"")}")));
             if (tbl.Columns.Count(x => x.IsPrimary) > 1) sb.AppendLine($",  PRIMARY KEY ({string.Join(",", tbl.Columns.Where(x => x.IsPrimary).Select(x => Q(x.Name)))})");
             sb.AppendLine(");");
-            // SELECT * copies by column position, so this only works when the old and new tables
-            // have the same number of columns in matching order.
-            sb.AppendLine($"INSERT INTO {Q(newTable)} SELECT * FROM {Q(tbl.Name)};");
+            // The rows are copied by name, in the columns both tables have: the source's, less
+            // those the diff adds.
+            var kept = string.Join(",", tbl.Columns.Where(c => !d.Children.Any(x => x.Kind == DiffKind.Column && x.Action == DiffAction.Add && c.Name.Equals(x.SubName, System.StringComparison.OrdinalIgnoreCase))).Select(c => Q(c.Name)));
+            sb.AppendLine($"INSERT INTO {Q(newTable)} ({kept}) SELECT {kept} FROM {Q(tbl.Name)};");
             sb.AppendLine($"DROP TABLE {Q(tbl.Name)};");
             sb.AppendLine($"ALTER TABLE {Q(newTable)} RENAME TO {Q(tbl.Name)};");
+            // Dropping the old table dropped its indexes, so the source's are created again.
+            foreach (var idx in tbl.Indexes.Where(i => !i.IsPrimary))
+                sb.AppendLine($"CREATE {(idx.IsUnique?"UNIQUE ":"")}INDEX {Q(idx.Name)} ON {Q(tbl.Name)} ({string.Join(",",idx.Columns.Select(Q))});");
         }
         else if (d.Kind == DiffKind.Column)
         {
