@@ -41,16 +41,9 @@ public static class UsersAdminEndpoints
             // applies to Role below.
             if (!string.IsNullOrWhiteSpace(req.Password))
             {
-                // Identity's AddPasswordAsync fails when a password is already set, so an existing
-                // one is removed first; if the add then fails, the user is left with no password.
-                if (await users.HasPasswordAsync(u))
-                {
-                    // Removal succeeds before the new password is validated, so a rejected new
-                    // password still wipes the old one.
-                    var rm = await users.RemovePasswordAsync(u);
-                    if (!rm.Succeeded) return Results.BadRequest(new { error = string.Join("; ", rm.Errors.Select(e => e.Description)) });
-                }
-                var add = await users.AddPasswordAsync(u, req.Password);
+                // A reset validates the new password before it replaces the old one, so a rejected
+                // password leaves the old one in force.
+                var add = await users.ResetPasswordAsync(u, await users.GeneratePasswordResetTokenAsync(u), req.Password);
                 if (!add.Succeeded) return Results.BadRequest(new { error = string.Join("; ", add.Errors.Select(e => e.Description)) });
             }
             if (!string.IsNullOrWhiteSpace(req.Role))

@@ -95,7 +95,8 @@ public static class SshConsoleEndpoints
                     var buffer = new byte[4096];
                     // Keeps the bytes of a character cut at the end of one read for the next read.
                     var decoder = Encoding.UTF8.GetDecoder();
-                    var chars = new char[4096];
+                    // Sized for the most characters one read can give, with bytes held from the last one.
+                    var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
                     while (!cts.Token.IsCancellationRequested && webSocket.State == WebSocketState.Open && client.IsConnected)
                     {

@@ -588,6 +588,7 @@ public class SqlServerProvider : DbProviderBase
                 // their work so REPLACE can take exclusive access. MULTI_USER reopens the database
                 // afterwards.
                 cmd.CommandText = $"""
+                    USE master;
                     ALTER DATABASE [{quotedDb}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE;
                     RESTORE DATABASE [{quotedDb}] FROM DISK = N'{tempFile.Replace("'", "''")}' WITH REPLACE;
                     ALTER DATABASE [{quotedDb}] SET MULTI_USER;

@@ -1,6 +1,6 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using DbTools.Backups;
@@ -81,28 +81,34 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
     }
 
     [Fact]
-    public async Task Cancel_PendingRunNeverRuns_RunningRunStops()
+    public async Task Cancel_PendingRunNeverRuns_RunningRunKillsItsTool()
     {
-        await using var dbs = await TestDbs.CreateAsync("Sqlite");
-        // Takes connections and never answers, so a pg_dump against it waits until it is killed.
-        var silent = new TcpListener(IPAddress.Loopback, 0);
-        silent.Start();
+        await using var dbs = await TestDbs.CreateAsync("Postgres");
         using var c = await fx.App.LoginAsync();
-        var hang = await ConnectorAsync(c, new { label = "hang-" + dbs.Tag, dbKind = "Postgres", host = "127.0.0.1",
-            port = ((IPEndPoint)silent.LocalEndpoint).Port, database = "x", username = "x", password = "x" });
         var src = await ConnectorAsync(c, dbs.Body("src", "c-" + dbs.Tag));
-        async Task<string> Queue(Guid id) => (await OkJson(await c.PostAsJsonAsync($"/api/backups/connectors/{id}",
+        async Task<string> Queue() => (await OkJson(await c.PostAsJsonAsync($"/api/backups/connectors/{src}",
             new { mode = "Native", compression = "None" }))).GetProperty("runId").GetString()!;
+        const string DumpSessions = "SELECT COUNT(*) FROM pg_stat_activity WHERE application_name = 'pg_dump' AND datname = current_database()";
+        bool DumpAlive() => Process.GetProcessesByName("pg_dump").Any(p =>
+        {
+            try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(dbs.Name("src")); } catch (IOException) { return false; }
+        });
 
-        var running = await Queue(hang);
-        await Until(async () => (await OkJson(await c.GetAsync($"/api/backups/runs/{running}")))
-            .GetProperty("run").GetProperty("status").GetString() == "Running", 60, 200);
-        var pending = await Queue(src);
-        foreach (var run in new[] { pending, running })
-            Assert.Equal("Cancelled", (await OkJson(await c.PostAsync($"/api/backups/runs/{run}/cancel", null))).GetProperty("status").GetString());
+        string running, pending;
+        // An open transaction holds items, so the running run's pg_dump waits for it with its session open.
+        await using (var holder = dbs.Open(dbs.Name("src")))
+        {
+            await using (var lk = holder.CreateCommand()) { lk.CommandText = "BEGIN; LOCK TABLE items"; await lk.ExecuteNonQueryAsync(); }
+            running = await Queue();
+            await Until(async () => await dbs.CountAsync("src", DumpSessions) == 1, 60, 200);
+            pending = await Queue();
+            foreach (var run in new[] { pending, running })
+                Assert.Equal("Cancelled", (await OkJson(await c.PostAsync($"/api/backups/runs/{run}/cancel", null))).GetProperty("status").GetString());
+            await Until(() => Task.FromResult(!DumpAlive()), 30, 200);
+        }
+        await Until(async () => await dbs.CountAsync("src", DumpSessions) == 0, 30, 200);
         // Queued after the cancelled one, so that one has been taken off the queue when this ends.
         await BackupAsync(c, src, "Native", "None");
-        silent.Stop();
         foreach (var run in new[] { pending, running })
             Assert.Equal(JsonValueKind.Null, (await EndedAsync(c, $"/api/backups/runs/{run}", "Cancelled")).GetProperty("fileName").ValueKind);
         Assert.Single(Directory.GetFiles(ConnectorDir("c-" + dbs.Tag, src)));

@@ -39,11 +39,11 @@ internal sealed class TestDbs : IAsyncDisposable
 
     public Task ExecAsync(string which, string sql) => RunAsync(Name(which), sql);
 
-    public async Task<long> CountAsync(string which)
+    public async Task<long> CountAsync(string which, string sql = "SELECT COUNT(*) FROM items")
     {
         await using var c = Open(Name(which));
         await using var cmd = c.CreateCommand();
-        cmd.CommandText = "SELECT COUNT(*) FROM items";
+        cmd.CommandText = sql;
         return Convert.ToInt64(await cmd.ExecuteScalarAsync());
     }
 
@@ -56,7 +56,7 @@ internal sealed class TestDbs : IAsyncDisposable
     }
 
     /// <summary>db null is the server's own test database.</summary>
-    private DbConnection Open(string? db)
+    public DbConnection Open(string? db)
     {
         var server = $"Host={Srv("HOST")};Port={Srv("PORT")};Username={Srv("USER")};Password={Srv("PASSWORD")};Database={db ?? Srv("DATABASE")};Pooling=false";
         DbConnection c = Kind switch

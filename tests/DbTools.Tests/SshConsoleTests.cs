@@ -135,10 +135,16 @@ public class SshConsoleTests(AppFixture fx) : IClassFixture<AppFixture>
     {
         var (_, id) = await TunnelAsync("utf8");
         await using var t = await Term.OpenAsync(fx.App, id);
-        // 6000 three-byte characters: frames of up to 4096 bytes must not cut one in two.
-        await t.SendAsync("printf 'x'; printf '\\342\\202\\254%.0s' {1..6000}; echo; echo end-$((6*7))\r");
+        // 6000 three-byte characters, then 4096 four-byte ones and 4095 bytes: frames of up to 4096
+        // bytes must not cut one in two.
+        await t.SendAsync("printf 'x'; printf '\\342\\202\\254%.0s' {1..6000}; printf '\\360\\237\\230\\200%.0s' {1..4096}; printf 'a%.0s' {1..4095}; echo; echo end-$((6*7))\r");
         await t.WaitForAsync("end-42");
         Assert.Equal(6000, t.Text.Count(ch => ch == '€'));
+        Assert.Equal(4096, t.Text.Split("😀").Length - 1);
         Assert.DoesNotContain('\uFFFD', t.Text);
+        // Latin-1 é is no UTF-8: it arrives as U+FFFD, and the socket stays open.
+        await t.SendAsync("printf 'caf\\351 %.0s' {1..40000}; echo latin-$((6*7))\r");
+        await t.WaitForAsync("latin-42");
+        Assert.Equal(40000, t.Text.Split("caf\uFFFD ").Length - 1);
     }
 }

@@ -6,7 +6,7 @@ namespace DbTools.Tests;
 public class UsersAdminTests(AppFixture fx) : IClassFixture<AppFixture>
 {
     [Fact]
-    public async Task List_ChangeRole_ResetPassword_Delete_SelfDeleteAndAddAreRefused()
+    public async Task List_ChangeRole_ResetPassword_RejectedPasswordKeepsTheOld_Delete_SelfDeleteAndAddAreRefused()
     {
         using var c = await fx.App.LoginAsync();
         var bobId = await fx.App.AddUserAsync("bob", "bob-pass-1");
@@ -18,6 +18,8 @@ public class UsersAdminTests(AppFixture fx) : IClassFixture<AppFixture>
         var changed = await AppInstance.JsonAsync(await c.PutAsJsonAsync($"/api/users/{bobId}", new { role = "admin" }));
         Assert.Equal("admin", changed.GetProperty("role").GetString());
 
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PutAsJsonAsync($"/api/users/{bobId}", new { password = "ab" })).StatusCode);
+        (await fx.App.LoginAsync("bob", "bob-pass-1")).Dispose();
         Assert.Equal(HttpStatusCode.OK, (await c.PutAsJsonAsync($"/api/users/{bobId}", new { password = "new-pass-2" })).StatusCode);
         using var bob = await fx.App.LoginAsync("bob", "new-pass-2");
         Assert.Equal("admin", (await AppInstance.JsonAsync(await bob.GetAsync("/api/auth/me"))).GetProperty("role").GetString());
