@@ -77,9 +77,12 @@ public class SqliteScriptGenerator : ScriptGeneratorBase
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             var idx = tbl?.Indexes.FirstOrDefault(i => i.Name.Equals(d.SubName, System.StringComparison.OrdinalIgnoreCase));
             if (idx == null) { sb.AppendLine("-- " + d.Detail); return; }
-            sb.AppendLine($"CREATE {(idx.IsUnique?"UNIQUE ":"")}INDEX {Q(idx.Name)} ON {Q(tbl!.Name)} ({string.Join(",",idx.Columns.Select(Q))});");
+            sb.AppendLine(CreateIndex(tbl!.Name, idx));
         }
     }
+
+    private static string CreateIndex(string table, IndexInfo idx) =>
+        $"CREATE {(idx.IsUnique?"UNIQUE ":"")}INDEX {Q(idx.Name)} ON {Q(table)} ({string.Join(",",idx.Columns.Select(Q))});";
 
     // Splits an ObjectName of the form "table|index"; otherwise falls back to SubName as the index
     private static (string table, string index) SplitIndex(DiffNode d)
@@ -111,7 +114,7 @@ public class SqliteScriptGenerator : ScriptGeneratorBase
             sb.AppendLine($"ALTER TABLE {Q(newTable)} RENAME TO {Q(tbl.Name)};");
             // Dropping the old table dropped its indexes, so the source's are created again.
             foreach (var idx in tbl.Indexes.Where(i => !i.IsPrimary))
-                sb.AppendLine($"CREATE {(idx.IsUnique?"UNIQUE ":"")}INDEX {Q(idx.Name)} ON {Q(tbl.Name)} ({string.Join(",",idx.Columns.Select(Q))});");
+                sb.AppendLine(CreateIndex(tbl.Name, idx));
         }
         else if (d.Kind == DiffKind.Column)
         {
@@ -123,7 +126,7 @@ public class SqliteScriptGenerator : ScriptGeneratorBase
             sb.AppendLine($"DROP INDEX IF EXISTS {Q(d.SubName)};");
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             var idx = tbl?.Indexes.FirstOrDefault(i => i.Name.Equals(d.SubName, System.StringComparison.OrdinalIgnoreCase));
-            if (idx != null) sb.AppendLine($"CREATE {(idx.IsUnique?"UNIQUE ":"")}INDEX {Q(idx.Name)} ON {Q(tbl!.Name)} ({string.Join(",",idx.Columns.Select(Q))});");
+            if (idx != null) sb.AppendLine(CreateIndex(tbl!.Name, idx));
         }
         else if (d.Kind == DiffKind.View)
         {
