@@ -69,12 +69,12 @@ public class CompareTests(AppFixture fx) : IClassFixture<AppFixture>
         var src = await DbServers.CreateConnectorAsync(c, "cmp lite src", DbServers.NewSqlite());
         var tgt = await DbServers.CreateConnectorAsync(c, "cmp lite tgt", DbServers.NewSqlite());
         await DbServers.QueryAsync(c, src, """
-            CREATE TABLE a(id INTEGER PRIMARY KEY, name TEXT NOT NULL, email TEXT);
+            CREATE TABLE a(id INTEGER PRIMARY KEY, name TEXT NOT NULL, email TEXT, code TEXT UNIQUE);
             CREATE INDEX ix_a_name ON a(name);
             CREATE TABLE b(x INTEGER, y INTEGER, a_id INTEGER REFERENCES a, PRIMARY KEY (x, y));
             CREATE VIEW v AS SELECT id, name FROM a
             """);
-        await DbServers.QueryAsync(c, tgt, "CREATE TABLE a(id INTEGER PRIMARY KEY, name TEXT, fax TEXT); CREATE TABLE old(id INTEGER); INSERT INTO a(name) VALUES ('kept')");
+        await DbServers.QueryAsync(c, tgt, "CREATE TABLE a(id INTEGER PRIMARY KEY, name TEXT, fax TEXT, code TEXT UNIQUE); CREATE TABLE old(id INTEGER); INSERT INTO a(name, code) VALUES ('kept', 'k')");
 
         var cmp = await CompareAsync(c, src, tgt);
         Assert.Equal(["Table Modify a", "Column Modify a/name", "Column Add a/email", "Column Remove a/fax", "Index Add a/ix_a_name", "Table Add b", "Table Remove old", "View Add v"], Diffs(cmp));
@@ -84,5 +84,6 @@ public class CompareTests(AppFixture fx) : IClassFixture<AppFixture>
         Assert.DoesNotContain(Diffs(again), d => d.StartsWith("Column") || d.StartsWith("Index") || d.StartsWith("Table Add") || d.StartsWith("Table Remove"));
         Assert.Equal("[[\"kept\"]]", DbServers.Rows(await DbServers.QueryAsync(c, tgt, "SELECT name FROM v")));
         Assert.Equal(HttpStatusCode.BadRequest, (await DbServers.RunAsync(c, tgt, "INSERT INTO a(name) VALUES (NULL)")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await DbServers.RunAsync(c, tgt, "INSERT INTO a(name, code) VALUES ('twin', 'k')")).StatusCode);
     }
 }

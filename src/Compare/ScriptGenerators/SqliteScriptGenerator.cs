@@ -105,6 +105,11 @@ public class SqliteScriptGenerator : ScriptGeneratorBase
             sb.AppendLine($"CREATE TABLE {Q(newTable)} (");
             sb.AppendLine(string.Join(",\n", tbl.Columns.Select(c => $"  {Q(c.Name)} {c.DataType} {(c.IsNullable?"":"NOT NULL")}{(string.IsNullOrEmpty(c.DefaultValue)?"":" DEFAULT "+c.DefaultValue)}{(c.IsPrimary && tbl.Columns.Count(x => x.IsPrimary) == 1?" PRIMARY KEY":"")}{(c.IsIdentity?" AUTOINCREMENT":"")}")));
             if (tbl.Columns.Count(x => x.IsPrimary) > 1) sb.AppendLine($",  PRIMARY KEY ({string.Join(",", tbl.Columns.Where(x => x.IsPrimary).Select(x => Q(x.Name)))})");
+            // SQLite names the index of a UNIQUE constraint itself and lets no statement create it,
+            // so those indexes go back as constraints, and only the others are created after the rename.
+            bool auto(IndexInfo i) => i.Name.StartsWith("sqlite_autoindex_", System.StringComparison.OrdinalIgnoreCase);
+            foreach (var idx in tbl.Indexes.Where(i => !i.IsPrimary && auto(i)))
+                sb.AppendLine($",  UNIQUE ({string.Join(",", idx.Columns.Select(Q))})");
             sb.AppendLine(");");
             // The rows are copied by name, in the columns both tables have: the source's, less
             // those the diff adds.
@@ -113,7 +118,7 @@ public class SqliteScriptGenerator : ScriptGeneratorBase
             sb.AppendLine($"DROP TABLE {Q(tbl.Name)};");
             sb.AppendLine($"ALTER TABLE {Q(newTable)} RENAME TO {Q(tbl.Name)};");
             // Dropping the old table dropped its indexes, so the source's are created again.
-            foreach (var idx in tbl.Indexes.Where(i => !i.IsPrimary))
+            foreach (var idx in tbl.Indexes.Where(i => !i.IsPrimary && !auto(i)))
                 sb.AppendLine(CreateIndex(tbl.Name, idx));
         }
         else if (d.Kind == DiffKind.Column)
