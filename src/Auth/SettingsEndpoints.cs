@@ -162,13 +162,15 @@ public static class SettingsEndpoints
 
         group.MapPost("/search", async ([FromBody] DbTools.AI.SearchEngineConfig req, DbTools.AI.WebSearchService searchService, HttpContext http, CancellationToken ct) =>
         {
+            if (!http.User.IsInRole("admin")) return Results.Forbid();
             var me = http.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "";
             await searchService.SaveConfigAsync(req, me, ct);
             return Results.Ok(new { ok = true, message = "Search settings saved successfully." });
         });
 
-        group.MapPost("/search/test", async ([FromBody] DbTools.AI.SearchEngineConfig req, DbTools.AI.WebSearchService searchService, CancellationToken ct) =>
+        group.MapPost("/search/test", async ([FromBody] DbTools.AI.SearchEngineConfig req, DbTools.AI.WebSearchService searchService, HttpContext http, CancellationToken ct) =>
         {
+            if (!http.User.IsInRole("admin")) return Results.Forbid();
             var (ok, message, latencyMs) = await searchService.TestConnectionAsync(req, ct);
             return Results.Ok(new { ok, message, latencyMs });
         });
@@ -180,8 +182,10 @@ public static class SettingsEndpoints
         group.MapPost("/ollama/test", async (
             [FromBody] OllamaTestRequest req,
             IHttpClientFactory httpFactory,
+            HttpContext http,
             CancellationToken ct) =>
         {
+            if (!http.User.IsInRole("admin")) return Results.Forbid();
             var baseUrl = (req.BaseUrl ?? "").Trim().TrimEnd('/');
             var model = (req.Model ?? "").Trim();
             var key = (req.ApiKey ?? "").Trim();

@@ -28,6 +28,9 @@ public class SettingsTests(AppFixture fx) : IClassFixture<AppFixture>
         Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsJsonAsync("/api/settings/policies", new { scope = "Global", allowedRules = new string[0], enforceStrictAllowlist = true })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsJsonAsync("/api/settings/bulk-password", new { newPassword = "x", targetConnectors = true })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await c.GetAsync("/api/users")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsJsonAsync("/api/settings/search", new { enabled = false })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsJsonAsync("/api/settings/search/test", new { baseUrl = "" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsJsonAsync("/api/settings/ollama/test", new { baseUrl = "" })).StatusCode);
         using var admin = await fx.App.LoginAsync();
         Assert.Equal("8889", (await AppInstance.JsonAsync(await admin.GetAsync("/api/settings/config"))).GetProperty("Port").GetString());
     }
