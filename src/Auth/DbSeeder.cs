@@ -17,10 +17,11 @@ public static class DbSeeder
         ["AllowedHosts"]                           = "*",
         ["StaticPages:Enabled"]                    = "true",
 
-        // JWT (admin can rotate; users re-auth on next login)
+        // JWT (admin can rotate; users re-auth on next login). The key is random, made once per
+        // database when the settings are seeded.
         ["Jwt:Issuer"]                             = "TalneRel",
         ["Jwt:Audience"]                           = "TalneRel",
-        ["Jwt:Key"]                                = "REPLACE-WITH-A-LONG-RANDOM-STRING-AT-LEAST-32-CHARS",
+        ["Jwt:Key"]                                = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(48)),
         ["Jwt:AccessTokenMinutes"]                 = "720",
 
         // Explorer

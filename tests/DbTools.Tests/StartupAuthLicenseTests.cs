@@ -83,6 +83,15 @@ public class StartupAuthLicenseTests(AppFixture fx) : IClassFixture<AppFixture>
         Assert.NotEqual(0, again.ExitCode);
 
         Assert.Equal(0, (await AppInstance.RunOnceAsync(dir, "--verify-pristine", template)).ExitCode);
+        string JwtKey(string db)
+        {
+            using var k = new SqliteConnection($"Data Source={db};Mode=ReadOnly;Pooling=False");
+            k.Open();
+            using var cmd = k.CreateCommand();
+            cmd.CommandText = "SELECT Value FROM AppSettings WHERE Key = 'Jwt:Key'";
+            return (string)cmd.ExecuteScalar()!;
+        }
+        Assert.NotEqual(JwtKey(fx.App.DbPath), JwtKey(template));   // each database seeds its own signing key
 
         using (var conn = new SqliteConnection($"Data Source={template};Pooling=False"))
         {
