@@ -177,9 +177,10 @@ public static class DbSeeder
     /// </summary>
     public static async Task MigrateBackupsToUserFoldersAsync(IServiceProvider services, Microsoft.Extensions.Configuration.IConfiguration cfg)
     {
+        var db = services.GetRequiredService<AppDbContext>();
+        var changed = false;
         try
         {
-            var db = services.GetRequiredService<AppDbContext>();
             var opts = cfg.GetSection("Backups").Get<BackupOptions>() ?? new BackupOptions();
             var storageRoot = Path.GetFullPath(opts.StorageRoot);
 
@@ -195,8 +196,6 @@ public static class DbSeeder
             var connectors = await db.Connectors.AsNoTracking().ToDictionaryAsync(c => c.Id);
             var runs = await db.BackupRuns.ToListAsync();
             var restoreRuns = await db.RestoreRuns.ToListAsync();
-
-            var changed = false;
 
             foreach (var run in runs)
             {
@@ -328,7 +327,9 @@ public static class DbSeeder
         }
         catch (Exception)
         {
-            // Migration is best-effort — never block server startup
+            // Migration is best-effort — never block server startup. The paths of the files moved
+            // before the failure are still saved.
+            if (changed) try { await db.SaveChangesAsync(); } catch { }
         }
     }
 

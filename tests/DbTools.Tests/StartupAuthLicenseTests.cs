@@ -2,9 +2,13 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using DbTools.Auth;
+using DbTools.Backups;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using PolyStudio;
 
 namespace DbTools.Tests;
@@ -103,6 +107,32 @@ public class StartupAuthLicenseTests(AppFixture fx) : IClassFixture<AppFixture>
         }
         Assert.Equal(1, (await AppInstance.RunOnceAsync(dir, "--verify-pristine", template)).ExitCode);
         Assert.Equal(1, (await AppInstance.RunOnceAsync(dir, "--verify-pristine", Path.Combine(dir, "missing.db"))).ExitCode);
+    }
+
+    /// <summary>DbSeeder's move of flat backup files into user folders, in this process.</summary>
+    [Fact]
+    public async Task BackupFolderMigration_AMoveThatFails_KeepsThePathsOfTheFilesMovedBefore()
+    {
+        var dir = Directory.CreateTempSubdirectory("dbtools-migrate-").FullName;
+        var root = Path.Combine(dir, "backups");
+        Directory.CreateDirectory(root);
+        var sp = new ServiceCollection().AddDbContext<AppDbContext>(o => o.UseSqlite($"Data Source={dir}/m.db;Pooling=False")).BuildServiceProvider();
+        var db = sp.GetRequiredService<AppDbContext>();
+        await db.Database.EnsureCreatedAsync();
+        var connector = Guid.NewGuid();
+        foreach (var (id, file) in new[] { (1, "a.sql"), (2, "b.sql") })
+        {
+            File.WriteAllText(Path.Combine(root, file), "x");
+            db.BackupRuns.Add(new BackupRun { Id = new Guid(id, 0, 0, new byte[8]), ConnectorId = connector, ConnectorLabel = "db", FilePath = Path.Combine(root, file) });
+        }
+        await db.SaveChangesAsync();
+        // A folder holds the name the second file would move to, so that move throws.
+        Directory.CreateDirectory(Path.Combine(BackupPathHelper.GetConnectorDirectory(root, "admin", "db", connector), "b.sql"));
+
+        await DbSeeder.MigrateBackupsToUserFoldersAsync(sp, new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Backups:StorageRoot"] = root }).Build());
+
+        await using var check = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseSqlite($"Data Source={dir}/m.db;Pooling=False").Options);
+        Assert.All(await check.BackupRuns.ToListAsync(), r => Assert.True(File.Exists(r.FilePath), r.FilePath));
     }
 }
 
