@@ -199,7 +199,7 @@ public class SecurityPolicyService
         var sanitized = command.Trim();
 
         // Redact standard CLI arguments: -p, --password, --pass, --secret
-        sanitized = Regex.Replace(sanitized, @"(?i)(-p\s*)([^\s]+)", "$1********");
+        sanitized = Regex.Replace(sanitized, @"(?i)(?<![\w-])(-p\s*)([^\s]+)", "$1********");
         // Each replacement keeps the flag or name in group 1 and masks only the value. For
         // example, "--password=abc" becomes "--password=********".
         sanitized = Regex.Replace(sanitized, @"(?i)(--password[=\s]+)([^\s]+)", "$1********");
