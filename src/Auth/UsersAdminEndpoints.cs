@@ -53,9 +53,8 @@ public static class UsersAdminEndpoints
                 if (req.Role != AppRoles.Admin && req.Role != AppRoles.User)
                     return Results.BadRequest(new { error = "role must be 'admin' or 'user'" });
                 u.Role = req.Role;
-                // The result of UpdateAsync is not checked, so the response reports the new role
-                // even if saving failed.
-                await users.UpdateAsync(u);
+                var upd = await users.UpdateAsync(u);
+                if (!upd.Succeeded) return Results.BadRequest(new { error = string.Join("; ", upd.Errors.Select(e => e.Description)) });
             }
             return Results.Ok(new UserDto(u.Id, u.UserName ?? "", u.Role, u.CreatedAt));
         });
