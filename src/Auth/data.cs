@@ -41,16 +41,17 @@ public class SqliteConfigurationProvider : ConfigurationProvider
         }
         catch (SqliteException)
         {
-            // Table doesn't exist yet (first run, migrations not applied)
-            // Return empty dict — tables will be created by EF migration then seeded on next run
+            // Table doesn't exist yet (first run, migrations not applied), or the database is
+            // locked: keep the values loaded before (none on the first load)
+            return;
         }
         catch (Exception)
         {
-            // Any other error — return empty, never block startup
+            // Any other error — keep the values loaded before, never block startup
+            return;
         }
 
-        // Data is replaced on every load, even after a failure, so a reload that fails clears any
-        // values that were loaded earlier.
+        // Data is replaced only after a successful read.
         Data = data;
     }
 
