@@ -102,7 +102,7 @@ public class QueryLabService
 
     /// <summary>
     /// Applies the caller's order to their pages, or to every page for an administrator. Listed ids
-    /// come first as 1, 2, 3…; unlisted pages follow in their loaded order. With pages A, B, C and
+    /// come first as 1, 2, 3…; unlisted pages follow in their current order. With pages A, B, C and
     /// ids [C], the result is C=1, A=2, B=3.
     /// </summary>
     public async Task<bool> ReorderPagesAsync(string userId, bool isAdmin, List<Guid> ids, CancellationToken ct)
@@ -110,7 +110,7 @@ public class QueryLabService
         if (ids == null) return false;
         var q = _db.QueryLabPages.AsQueryable();
         if (!isAdmin) q = q.Where(p => p.CreatedById == userId);
-        var all = await q.ToListAsync(ct);
+        var all = await q.OrderBy(p => p.Order).ThenBy(p => p.Name).ToListAsync(ct);
         // With no visible pages there is nothing to renumber, so even a non-empty id list
         // succeeds.
         if (all.Count == 0) return true;
