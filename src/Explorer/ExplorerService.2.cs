@@ -60,9 +60,12 @@ public class ExplorerService
                 i = end < 0 ? sql.Length : end;
                 words.Append(' ');
             }
+            else if (c == '(') words.Append(" ( ");
             else words.Append(char.IsLetterOrDigit(c) || c == '_' ? char.ToUpperInvariant(c) : ' ');
         }
-        return words.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries)
-            .Any(w => w is "INSERT" or "UPDATE" or "DELETE" or "CREATE" or "REVOKE" or "MERGE" or "ALTER" or "GRANT" or "DROP" or "TRUNCATE");
+        var list = words.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        // REPLACE followed by "(" is the string function; otherwise it is MySQL's or SQLite's REPLACE statement.
+        return list.Where((w, i) => w is "INSERT" or "UPDATE" or "DELETE" or "CREATE" or "REVOKE" or "MERGE" or "ALTER" or "GRANT" or "DROP" or "TRUNCATE"
+                or "EXEC" or "EXECUTE" or "CALL" or "UPSERT" || (w == "REPLACE" && list.ElementAtOrDefault(i + 1) != "(")).Any();
     }
 }

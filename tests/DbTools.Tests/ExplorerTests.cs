@@ -47,13 +47,14 @@ public class ExplorerTests(HardLimitAppFixture fx) : IClassFixture<HardLimitAppF
         Assert.Equal(2, created.GetProperty("rowCount").GetInt32());
         Assert.Contains("writes allowed", created.GetProperty("message").GetString());
 
-        foreach (var sql in new[] { "-- tidy up\nupdate t set s = 'x'", "/* c */ DROP TABLE t", "SELECT 1; insert into t(s) values ('c')" })
+        foreach (var sql in new[] { "-- tidy up\nupdate t set s = 'x'", "/* c */ DROP TABLE t", "SELECT 1; insert into t(s) values ('c')",
+            "REPLACE INTO t(id, s) VALUES (1, 'z')", "CALL tidy(1)", "EXEC tidy 1" })
         {
             var r = await DbServers.RunAsync(c, ro, sql);
             Assert.Equal(HttpStatusCode.BadRequest, r.StatusCode);
             Assert.Contains("read-only", (await AppInstance.JsonAsync(r)).GetProperty("error").GetString());
         }
-        var rows = await DbServers.QueryAsync(c, ro, "SELECT 'delete from t' AS s, \"update\" FROM (SELECT count(*) AS \"update\" FROM t)");
+        var rows = await DbServers.QueryAsync(c, ro, "SELECT replace('delete from t', 'x', 'y') AS s, \"update\" FROM (SELECT count(*) AS \"update\" FROM t)");
         Assert.Equal("[[\"delete from t\",2]]", DbServers.Rows(rows));
     }
 
