@@ -288,7 +288,7 @@ public class HubService
         var userDir = Path.Combine(_storageRoot, userId, safeSubFolder);
         Directory.CreateDirectory(userDir);
 
-        var safeFileName = $"{Guid.NewGuid():N}_{fileName}";
+        var safeFileName = $"{Guid.NewGuid():N}_{Path.GetFileName(fileName)}";
         var targetPath = Path.Combine(userDir, safeFileName);
 
         await File.WriteAllTextAsync(targetPath, textContent, ct);
@@ -327,7 +327,7 @@ public class HubService
             // Re-create file on disk if removed
             var userDir = Path.Combine(_storageRoot, userId, asset.SubFolder);
             Directory.CreateDirectory(userDir);
-            asset.FilePath = Path.Combine(userDir, $"{Guid.NewGuid():N}_{asset.FileName}");
+            asset.FilePath = Path.Combine(userDir, $"{Guid.NewGuid():N}_{Path.GetFileName(asset.FileName)}");
         }
 
         await File.WriteAllTextAsync(asset.FilePath, textContent, ct);

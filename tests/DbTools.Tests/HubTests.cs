@@ -82,6 +82,13 @@ public class HubTests(AppFixture fx) : IClassFixture<AppFixture>
         Assert.Equal("feeds.invalid", host.GetProperty("displayName").GetString());
         var listed = await AssetsAsync(c, "?kind=Calendar&search=holidays");
         Assert.Equal("calendars", Assert.Single(listed).GetProperty("subFolder").GetString());
+
+        // A feed named with a slash, saved over as a file, lands in the user's calendars folder.
+        var team = await AppInstance.JsonAsync(await c.PostAsJsonAsync("/api/hub/calendars/feed", new { feedUrl = "https://calendars.invalid/ab.ics", displayName = "Team A/B" }));
+        var ics = "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nBEGIN:VEVENT\r\nUID:k1\r\nDTSTART:20260301T090000Z\r\nSUMMARY:Kickoff\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+        var saved = await c.PostAsJsonAsync("/api/ai/ics/save", new { displayName = "Team", rawIcs = ics, overwriteExisting = true, existingAssetId = team.GetProperty("id").GetGuid() });
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+        Assert.Single(Directory.GetFiles(Path.Combine(fx.App.DataDir, "App_Data", "Assets"), "*_B.ics", SearchOption.AllDirectories));
     }
 
     [Fact]
