@@ -271,6 +271,9 @@ public static class DashboardEndpoint
                     return Results.BadRequest(new { error = "Response too large." });
                 var media = resp.Content.Headers.ContentType?.MediaType ?? "text/plain";
                 var charset = resp.Content.Headers.ContentType?.CharSet ?? "utf-8";
+                // Widgets read the body with fetch(); opened as a page, it runs in no origin and without scripts.
+                http.Response.Headers.ContentSecurityPolicy = "sandbox";
+                http.Response.Headers.XContentTypeOptions = "nosniff";
                 return Results.Text(body, $"{media}; charset={charset}");
             }
             catch (Exception ex) { return Results.BadRequest(new { error = ex.Message }); }
