@@ -223,7 +223,7 @@ public class DashboardService
             Row = req.Row ?? 0,
             W = req.W ?? existing?.W ?? provider?.DefaultW ?? 4,
             H = req.H ?? existing?.H ?? provider?.DefaultH ?? 3,
-            ConfigJson = existing?.ConfigJson ?? pConfig,
+            ConfigJson = (existing is null ? null : WidgetScriptStorage.AttachScriptToConfig(existing.OwnerUserId, existing.Id, existing.ConfigJson)) ?? pConfig,
             RefreshSeconds = req.RefreshSeconds ?? existing?.RefreshSeconds ?? provider?.DefaultRefreshSeconds ?? 0,
             Borderless = req.Borderless ?? existing?.Borderless ?? true,
             OwnerUserId = userId,
@@ -258,7 +258,8 @@ public class DashboardService
         dashboardItem.Subtitle = pub.Subtitle;
         dashboardItem.Tone = pub.Tone;
         dashboardItem.Icon = pub.Icon;
-        dashboardItem.ConfigJson = pub.ConfigJson;
+        dashboardItem.ConfigJson = await WidgetScriptStorage.ProcessAndSaveScriptAsync(dashboardItem.OwnerUserId, dashboardItem.Id,
+            WidgetScriptStorage.AttachScriptToConfig(pub.OwnerUserId, pub.Id, pub.ConfigJson), ct);
         dashboardItem.RefreshSeconds = pub.RefreshSeconds;
         dashboardItem.UpdatedAt = DateTime.UtcNow;
 
@@ -371,7 +372,7 @@ public class DashboardService
             Row = w.Row + 1,
             W = w.W,
             H = w.H,
-            ConfigJson = w.ConfigJson,
+            ConfigJson = WidgetScriptStorage.AttachScriptToConfig(w.OwnerUserId, w.Id, w.ConfigJson),
             RefreshSeconds = w.RefreshSeconds,
             Borderless = w.Borderless,
             OwnerUserId = userId,
@@ -379,6 +380,7 @@ public class DashboardService
             PublishedByAdminId = null,
             Order = maxOrder + 1,
         };
+        copy.ConfigJson = await WidgetScriptStorage.ProcessAndSaveScriptAsync(userId, copy.Id, copy.ConfigJson, ct);
         _db.DashboardWidgets.Add(copy);
         await _db.SaveChangesAsync(ct);
         return copy.Id;
@@ -404,7 +406,7 @@ public class DashboardService
             IsDefault: b.IsDefault,
             Widgets: b.Widgets.Select(w => new ExportWidgetDto(
                 (int)w.Type, w.Kind, w.Title, w.Subtitle, w.Tone, w.Icon,
-                w.Col, w.Row, w.W, w.H, w.ConfigJson, w.RefreshSeconds, w.Borderless, w.Order)).ToList());
+                w.Col, w.Row, w.W, w.H, WidgetScriptStorage.AttachScriptToConfig(w.OwnerUserId, w.Id, w.ConfigJson), w.RefreshSeconds, w.Borderless, w.Order)).ToList());
     }
 
     public async Task<ImportBoardResponse> ImportBoardAsync(string userId, ImportBoardRequest req, CancellationToken ct)

@@ -443,6 +443,8 @@ public class HubService
     {
         var widget = await _db.DashboardWidgets.FirstOrDefaultAsync(w => (w.Id == widgetId) && (w.OwnerUserId == userId || w.IsPublished), ct);
         if (widget is null) return null;
+        // A long config keeps its source in the script file; the package takes it back.
+        var config = WidgetScriptStorage.AttachScriptToConfig(widget.OwnerUserId, widget.Id, widget.ConfigJson);
 
         return new PolyWidgetPackage
         {
@@ -453,8 +455,8 @@ public class HubService
             Icon = widget.Icon,
             W = widget.W,
             H = widget.H,
-            SourceCode = widget.ConfigJson,
-            ConfigJson = widget.ConfigJson,
+            SourceCode = config,
+            ConfigJson = config,
             RefreshSeconds = widget.RefreshSeconds,
             Borderless = widget.Borderless,
             Version = "1.0.0",

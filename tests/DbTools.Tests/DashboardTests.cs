@@ -196,6 +196,29 @@ public class DashboardTests(AppFixture fx) : IClassFixture<AppFixture>
     }
 
     [Fact]
+    public async Task JsWidget_LongSourceGoesWithItsDuplicate_ExportsAndACopyFromIt()
+    {
+        using var c = await fx.App.LoginAsync();
+        var board = await NewBoardAsync(c, "JS copies");
+        var source = "// long\n" + new string('/', 20000);
+        var id = await AddWidgetAsync(c, board, "js", JsonSerializer.Serialize(new { source }));
+        static string? Source(JsonElement config) => JsonDocument.Parse(config.GetString()!).RootElement.TryGetProperty("source", out var s) ? s.GetString() : null;
+
+        var dup = (await Ok(c.PostAsync($"{D}/boards/{board}/widgets/{id}/duplicate", null))).GetProperty("id").GetGuid();
+        Assert.Equal(source, Source((await WidgetAsync(c, board, dup)).GetProperty("configJson")));
+        Assert.Equal(source, Source((await Ok(c.GetAsync($"{D}/boards/{board}/export"))).GetProperty("widgets")[0].GetProperty("configJson")));
+        Assert.Equal(source, Source((await Ok(c.GetAsync($"/api/hub/widgets/{id}/export"))).GetProperty("configJson")));
+
+        // A widget made from it takes the source, and reset brings it back after a short edit.
+        var linked = await AddWidgetAsync(c, board, "js", publishedWidgetId: id);
+        Assert.Equal(source, Source((await WidgetAsync(c, board, linked)).GetProperty("configJson")));
+        await Ok(c.PutAsJsonAsync($"{D}/boards/{board}/widgets/{linked}", new { configJson = "{\"source\":\"// short\"}" }));
+        await Ok(c.PostAsync($"{D}/boards/{board}/widgets/{linked}/reset", null));
+        Assert.Equal(source, Source((await WidgetAsync(c, board, linked)).GetProperty("configJson")));
+        foreach (var w in new[] { id, dup, linked }) await Ok(c.DeleteAsync($"{D}/boards/{board}/widgets/{w}"));
+    }
+
+    [Fact]
     public async Task HubWidgetExport_ImportedIntoABoard_IsAJsWidgetWithTheSameConfig()
     {
         using var c = await fx.App.LoginAsync();
