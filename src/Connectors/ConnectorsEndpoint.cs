@@ -71,7 +71,7 @@ public static class ConnectorsEndpoint
             if (!isAdmin) q = q.Where(c => c.CreatedById == me);
             var existing = await q.Select(c => c.Label).ToListAsync();
             var baseName = string.IsNullOrWhiteSpace(@base) ? "Connector" : @base.Trim();
-            if (!existing.Contains(baseName))
+            if (!existing.Contains(baseName, StringComparer.OrdinalIgnoreCase))
                 return Results.Ok(new { label = baseName });
             var set = new HashSet<string>(existing, StringComparer.OrdinalIgnoreCase);
             for (var n = 1; n < 10_000; n++)
@@ -245,6 +245,8 @@ public static class ConnectorsEndpoint
                 c.CreatedById != http.User.FindFirst(ClaimTypes.NameIdentifier)?.Value)
                 return Results.Forbid();
 
+            if (req.Label is not null && await db.Connectors.AnyAsync(x => x.Label == req.Label && x.Id != id))
+                return Results.BadRequest(new { error = "label already exists" });
             if (req.Label is not null) c.Label = req.Label;
             if (req.DbKind is not null)
             {

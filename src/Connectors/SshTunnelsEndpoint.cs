@@ -79,6 +79,8 @@ public static class SshTunnelsEndpoint
                 c.CreatedById != http.User.FindFirst(ClaimTypes.NameIdentifier)?.Value)
                 return Results.Forbid();
 
+            if (req.Label != null && await db.SshTunnels.AnyAsync(x => x.Label == req.Label && x.Id != id))
+                return Results.BadRequest(new { error = "label already exists" });
             if (req.Label    != null) c.Label    = req.Label;
             if (req.Host     != null) c.Host     = req.Host;
             if (req.Port     is { } p) c.Port    = p;
