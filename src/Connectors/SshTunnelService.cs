@@ -52,7 +52,7 @@ public class SshTunnelService
         }
 
         var client = new SshClient(info);
-        client.Connect();
+        try { client.Connect(); } catch { client.Dispose(); throw; }
 
         // Allocate an ephemeral local port for the DB driver to dial.
         var localPort = (uint)GetFreePort();
@@ -61,7 +61,7 @@ public class SshTunnelService
         var forwarded = new ForwardedPortLocal("127.0.0.1", localPort, string.IsNullOrWhiteSpace(c.Host) ? "127.0.0.1" : c.Host,
             (uint)(c.Port ?? c.DbKind switch { DbTools.Providers.DbKind.SqlServer => 1433, DbTools.Providers.DbKind.Postgres => 5432, _ => 3306 }));
         client.AddForwardedPort(forwarded);
-        forwarded.Start();
+        try { forwarded.Start(); } catch { client.Dispose(); throw; }
 
         return new SshTunnelHandle
         {
@@ -115,8 +115,13 @@ public class SshTunnelService
     {
         var info = GetConnectionInfo(tunnel);
         var client = new SshClient(info);
-        client.Connect();
-        var stream = client.CreateShellStream("xterm", columns, rows, 800, 600, 4096);
+        ShellStream stream;
+        try
+        {
+            client.Connect();
+            stream = client.CreateShellStream("xterm", columns, rows, 800, 600, 4096);
+        }
+        catch { client.Dispose(); throw; }
         return (client, stream);
     }
 
@@ -153,7 +158,7 @@ public class SshTunnelService
 
             var info = GetConnectionInfo(tunnel);
             var client = new SftpClient(info);
-            client.Connect();
+            try { client.Connect(); } catch { client.Dispose(); throw; }
 
             _sftpCache[key] = (client, DateTime.UtcNow);
             return client;
