@@ -131,6 +131,9 @@ public static class SshConsoleEndpoints
                 {
                     var receiveBuffer = new byte[4096];
                     var inputLineBuffer = new StringBuilder();
+                    // Keeps the bytes of a character cut at the end of one fragment for the next one.
+                    var inputDecoder = Encoding.UTF8.GetDecoder();
+                    var inputChars = new char[Encoding.UTF8.GetMaxCharCount(receiveBuffer.Length)];
 
                     while (!cts.Token.IsCancellationRequested && webSocket.State == WebSocketState.Open)
                     {
@@ -143,7 +146,7 @@ public static class SshConsoleEndpoints
 
                         if (result.MessageType == WebSocketMessageType.Text && result.Count > 0)
                         {
-                            var incomingStr = Encoding.UTF8.GetString(receiveBuffer, 0, result.Count);
+                            var incomingStr = new string(inputChars, 0, inputDecoder.GetChars(receiveBuffer, 0, result.Count, inputChars, 0, result.EndOfMessage));
                             var outgoing = new StringBuilder(incomingStr.Length);
 
                             // ★ CAPTURE KEYSTROKES LINE BY LINE TO ENFORCE SECURITY AUDIT PROTOCOLS
