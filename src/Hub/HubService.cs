@@ -288,7 +288,7 @@ public class HubService
         var userDir = Path.Combine(_storageRoot, userId, safeSubFolder);
         Directory.CreateDirectory(userDir);
 
-        var safeFileName = $"{Guid.NewGuid():N}_{fileName}";
+        var safeFileName = $"{Guid.NewGuid():N}_{Path.GetFileName(fileName)}";
         var targetPath = Path.Combine(userDir, safeFileName);
 
         await File.WriteAllTextAsync(targetPath, textContent, ct);
@@ -327,7 +327,7 @@ public class HubService
             // Re-create file on disk if removed
             var userDir = Path.Combine(_storageRoot, userId, asset.SubFolder);
             Directory.CreateDirectory(userDir);
-            asset.FilePath = Path.Combine(userDir, $"{Guid.NewGuid():N}_{asset.FileName}");
+            asset.FilePath = Path.Combine(userDir, $"{Guid.NewGuid():N}_{Path.GetFileName(asset.FileName)}");
         }
 
         await File.WriteAllTextAsync(asset.FilePath, textContent, ct);
@@ -443,6 +443,8 @@ public class HubService
     {
         var widget = await _db.DashboardWidgets.FirstOrDefaultAsync(w => (w.Id == widgetId) && (w.OwnerUserId == userId || w.IsPublished), ct);
         if (widget is null) return null;
+        // A long config keeps its source in the script file; the package takes it back.
+        var config = WidgetScriptStorage.AttachScriptToConfig(widget.OwnerUserId, widget.Id, widget.ConfigJson);
 
         return new PolyWidgetPackage
         {
@@ -453,8 +455,8 @@ public class HubService
             Icon = widget.Icon,
             W = widget.W,
             H = widget.H,
-            SourceCode = widget.ConfigJson,
-            ConfigJson = widget.ConfigJson,
+            SourceCode = config,
+            ConfigJson = config,
             RefreshSeconds = widget.RefreshSeconds,
             Borderless = widget.Borderless,
             Version = "1.0.0",
