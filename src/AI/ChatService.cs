@@ -266,6 +266,9 @@ public class ChatService
                 {
                     break; // healing itself failed - report the original DB error.
                 }
+                // The healed SQL gets the same safety check as the first query.
+                if (ExplorerService.LooksLikeWrite(currentSql))
+                    throw new InvalidOperationException("I can only generate SELECT queries for safety. Your request may have required a data modification.");
             }
         }
 
@@ -380,12 +383,12 @@ public class ChatService
 
         if (beginIdx >= 0 && endIdx > beginIdx)
         {
-            var newlineAfter = raw.IndexOf('\n', beginIdx);
+            var newlineAfter = raw.IndexOf('\n', beginIdx, endIdx - beginIdx);
             // The SQL starts on the line after the begin marker, so any text on the marker's own
-            // line is ignored.
+            // line is ignored; with both markers on one line it starts right after the begin marker.
             var sqlText = newlineAfter > 0
                 ? raw[(newlineAfter + 1)..endIdx].Trim()
-                : "";
+                : raw[(beginIdx + "FIXED_SQL_BEGIN".Length)..endIdx].Trim();
 
             // The explanation is everything after the end marker. A leading colon, line breaks and
             // spaces are stripped, so text after an "EXPLANATION" heading is kept together with

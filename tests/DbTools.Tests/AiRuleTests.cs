@@ -4,6 +4,7 @@ using System.Security.Claims;
 using DbTools.AI;
 using DbTools.Auth;
 using DbTools.Connectors;
+using DbTools.Explorer;
 using DbTools.Providers;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -49,14 +50,16 @@ public class AiRuleTests
     private sealed class Model : HttpMessageHandler
     {
         public string Reply = "";
+        /// <summary>Replies for the next prompts, in turn, before Reply.</summary>
+        public Queue<string> Next = new();
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new { message = new { content = Reply } }) });
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new { message = new { content = Next.Count > 0 ? Next.Dequeue() : Reply } }) });
     }
 
     private readonly Model _model = new();
 
-    /// <summary>AiService in this process with _model, and an admin's call on a SQLite connector.</summary>
-    private async Task<(AiService Ai, Guid Connector, HttpContext Http)> ServiceAsync()
+    /// <summary>AiService and ChatService in this process with _model, and an admin's call on a SQLite connector.</summary>
+    private async Task<(AiService Ai, Guid Connector, HttpContext Http, ChatService Chat)> ServiceAsync()
     {
         var services = new ServiceCollection();
         services.Configure<OllamaOptions>(o => { o.BaseUrl = "http://127.0.0.1:9"; o.ApiKey = "k"; o.Model = "m"; });
@@ -70,7 +73,8 @@ public class AiRuleTests
         await db.SaveChangesAsync();
         var http = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Role, "admin")], "test")) };
         var ollama = new OllamaClient(sp.GetRequiredService<IOptionsMonitor<OllamaOptions>>(), sp.GetRequiredService<IHttpClientFactory>());
-        return (new AiService(db, new SshTunnelService(), ollama, Options.Create(new OllamaOptions())), c.Id, http);
+        return (new AiService(db, new SshTunnelService(), ollama, Options.Create(new OllamaOptions())), c.Id, http,
+            new ChatService(db, new SshTunnelService(), ollama, Options.Create(new OllamaOptions()), Options.Create(new ExplorerOptions())));
     }
 
     [Theory]
@@ -78,7 +82,7 @@ public class AiRuleTests
     [InlineData("OPTIMIZED_SQL_END\nSELECT 2\nOPTIMIZED_SQL_BEGIN", "OPTIMIZED_SQL_END\nSELECT 2\nOPTIMIZED_SQL_BEGIN", "")]
     public async Task Optimize_ReadsTheMarkers_ElseTakesTheWholeReplyAsSql(string reply, string sql, string explanation)
     {
-        var (ai, id, http) = await ServiceAsync();
+        var (ai, id, http, _) = await ServiceAsync();
         _model.Reply = reply;
         Assert.Equal((sql, explanation), await ai.OptimizeAsync(id, "SELECT * FROM t", http, default));
     }
@@ -86,7 +90,7 @@ public class AiRuleTests
     [Fact]
     public async Task FixSql_ReadsTheMarkers_RefusesAnEmptyFix_AndFallsBackToTheFencedReply()
     {
-        var (ai, id, http) = await ServiceAsync();
+        var (ai, id, http, _) = await ServiceAsync();
         _model.Reply = "FIXED_SQL_BEGIN\nSELECT id FROM t\nFIXED_SQL_END\nEXPLANATION\nid, not idd";
         Assert.Equal(("SELECT id FROM t", "EXPLANATION\nid, not idd"), await ai.FixSqlAsync(id, "SELECT idd FROM t", "no such column: idd", null, http, default));
         _model.Reply = "FIXED_SQL_BEGIN\n\nFIXED_SQL_END";
@@ -95,10 +99,24 @@ public class AiRuleTests
         Assert.Equal(("SELECT id FROM t", "AI did not return a structured response - showing the raw output."), await ai.FixSqlAsync(id, "SELECT idd FROM t", null, null, http, default));
     }
 
+    /// <summary>Mends: a heal written on one line is read; a heal that writes is refused like a first answer that writes.</summary>
+    [Fact]
+    public async Task Chat_ReadsAOneLineHeal_AndRefusesAHealThatWrites()
+    {
+        var (_, id, http, chat) = await ServiceAsync();
+        ChatRequest Ask() => new() { ConnectorId = id, Message = "names of the notes", HttpUser = http.User };
+        _model.Next = new(["SQL:\nSELECT name FROM notes", "FIXED_SQL_BEGIN SELECT 'a' AS name FIXED_SQL_END"]);
+        var r = await chat.AskAsync(Ask(), "u", default);
+        Assert.Equal(("SELECT 'a' AS name", null), (r.Sql, r.Error));
+        _model.Next = new(["SQL:\nSELECT name FROM notes", "FIXED_SQL_BEGIN\nCREATE TABLE notes (name TEXT)\nFIXED_SQL_END"]);
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => chat.AskAsync(Ask(), "u", default));
+        Assert.StartsWith("I can only generate SELECT queries", ex.Message);
+    }
+
     [Fact]
     public async Task WidgetJson_IsReadWithDefaults_ConfigJsonMustBeAString_AndModifyKeepsAWorkingSource()
     {
-        var (ai, _, _) = await ServiceAsync();
+        var (ai, _, _, _) = await ServiceAsync();
         _model.Reply = "```json\n{\"title\":\"\",\"source\":\"```js\\nPolyWidget.on('init', f);\\n```\",\"configJson\":\"{\\\"a\\\":1}\",\"w\":0}\n```";
         var w = await ai.GenerateFullWidgetAsync("sales per region today", "card", default);
         Assert.Equal(("Sales Per Region Today", "PolyWidget.on('init', f)", "{\"a\":1}", 4, 3, "violet"), (w.Title, w.Source, w.ConfigJson, w.W, w.H, w.Tone));
