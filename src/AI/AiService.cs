@@ -214,11 +214,11 @@ EXPLANATION
         var end = raw.IndexOf("OPTIMIZED_SQL_END", StringComparison.OrdinalIgnoreCase);
         if (begin >= 0 && end > begin)
         {
-            // The SQL starts on the line after the marker. If the marker is the last text with no
-            // newline, the SQL comes back empty instead of throwing.
-            var sqlStart = raw.IndexOf('\n', begin);
-            // sqlStart is always at or after begin, so the slice runs forward as far as end.
-            var optimized = sqlStart > 0 ? raw[(sqlStart + 1)..end].Trim() : "";
+            // The SQL starts on the line after the marker, or right after the marker when the end
+            // marker is on the same line.
+            var sqlStart = raw.IndexOf('\n', begin, end - begin);
+            // sqlStart lies between begin and end, so the slice runs forward as far as end.
+            var optimized = sqlStart > 0 ? raw[(sqlStart + 1)..end].Trim() : raw[(begin + "OPTIMIZED_SQL_BEGIN".Length)..end].Trim();
             var rest = end + "OPTIMIZED_SQL_END".Length;
             // Any colon, spaces or line breaks after the end marker are trimmed. The text after
             // that is taken as the explanation, and the EXPLANATION heading stays in it.
@@ -280,8 +280,8 @@ Rules:
         // statement inside the markers raises an error instead of being returned.
         if (begin >= 0 && end > begin)
         {
-            var sqlStart = raw.IndexOf('\n', begin);
-            var fixedSql = sqlStart > 0 ? raw[(sqlStart + 1)..end].Trim() : "";
+            var sqlStart = raw.IndexOf('\n', begin, end - begin);
+            var fixedSql = sqlStart > 0 ? raw[(sqlStart + 1)..end].Trim() : raw[(begin + "FIXED_SQL_BEGIN".Length)..end].Trim();
             var rest = end + "FIXED_SQL_END".Length;
             var explanation = rest < raw.Length ? raw[rest..].TrimStart(':', '\n', '\r', ' ').Trim() : "";
             if (string.IsNullOrWhiteSpace(fixedSql))

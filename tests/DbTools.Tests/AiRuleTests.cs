@@ -79,6 +79,7 @@ public class AiRuleTests
 
     [Theory]
     [InlineData("OPTIMIZED_SQL_BEGIN\nSELECT id FROM t\nOPTIMIZED_SQL_END\nEXPLANATION\nNamed columns.", "SELECT id FROM t", "EXPLANATION\nNamed columns.")]
+    [InlineData("OPTIMIZED_SQL_BEGIN SELECT id FROM t OPTIMIZED_SQL_END\nEXPLANATION\nNamed columns.", "SELECT id FROM t", "EXPLANATION\nNamed columns.")]
     [InlineData("OPTIMIZED_SQL_END\nSELECT 2\nOPTIMIZED_SQL_BEGIN", "OPTIMIZED_SQL_END\nSELECT 2\nOPTIMIZED_SQL_BEGIN", "")]
     public async Task Optimize_ReadsTheMarkers_ElseTakesTheWholeReplyAsSql(string reply, string sql, string explanation)
     {
@@ -93,6 +94,8 @@ public class AiRuleTests
         var (ai, id, http, _) = await ServiceAsync();
         _model.Reply = "FIXED_SQL_BEGIN\nSELECT id FROM t\nFIXED_SQL_END\nEXPLANATION\nid, not idd";
         Assert.Equal(("SELECT id FROM t", "EXPLANATION\nid, not idd"), await ai.FixSqlAsync(id, "SELECT idd FROM t", "no such column: idd", null, http, default));
+        _model.Reply = "FIXED_SQL_BEGIN SELECT id FROM t FIXED_SQL_END\nEXPLANATION\nid";
+        Assert.Equal(("SELECT id FROM t", "EXPLANATION\nid"), await ai.FixSqlAsync(id, "SELECT idd FROM t", null, null, http, default));
         _model.Reply = "FIXED_SQL_BEGIN\n\nFIXED_SQL_END";
         await Assert.ThrowsAsync<InvalidOperationException>(() => ai.FixSqlAsync(id, "SELECT idd FROM t", null, null, http, default));
         _model.Reply = "```sql\nSELECT id FROM t;\n```";
