@@ -220,7 +220,8 @@ Rules:
     }
 
     /// <summary>
-    /// Start and End are free text. Only their digits are used by WriteEventBlock.
+    /// Start and End are free text. Only their digits, and a trailing Z on a timed value, are used
+    /// by WriteEventBlock.
     /// </summary>
     public record EventUpsertRequest(string Summary, string Start, string End, string? Location, string? Description, bool? IsAllDay);
 
@@ -232,7 +233,7 @@ Rules:
         static string ToDate8(string input)
         {
             // Keeps the first 8 digits and drops the rest. For example, "2026-09-15T10:00" becomes
-            // "20260915", so any time of day is lost.
+            // "20260915"; ToValue below adds the time of day back for a timed event.
             var digits = new string((input.Trim()).Where(char.IsDigit).ToArray());
             if (digits.Length >= 8) return digits.Substring(0, 8);
             throw new InvalidOperationException($"Invalid date value: '{input}'. Expected YYYYMMDD or YYYY-MM-DD.");
@@ -240,26 +241,32 @@ Rules:
 
         // An explicit flag from the caller wins, otherwise the input shape decides.
         bool isAllDay = e.IsAllDay ?? IsAllDayInput(e.Start);
+        // A timed event keeps its time of day: the digits after the date as HHmmss (seconds
+        // optional), and a trailing Z when the input has one.
+        string ToValue(string input) => isAllDay ? ToDate8(input) : ToDate8(input) + "T"
+            + new string(input.Where(char.IsDigit).Skip(8).Take(6).ToArray()).PadRight(6, '0') + (input.TrimEnd().EndsWith('Z') ? "Z" : "");
 
-        var startDate = ToDate8(e.Start);
-        var endDate = string.IsNullOrWhiteSpace(e.End) ? null : ToDate8(e.End);
+        var startDate = ToValue(e.Start);
+        var endDate = string.IsNullOrWhiteSpace(e.End) ? null : ToValue(e.End);
 
-        // All-day events need DTEND (exclusive next-day)
+        // All-day events need DTEND (exclusive next-day); a timed event without an end lasts an hour.
         if (endDate == null)
         {
             // All-day DTEND is exclusive, so a start of 20260915 gives an end of 20260916. Eight
             // digits that are not a real date, such as 20261340, make ParseExact throw.
-            var next = DateTime.ParseExact(startDate, "yyyyMMdd", CultureInfo.InvariantCulture).AddDays(1);
-            endDate = next.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+            var next = isAllDay ? DateTime.ParseExact(startDate, "yyyyMMdd", CultureInfo.InvariantCulture).AddDays(1)
+                : DateTime.ParseExact(startDate[..15], "yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture).AddHours(1);
+            endDate = next.ToString(isAllDay ? "yyyyMMdd" : "yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture) + (isAllDay ? "" : startDate[15..]);
         }
+        var valueParam = isAllDay ? ";VALUE=DATE" : "";
 
         var lines = new List<string>
         {
             "BEGIN:VEVENT",
             "UID:" + (existingUid ?? Guid.NewGuid().ToString("N") + "@polydb.local"),
             "DTSTAMP:" + DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture),
-            $"DTSTART;VALUE=DATE:{startDate}",
-            $"DTEND;VALUE=DATE:{endDate}",
+            $"DTSTART{valueParam}:{startDate}",
+            $"DTEND{valueParam}:{endDate}",
             "SUMMARY:" + EscapeIcsText(string.IsNullOrWhiteSpace(e.Summary) ? "Untitled Event" : e.Summary)
         };
         if (!string.IsNullOrWhiteSpace(e.Location))
@@ -333,6 +340,10 @@ Rules:
         if (target == null) throw new InvalidOperationException($"Event with UID '{eventUid}' not found.");
 
         var block = WriteEventBlock(evt, eventUid);
+        // What the request does not set (RRULE, VALARM and other properties) is carried over from the old block.
+        var kept = Regex.Replace(target.Value, @"^BEGIN:VEVENT\r?\n|END:VEVENT$|(^BEGIN:(\w+)\r?\n[\s\S]*?^END:\2\r?\n)|^(?:UID|DTSTAMP|DTSTART|DTEND|SUMMARY|LOCATION|DESCRIPTION)[;:].*\n",
+            m => m.Groups[1].Value, RegexOptions.IgnoreCase | RegexOptions.Multiline);
+        block = block.Insert(block.Length - "END:VEVENT".Length, kept);
         // The old block is removed and the new one is inserted at the same index, so the
         // surrounding events keep their order.
         raw = raw.Remove(target.Index, target.Length).Insert(target.Index, block);

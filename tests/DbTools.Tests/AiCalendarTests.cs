@@ -60,4 +60,17 @@ public class AiCalendarTests(AiFixture fx)
         listed = await fx.Get("/api/ai/ics/user-calendars");
         Assert.DoesNotContain(id, listed.EnumerateArray().Select(a => a.GetProperty("id").GetGuid()));
     }
+
+    /// <summary>Mends: an update with times keeps them, and keeps the event's RRULE and VALARM.</summary>
+    [Fact]
+    public async Task UpdateEvent_WithTimes_KeepsThemAndTheRecurrenceAndAlarm()
+    {
+        const string ics = "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:x\r\nCALSCALE:GREGORIAN\r\nBEGIN:VEVENT\r\nUID:standup\r\nDTSTAMP:20260101T000000Z\r\n" +
+            "DTSTART:20260914T090000Z\r\nDTEND:20260914T091500Z\r\nSUMMARY:Standup\r\nRRULE:FREQ=WEEKLY;BYDAY=MO\r\n" +
+            "BEGIN:VALARM\r\nACTION:DISPLAY\r\nDESCRIPTION:Standup soon\r\nTRIGGER:-PT15M\r\nEND:VALARM\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+        var r = await fx.C.PutAsJsonAsync("/api/ai/ics/events/standup", new { rawIcs = ics, @event = new { summary = "Standup (later)", start = "2026-09-14T10:00:00Z", end = "2026-09-14T10:15:00Z" } });
+        var ev = Assert.Single((await AppInstance.JsonAsync(r)).GetProperty("events").EnumerateArray());
+        Assert.Equal(("Standup (later)", "2026-09-14T10:00:00.0000000Z", false, "FREQ=WEEKLY;BYDAY=MO", "15"), (ev.GetProperty("summary").GetString(), ev.GetProperty("startIso").GetString(),
+            ev.GetProperty("isAllDay").GetBoolean(), ev.GetProperty("rrule").GetString(), ev.GetProperty("alarmMinutes").GetString()));
+    }
 }
