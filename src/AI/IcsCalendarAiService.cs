@@ -422,7 +422,9 @@ Rules:
 
         // Parse calendar header
         var calNameMatch = Regex.Match(unfolded, @"(?:X-WR-CALNAME|NAME):([^\r\n]+)", RegexOptions.IgnoreCase);
-        var calDescMatch = Regex.Match(unfolded, @"(?:X-WR-CALDESC|DESCRIPTION):([^\r\n]+)", RegexOptions.IgnoreCase);
+        // The description is looked for before the first event only, so an event's DESCRIPTION is not taken for it.
+        var firstEvent = unfolded.IndexOf("BEGIN:VEVENT", StringComparison.OrdinalIgnoreCase);
+        var calDescMatch = Regex.Match(firstEvent < 0 ? unfolded : unfolded[..firstEvent], @"(?:X-WR-CALDESC|DESCRIPTION):([^\r\n]+)", RegexOptions.IgnoreCase);
         var calTzMatch = Regex.Match(unfolded, @"(?:X-WR-TIMEZONE|TZID):([^\r\n]+)", RegexOptions.IgnoreCase);
 
         var calName = calNameMatch.Success ? calNameMatch.Groups[1].Value.Trim() : (fileName ?? "Calendar");

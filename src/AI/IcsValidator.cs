@@ -82,6 +82,13 @@ public static class IcsValidator
         // 1. Drop anything outside the VCALENDAR begin/end.
         var begin = text.IndexOf("BEGIN:VCALENDAR", StringComparison.OrdinalIgnoreCase);
         var end = text.LastIndexOf("END:VCALENDAR", StringComparison.OrdinalIgnoreCase);
+        // A calendar cut short after its BEGIN:VCALENDAR gets its END:VCALENDAR, not a second wrapper.
+        if (begin >= 0 && end < begin)
+        {
+            issues.Add(new IcsValidationIssue("fixed", "MISSING_END_VCALENDAR", "Added missing END:VCALENDAR."));
+            text = text.TrimEnd() + "\r\nEND:VCALENDAR";
+            end = text.Length - "END:VCALENDAR".Length;
+        }
         if (begin < 0 || end < begin)
         {
             issues.Add(new IcsValidationIssue("fixed", "MISSING_WRAPPER",
@@ -126,6 +133,13 @@ public static class IcsValidator
         var seenUids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int eventCount = 0;
         var stamp = DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
+        // A last event cut short (no END:VEVENT) is closed before END:VCALENDAR, the last line.
+        if (lines.FindLastIndex(l => l.Equals("BEGIN:VEVENT", StringComparison.OrdinalIgnoreCase))
+            > lines.FindLastIndex(l => l.Equals("END:VEVENT", StringComparison.OrdinalIgnoreCase)))
+        {
+            lines.Insert(lines.Count - 1, "END:VEVENT");
+            issues.Add(new IcsValidationIssue("fixed", "MISSING_END_VEVENT", "Added missing END:VEVENT to the last event."));
+        }
 
         foreach (var line in lines)
         {
@@ -316,8 +330,8 @@ public static class IcsValidator
             "yyyy-MM-dd'T'HH:mm:ss'Z'", "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd",
             "yyyyMMddHHmmss"
         };
-        // Values ending in Z are kept in UTC; all others parse with no kind and are treated as
-        // local by FormatDateProp's ToUniversalTime.
+        // Values ending in Z are kept in UTC; all others parse with no kind and FormatDateProp
+        // writes them back as they are, without a Z.
         if (DateTime.TryParseExact(v, formats, CultureInfo.InvariantCulture,
             v.EndsWith("Z", StringComparison.OrdinalIgnoreCase)
                 ? DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal
@@ -334,8 +348,8 @@ public static class IcsValidator
     {
         if (allDay)
             return prop + ";VALUE=DATE:" + dt.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-        // Timed values are always written as UTC with a trailing Z, whatever form the input used.
-        return prop + ":" + dt.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
+        // UTC values are written with a trailing Z; floating (or TZID) values stay unshifted, without one.
+        return prop + ":" + dt.ToString(dt.Kind == DateTimeKind.Utc ? "yyyyMMdd'T'HHmmss'Z'" : "yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture);
     }
 
     private static void EnsureHeaderProp(List<string> lines, string prop, string defaultValue, List<IcsValidationIssue> issues)

@@ -46,6 +46,19 @@ public class AiRuleTests
         Assert.Matches(@"UID:DUP-[0-9a-f]{8}\r\nDTSTART:20250310T090000Z\r\nDTEND:20250310T100000Z\r\nDTSTAMP:\d{8}T\d{6}Z\r\nSUMMARY:Untitled Event\r\n", r.RepairedIcs);
     }
 
+    /// <summary>Mends: a truncated calendar is closed, not wrapped again; a floating start gets a floating end;
+    /// ParseIcs takes no event's DESCRIPTION for the calendar's.</summary>
+    [Fact]
+    public void IcsValidator_ClosesATruncatedCalendar_AndParseIcsReadsIt()
+    {
+        const string head = "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:x\r\nCALSCALE:GREGORIAN\r\nBEGIN:VEVENT\r\nUID:a\r\nDTSTAMP:20260101T000000Z\r\nDTSTART:20260915T090000\r\n";
+        var r = IcsValidator.ValidateAndRepair(head + "SUMMARY:Talk\r\nDESCRIPTION:Agenda");
+        Assert.Equal(["MISSING_END_VCALENDAR", "MISSING_END_VEVENT", "MISSING_DTEND"], r.Issues.Select(i => i.Code));
+        Assert.Equal(head + "DTEND:20260915T100000\r\nSUMMARY:Talk\r\nDESCRIPTION:Agenda\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n", r.RepairedIcs);
+        var cal = IcsCalendarAiService.ParseIcs(r.RepairedIcs);
+        Assert.Equal(("", "Agenda"), (cal.Description, Assert.Single(cal.Events).Description));
+    }
+
     /// <summary>A model that answers every prompt with Reply.</summary>
     private sealed class Model : HttpMessageHandler
     {
