@@ -356,13 +356,13 @@ public static class AiEndpoints
 
             try
             {
-                // Guidance takes precedence over the error text, which takes precedence over the
-                // fixed default. Guidance alone is sent, even when both are present.
-                var prompt = req.Guidance ?? req.Error ?? "Fix issues";
+                // The error text and the guidance are both sent, each when not blank; the fixed
+                // default only when both are blank.
+                var prompt = string.Join("\n", new[] { req.Error, req.Guidance }.Where(s => !string.IsNullOrWhiteSpace(s)));
                 var result = await ai.ModifyFullWidgetAsync(
                     req.Source,
                     "",
-                    prompt,
+                    prompt == "" ? "Fix issues" : prompt,
                     ct);
                 return Results.Ok(new { source = result.Source });
             }

@@ -33,6 +33,9 @@ public class AiWidgetTests(AiFixture fx)
         var broken = source.Replace("PolyWidget.setHeight", "PolyWidgte.setHeight");
         var fixedSource = await fx.PostOk("/api/ai/fix-widget", new { source = broken, error = "Uncaught ReferenceError: PolyWidgte is not defined", consoleLog = "" });
         Assert.Equal(source, fixedSource.GetProperty("source").GetString());
+        // Mend: the error text reaches the model along with the guidance.
+        fixedSource = await fx.PostOk("/api/ai/fix-widget", new { source = broken, error = "Uncaught ReferenceError: PolyWidgte is not defined", consoleLog = "", guidance = "background to #eef" });
+        Assert.Equal(source + "\ndocument.body.style.background = \"#eef\"", fixedSource.GetProperty("source").GetString());
     }
 
     /// <summary>No route makes Hub JS assets: the test stores one.</summary>
