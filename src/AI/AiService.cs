@@ -72,9 +72,9 @@ public class AiService
             var block = RenderTable(t);
             used += block.Length / 4;
             // The table that pushes the total over the cap is dropped, not cut short, so each
-            // table listed is always complete. The note keeps the full table count so the model
-            // knows some tables are missing.
-            if (used > budgetChars && sb.Length > 0)
+            // table listed is always complete; the first table is always listed. The note keeps
+            // the full table count so the model knows some tables are missing.
+            if (used > budgetChars && t != tables[0])
             {
                 sb.AppendLine($"...({tables.Count} tables total, schema truncated)");
                 break;

@@ -566,13 +566,15 @@ Rules:
     private static string UnescapeIcsText(string? text)
     {
         if (string.IsNullOrEmpty(text)) return "";
-        // Reverses EscapeIcsText, also accepting the uppercase "\N" allowed by RFC 5545.
+        // Reverses EscapeIcsText, also accepting the uppercase "\N" allowed by RFC 5545. Escaped
+        // backslashes are held aside first, so one before an n is not read as a line break.
         return text
+            .Replace("\\\\", "\0")
             .Replace("\\n", "\n")
             .Replace("\\N", "\n")
             .Replace("\\,", ",")
             .Replace("\\;", ";")
-            .Replace("\\\\", "\\");
+            .Replace("\0", "\\");
     }
 
     private static (string startIso, string endIso, string display, string time, bool isAllDay) ParseDateTimes(string? startRaw, string? endRaw)
