@@ -508,6 +508,12 @@ Rules:
             // dropping any chatter before or after.
             trimmed = trimmed.Substring(bIdx, (eIdx + "END:VCALENDAR".Length) - bIdx);
         }
+        else if (bIdx >= 0)
+        {
+            // A calendar cut short before its END:VCALENDAR: IcsValidator closes it, where a
+            // wrapper would nest a second calendar around it.
+            trimmed = trimmed[bIdx..];
+        }
         else
         {
             // Create minimal valid wrapper

@@ -71,8 +71,8 @@ public class AiRuleTests
 
     private readonly Model _model = new();
 
-    /// <summary>AiService and ChatService in this process with _model, and an admin's call on a SQLite connector.</summary>
-    private async Task<(AiService Ai, Guid Connector, HttpContext Http, ChatService Chat)> ServiceAsync()
+    /// <summary>AiService, ChatService and the calendar service in this process with _model, and an admin's call on a SQLite connector.</summary>
+    private async Task<(AiService Ai, Guid Connector, HttpContext Http, ChatService Chat, IcsCalendarAiService Ics)> ServiceAsync()
     {
         var services = new ServiceCollection();
         services.Configure<OllamaOptions>(o => { o.BaseUrl = "http://127.0.0.1:9"; o.ApiKey = "k"; o.Model = "m"; });
@@ -87,7 +87,7 @@ public class AiRuleTests
         var http = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Role, "admin")], "test")) };
         var ollama = new OllamaClient(sp.GetRequiredService<IOptionsMonitor<OllamaOptions>>(), sp.GetRequiredService<IHttpClientFactory>());
         return (new AiService(db, new SshTunnelService(), ollama, Options.Create(new OllamaOptions())), c.Id, http,
-            new ChatService(db, new SshTunnelService(), ollama, Options.Create(new OllamaOptions()), Options.Create(new ExplorerOptions())));
+            new ChatService(db, new SshTunnelService(), ollama, Options.Create(new OllamaOptions()), Options.Create(new ExplorerOptions())), new IcsCalendarAiService(ollama, null!, null!, db));
     }
 
     [Theory]
@@ -96,7 +96,7 @@ public class AiRuleTests
     [InlineData("OPTIMIZED_SQL_END\nSELECT 2\nOPTIMIZED_SQL_BEGIN", "OPTIMIZED_SQL_END\nSELECT 2\nOPTIMIZED_SQL_BEGIN", "")]
     public async Task Optimize_ReadsTheMarkers_ElseTakesTheWholeReplyAsSql(string reply, string sql, string explanation)
     {
-        var (ai, id, http, _) = await ServiceAsync();
+        var (ai, id, http, _, _) = await ServiceAsync();
         _model.Reply = reply;
         Assert.Equal((sql, explanation), await ai.OptimizeAsync(id, "SELECT * FROM t", http, default));
     }
@@ -104,7 +104,7 @@ public class AiRuleTests
     [Fact]
     public async Task FixSql_ReadsTheMarkers_RefusesAnEmptyFix_AndFallsBackToTheFencedReply()
     {
-        var (ai, id, http, _) = await ServiceAsync();
+        var (ai, id, http, _, _) = await ServiceAsync();
         _model.Reply = "FIXED_SQL_BEGIN\nSELECT id FROM t\nFIXED_SQL_END\nEXPLANATION\nid, not idd";
         Assert.Equal(("SELECT id FROM t", "EXPLANATION\nid, not idd"), await ai.FixSqlAsync(id, "SELECT idd FROM t", "no such column: idd", null, http, default));
         _model.Reply = "FIXED_SQL_BEGIN SELECT id FROM t FIXED_SQL_END\nEXPLANATION\nid";
@@ -119,7 +119,7 @@ public class AiRuleTests
     [Fact]
     public async Task Chat_ReadsAOneLineHeal_AndRefusesAHealThatWrites()
     {
-        var (_, id, http, chat) = await ServiceAsync();
+        var (_, id, http, chat, _) = await ServiceAsync();
         ChatRequest Ask() => new() { ConnectorId = id, Message = "names of the notes", HttpUser = http.User };
         _model.Next = new(["SQL:\nSELECT name FROM notes", "FIXED_SQL_BEGIN SELECT 'a' AS name FIXED_SQL_END"]);
         var r = await chat.AskAsync(Ask(), "u", default);
@@ -129,10 +129,22 @@ public class AiRuleTests
         Assert.StartsWith("I can only generate SELECT queries", ex.Message);
     }
 
+    /// <summary>Mend: a calendar the model cut short before END:VCALENDAR is closed, not wrapped in a second one.</summary>
+    [Fact]
+    public async Task ModifyIcs_ClosesACalendarCutShort()
+    {
+        var ics = (await ServiceAsync()).Ics;
+        _model.Reply = "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:x\r\nCALSCALE:GREGORIAN\r\n" +
+            Ev("UID:a\r\nDTSTAMP:20260101T000000Z\r\nDTSTART:20260915T090000Z\r\nDTEND:20260915T100000Z\r\nSUMMARY:Talk\r\n");
+        var cal = await ics.ModifyIcsAsync("u", new ModifyIcsRequest("", "BEGIN:VCALENDAR\r\nEND:VCALENDAR", "add a talk", null));
+        Assert.Equal(_model.Reply + "END:VCALENDAR\r\n", cal.RawIcs);
+        Assert.Equal("MISSING_END_VCALENDAR", Assert.Single(cal.ValidationIssues!).Code);
+    }
+
     [Fact]
     public async Task WidgetJson_IsReadWithDefaults_ConfigJsonMustBeAString_AndModifyKeepsAWorkingSource()
     {
-        var (ai, _, _, _) = await ServiceAsync();
+        var (ai, _, _, _, _) = await ServiceAsync();
         _model.Reply = "```json\n{\"title\":\"\",\"source\":\"```js\\nPolyWidget.on('init', f);\\n```\",\"configJson\":\"{\\\"a\\\":1}\",\"w\":0}\n```";
         var w = await ai.GenerateFullWidgetAsync("sales per region today", "card", default);
         Assert.Equal(("Sales Per Region Today", "PolyWidget.on('init', f)", "{\"a\":1}", 4, 3, "violet"), (w.Title, w.Source, w.ConfigJson, w.W, w.H, w.Tone));
