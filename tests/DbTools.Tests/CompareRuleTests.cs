@@ -24,7 +24,8 @@ public class CompareRuleTests
             new() { Schema = "dbo", Name = "orders", Columns = { Col("id", "int", pk: true), Col("qty", "int", def: "(0)"), Col("note", "nvarchar(50)", nullable: true), Col("cust_id", "int", nullable: true) },
                 Indexes = { Pk("id"), new() { Name = "ix_qty", Columns = { "qty" } } },
                 ForeignKeys = { new() { Name = "fk_cust", Columns = { "cust_id" }, ReferencedTable = "dbo.customers", ReferencedColumns = { "id" }, OnDelete = "SET_NULL", OnUpdate = "NO_ACTION" } } },
-            new() { Schema = "dbo", Name = "lines", Columns = { Col("a", "int", pk: true), Col("b", "int", pk: true) }, Indexes = { Pk("a", "b") } },
+            new() { Schema = "dbo", Name = "lines", Columns = { Col("a", "int", pk: true), Col("b", "int", pk: true) }, Indexes = { Pk("a", "b") },
+                ForeignKeys = { new() { Name = "fk_lines", Columns = { "a" }, ReferencedTable = "dbo.orders", ReferencedColumns = { "id" } } } },
         },
         Views = { new() { Schema = "dbo", Name = "v", Definition = "CREATE VIEW dbo.v AS SELECT 1 AS x" } },
     };
@@ -51,24 +52,38 @@ public class CompareRuleTests
         Assert.Empty(new SchemaComparer().Compare(Source, Source));
     }
 
+    private static IScriptGenerator Generator(string dialect) => dialect switch
+    {
+        "SqlServer" => new SqlServerScriptGenerator(), "MariaDb" => new MySqlScriptGenerator(isMariaDb: true),
+        "Postgres" => new PostgresScriptGenerator(), _ => new SqliteScriptGenerator(),
+    };
+
     // The diffs above plus a foreign key added on its own, which carries its actions.
     [Theory]
     [InlineData("SqlServer", "ADD [note] nvarchar(50) NULL;|ALTER COLUMN [cust_id] int NULL;|CREATE INDEX [ix_qty] ON \"dbo\".\"orders\" ([qty]);|CREATE VIEW \"dbo\".\"v\" AS SELECT 1 AS x;|PRIMARY KEY ([a],[b])|REFERENCES \"dbo\".\"customers\"([id]) ON DELETE SET NULL;",
         "DROP INDEX|DROP CONSTRAINT|SET_NULL|NO_ACTION|AS CREATE")]
-    [InlineData("MariaDb", "ADD COLUMN `note` nvarchar(50);|DROP COLUMN `fax`;|CREATE INDEX `ix_qty` ON `orders` (`qty`);|ADD CONSTRAINT `fk_cust` FOREIGN KEY (`cust_id`) REFERENCES `customers`(`id`);|CREATE OR REPLACE VIEW `v` AS SELECT 1 AS x;|PRIMARY KEY (`a`,`b`)",
+    [InlineData("MariaDb", "ADD COLUMN `note` nvarchar(50);|DROP COLUMN `fax`;|CREATE INDEX `ix_qty` ON `orders` (`qty`);|ADD CONSTRAINT `fk_cust` FOREIGN KEY (`cust_id`) REFERENCES `customers`(`id`) ON DELETE SET_NULL;|CREATE OR REPLACE VIEW `v` AS SELECT 1 AS x;|PRIMARY KEY (`a`,`b`)",
         "\"|DROP INDEX|DROP FOREIGN KEY|AS CREATE")]
-    [InlineData("Postgres", "ADD CONSTRAINT \"fk_cust\" FOREIGN KEY (\"cust_id\") REFERENCES \"dbo\".\"customers\"(\"id\");|CREATE OR REPLACE VIEW \"dbo\".\"v\" AS SELECT 1 AS x;", "DROP CONSTRAINT|AS CREATE")]
+    [InlineData("Postgres", "ADD CONSTRAINT \"fk_cust\" FOREIGN KEY (\"cust_id\") REFERENCES \"dbo\".\"customers\"(\"id\") ON DELETE SET_NULL;|CREATE OR REPLACE VIEW \"dbo\".\"v\" AS SELECT 1 AS x;", "DROP CONSTRAINT|AS CREATE")]
     [InlineData("Sqlite", "CREATE VIEW \"v\" AS SELECT 1 AS x;|,  PRIMARY KEY (\"a\",\"b\")", "int  PRIMARY KEY|AS CREATE")]
     public void ScriptGenerators_WriteTheMendedStatements(string dialect, string expected, string forbidden)
     {
-        IScriptGenerator g = dialect switch
-        {
-            "SqlServer" => new SqlServerScriptGenerator(), "MariaDb" => new MySqlScriptGenerator(isMariaDb: true),
-            "Postgres" => new PostgresScriptGenerator(), _ => new SqliteScriptGenerator(),
-        };
-        var s = g.Generate([.. Diffs, new DiffNode { Kind = DiffKind.ForeignKey, Action = DiffAction.Add, ObjectName = "dbo.orders", SubName = "fk_cust" }], Source, Target);
+        var s = Generator(dialect).Generate([.. Diffs, new DiffNode { Kind = DiffKind.ForeignKey, Action = DiffAction.Add, ObjectName = "dbo.orders", SubName = "fk_cust" }], Source, Target);
         foreach (var e in expected.Split('|')) Assert.Contains(e, s);
         foreach (var f in forbidden.Split('|')) Assert.DoesNotContain(f, s);
+    }
+
+    // A key added on the new table comes after its CREATE TABLE; the key added to orders, a child
+    // of its table, keeps its delete rule.
+    [Theory]
+    [InlineData("SqlServer")]
+    [InlineData("MariaDb")]
+    [InlineData("Postgres")]
+    public void ScriptGenerators_AddKeysAfterTheirTableWithTheirRules(string dialect)
+    {
+        Assert.Contains(" ON DELETE ", Generator(dialect).Generate(Diffs, Source, Target));
+        var s = Generator(dialect).Generate([.. Diffs, new DiffNode { Kind = DiffKind.ForeignKey, Action = DiffAction.Add, ObjectName = "dbo.lines", SubName = "fk_lines" }], Source, Target);
+        Assert.True(s.IndexOf("CREATE TABLE") >= 0 && s.IndexOf("CREATE TABLE") < s.IndexOf("fk_lines"), s);
     }
 
     [Fact]

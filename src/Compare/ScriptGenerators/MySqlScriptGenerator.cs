@@ -22,12 +22,13 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
         sb.AppendLine("SET FOREIGN_KEY_CHECKS=0;");
         sb.AppendLine();
 
-        // Foreign-key diffs come first, and within each kind the order is removes, then modifies,
-        // then adds, then by name. A constraint is therefore dropped before the table or column it
-        // uses goes away, and a re-created constraint is added before later table creates. This
-        // relies on the checks being off from the first line to the last.
-        var ordered = diffs.OrderBy(d => d.Kind == DiffKind.ForeignKey ? 0 : 1)
-                           .ThenBy(d => d.Action == DiffAction.Remove ? 0 : d.Action == DiffAction.Modify ? 1 : 2)
+        // Foreign-key diffs that drop or re-create a constraint come first; then removes, new
+        // tables, modifies and the other adds, then by name. A constraint is therefore dropped
+        // before the table or column it uses goes away, and a new one is added after the table it
+        // is on is created. A re-created constraint may still come before a table it refers to,
+        // which relies on the checks being off from the first line to the last.
+        var ordered = diffs.OrderBy(d => d.Kind == DiffKind.ForeignKey && d.Action != DiffAction.Add ? 0 : 1)
+                           .ThenBy(d => d.Action == DiffAction.Remove ? 0 : d.Action == DiffAction.Modify ? 2 : d.Kind == DiffKind.Table ? 1 : 3)
                            .ThenBy(d => d.ObjectName);
 
         foreach (var d in ordered)
@@ -166,9 +167,8 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
             if (fk != null)
             {
                 var (rsc, rt) = Split(fk.ReferencedTable);
-                // The re-created constraint carries no ON DELETE clause, unlike the one built in
-                // EmitAdd.
-                sb.AppendLine($"ALTER TABLE {Q(t)} ADD CONSTRAINT {Q(fk.Name)} FOREIGN KEY ({string.Join(",", fk.Columns.Select(Q))}) REFERENCES {Q(rt)}({string.Join(",", fk.ReferencedColumns.Select(Q))});");
+                // The re-created constraint keeps its ON DELETE clause, as in EmitAdd.
+                sb.AppendLine($"ALTER TABLE {Q(t)} ADD CONSTRAINT {Q(fk.Name)} FOREIGN KEY ({string.Join(",", fk.Columns.Select(Q))}) REFERENCES {Q(rt)}({string.Join(",", fk.ReferencedColumns.Select(Q))}){(string.IsNullOrEmpty(fk.OnDelete)||fk.OnDelete=="RESTRICT"?"":" ON DELETE "+fk.OnDelete)};");
             }
         }
         else if (d.Kind == DiffKind.View)

@@ -18,10 +18,11 @@ public class PostgresScriptGenerator : ScriptGeneratorBase
         sb.AppendLine("BEGIN;");
         sb.AppendLine();
 
-        // Foreign keys sort first, then removes, modifies and adds, then by name. This way
-        // constraints go before the tables they tie together are dropped, and old objects are gone
-        // before same-named ones are created.
-        foreach (var d in diffs.OrderBy(d => d.Kind == DiffKind.ForeignKey ? 0 : 1).ThenBy(d => d.Action == DiffAction.Remove ? 0 : d.Action == DiffAction.Modify ? 1 : 2).ThenBy(d => d.ObjectName))
+        // Foreign keys that are dropped or re-created sort first, then removes, new tables, modifies
+        // and the other adds, then by name. This way constraints go before the tables they tie
+        // together are dropped, old objects are gone before same-named ones are created, and a key
+        // is added after the tables it ties together.
+        foreach (var d in diffs.OrderBy(d => d.Kind == DiffKind.ForeignKey && d.Action != DiffAction.Add ? 0 : 1).ThenBy(d => d.Action == DiffAction.Remove ? 0 : d.Action == DiffAction.Modify ? 2 : d.Kind == DiffKind.Table ? 1 : 3).ThenBy(d => d.ObjectName))
         {
             switch (d.Action)
             {
@@ -151,25 +152,24 @@ public class PostgresScriptGenerator : ScriptGeneratorBase
         else if (d.Kind == DiffKind.Index)
         {
             var (sch, n) = Split(d.ObjectName);
-            // Modifying an index means dropping it and creating it again. The recreated index has
-            // no WHERE filter.
+            // Modifying an index means dropping it and creating it again, with its WHERE filter.
             sb.AppendLine($"DROP INDEX IF EXISTS {Q(sch)}.\"{d.SubName}\";");
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             var idx = tbl?.Indexes.FirstOrDefault(i => i.Name.Equals(d.SubName, System.StringComparison.OrdinalIgnoreCase));
             if (idx != null)
-                sb.AppendLine($"CREATE {(idx.IsUnique?"UNIQUE ":"")}INDEX \"{idx.Name}\" ON {QDot(sch, n)} ({string.Join(",",idx.Columns.Select(x=>"\""+x+"\""))});");
+                sb.AppendLine($"CREATE {(idx.IsUnique?"UNIQUE ":"")}INDEX \"{idx.Name}\" ON {QDot(sch, n)} ({string.Join(",",idx.Columns.Select(x=>"\""+x+"\""))}){(string.IsNullOrEmpty(idx.Filter)?"":" WHERE " + idx.Filter)};");
         }
         else if (d.Kind == DiffKind.ForeignKey)
         {
             var (sch, n) = Split(d.ObjectName);
-            // A key the diff adds is not dropped first. The re-added key has no ON DELETE rule.
+            // A key the diff adds is not dropped first. The re-added key keeps its ON DELETE rule.
             if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {QDot(sch,n)} DROP CONSTRAINT \"{d.SubName}\";");
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             var fk = tbl?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, System.StringComparison.OrdinalIgnoreCase));
             if (fk != null)
             {
                 var (rs, rn) = Split(fk.ReferencedTable);
-                sb.AppendLine($"ALTER TABLE {QDot(sch,n)} ADD CONSTRAINT \"{fk.Name}\" FOREIGN KEY ({string.Join(",",fk.Columns.Select(c=>"\""+c+"\""))}) REFERENCES {QDot(rs,rn)}({string.Join(",",fk.ReferencedColumns.Select(c=>"\""+c+"\""))});");
+                sb.AppendLine($"ALTER TABLE {QDot(sch,n)} ADD CONSTRAINT \"{fk.Name}\" FOREIGN KEY ({string.Join(",",fk.Columns.Select(c=>"\""+c+"\""))}) REFERENCES {QDot(rs,rn)}({string.Join(",",fk.ReferencedColumns.Select(c=>"\""+c+"\""))}){(string.IsNullOrEmpty(fk.OnDelete) || fk.OnDelete=="NO ACTION"?"":" ON DELETE "+fk.OnDelete)};");
             }
         }
         else if (d.Kind == DiffKind.View)

@@ -17,10 +17,11 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
         sb.AppendLine("BEGIN TRY");
         sb.AppendLine("  BEGIN TRAN;");
         sb.AppendLine();
-        // Foreign keys come first, so a constraint is dropped before the table or index it depends
-        // on. Within each group the order is removes, then modifies, then adds, and ties break by
-        // object name so the script comes out the same on every run.
-        var ordered = diffs.OrderBy(d => d.Kind == DiffKind.ForeignKey ? 0 : 1).ThenBy(d => d.Action == DiffAction.Remove ? 0 : d.Action == DiffAction.Modify ? 1 : 2).ThenBy(d => d.ObjectName);
+        // Foreign keys that are dropped or re-created come first, so a constraint is dropped before
+        // the table or index it depends on. Then come removes, new tables, modifies and the other
+        // adds, so a key is added after the tables it ties together, and ties break by object name
+        // so the script comes out the same on every run.
+        var ordered = diffs.OrderBy(d => d.Kind == DiffKind.ForeignKey && d.Action != DiffAction.Add ? 0 : 1).ThenBy(d => d.Action == DiffAction.Remove ? 0 : d.Action == DiffAction.Modify ? 2 : d.Kind == DiffKind.Table ? 1 : 3).ThenBy(d => d.ObjectName);
         foreach (var d in ordered) { switch (d.Action) { case DiffAction.Remove: EmitRemove(sb, d); break; case DiffAction.Add: EmitAdd(sb, d, source); break; case DiffAction.Modify: EmitModify(sb, d, source); break; } sb.AppendLine(); }
         sb.AppendLine("  COMMIT;");
         sb.AppendLine("END TRY");
@@ -111,7 +112,7 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
         // rebuilt from the source definition. If the source has no such index, only the drop is
         // written. Foreign keys go the same way.
         if (d.Kind == DiffKind.Index) { var (s, n) = Split(d.ObjectName); if (d.Action != DiffAction.Add) sb.AppendLine($"DROP INDEX [{d.SubName}] ON {QDot(s, n)};"); var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); var ix = t?.Indexes.FirstOrDefault(i => i.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); if (ix != null) sb.AppendLine($"CREATE {(ix.IsUnique ? "UNIQUE " : "")}INDEX [{ix.Name}] ON {QDot(s, n)} ({string.Join(",", ix.Columns.Select(x => "[" + x + "]"))});"); return; }
-        if (d.Kind == DiffKind.ForeignKey) { var (s, n) = Split(d.ObjectName); if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {QDot(s, n)} DROP CONSTRAINT [{d.SubName}];"); var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); var fk = t?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); if (fk != null) { var (rs, rn) = Split(fk.ReferencedTable); sb.AppendLine($"ALTER TABLE {QDot(s, n)} ADD CONSTRAINT [{fk.Name}] FOREIGN KEY ({string.Join(",", fk.Columns.Select(x => "[" + x + "]"))}) REFERENCES {QDot(rs, rn)}({string.Join(",", fk.ReferencedColumns.Select(x => "[" + x + "]"))});"); } return; }
+        if (d.Kind == DiffKind.ForeignKey) { var (s, n) = Split(d.ObjectName); if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {QDot(s, n)} DROP CONSTRAINT [{d.SubName}];"); var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); var fk = t?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); if (fk != null) { var (rs, rn) = Split(fk.ReferencedTable); sb.AppendLine($"ALTER TABLE {QDot(s, n)} ADD CONSTRAINT [{fk.Name}] FOREIGN KEY ({string.Join(",", fk.Columns.Select(x => "[" + x + "]"))}) REFERENCES {QDot(rs, rn)}({string.Join(",", fk.ReferencedColumns.Select(x => "[" + x + "]"))}){(string.IsNullOrEmpty(fk.OnDelete) || fk.OnDelete.Replace('_', ' ') == "NO ACTION" ? "" : " ON DELETE " + fk.OnDelete.Replace('_', ' '))}{(string.IsNullOrEmpty(fk.OnUpdate) || fk.OnUpdate.Replace('_', ' ') == "NO ACTION" ? "" : " ON UPDATE " + fk.OnUpdate.Replace('_', ' '))};"); } return; }
         if (d.Kind == DiffKind.View) { var (s, n) = Split(d.ObjectName); var v = source.Views.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); sb.AppendLine($"DROP VIEW {QDot(s, n)};"); if (v?.Definition != null) sb.AppendLine($"CREATE VIEW {QDot(s, n)} AS {ViewBody(v.Definition)};"); }
     }
 }
