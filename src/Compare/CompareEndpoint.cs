@@ -54,18 +54,19 @@ public static class CompareEndpoint
             }
 
             // An explicit dialect overrides the target's own kind; names must match the cases
-            // exactly, and any other value throws instead of returning 400.
+            // exactly, and any other value gets 400.
             var dialect = req.TargetDialect ?? tgt.DbKind.ToString();
             // MySql and MariaDb share one generator, told apart only by its flag.
-            ScriptGenerators.IScriptGenerator gen = dialect switch
+            ScriptGenerators.IScriptGenerator? gen = dialect switch
             {
                 "SqlServer" => new ScriptGenerators.SqlServerScriptGenerator(),
                 "Postgres" => new ScriptGenerators.PostgresScriptGenerator(),
                 "MySql" => new ScriptGenerators.MySqlScriptGenerator(isMariaDb: false),
                 "MariaDb" => new ScriptGenerators.MySqlScriptGenerator(isMariaDb: true),
                 "Sqlite" => new ScriptGenerators.SqliteScriptGenerator(),
-                _ => throw new NotSupportedException($"Unsupported target dialect: {dialect}"),
+                _ => null,
             };
+            if (gen is null) return Results.BadRequest(new { error = $"Unsupported target dialect: {dialect}" });
 
             // Both providers are disposed when the handler returns, including on exceptions.
             await using var sourceProvider = ProviderRegistry.Create(src, ssh);
