@@ -162,8 +162,9 @@ public class PostgresScriptGenerator : ScriptGeneratorBase
         else if (d.Kind == DiffKind.ForeignKey)
         {
             var (sch, n) = Split(d.ObjectName);
-            // A key the diff adds is not dropped first. The re-added key keeps its ON DELETE rule.
-            if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {QDot(sch,n)} DROP CONSTRAINT \"{d.SubName}\";");
+            // A key the diff adds is not dropped first, and one that a dropped table or column took
+            // with it is skipped. The re-added key keeps its ON DELETE rule.
+            if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {QDot(sch,n)} DROP CONSTRAINT IF EXISTS \"{d.SubName}\";");
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             var fk = tbl?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, System.StringComparison.OrdinalIgnoreCase));
             if (fk != null)
