@@ -86,6 +86,15 @@ public class CompareRuleTests
         Assert.True(s.IndexOf("CREATE TABLE") >= 0 && s.IndexOf("CREATE TABLE") < s.IndexOf("fk_lines"), s);
     }
 
+    // SQL Server drops no column that an index or key still uses.
+    [Fact]
+    public void SqlServerScript_DropsAnIndexBeforeItsColumn()
+    {
+        var s = new SqlServerScriptGenerator().Generate([new DiffNode { Kind = DiffKind.Table, Action = DiffAction.Modify, ObjectName = "dbo.orders", Children =
+            [new() { Kind = DiffKind.Column, Action = DiffAction.Remove, ObjectName = "dbo.orders", SubName = "fax" }, new() { Kind = DiffKind.Index, Action = DiffAction.Remove, ObjectName = "dbo.orders", SubName = "ix_fax" }] }], Source, Target);
+        Assert.True(s.IndexOf("DROP INDEX [ix_fax]") >= 0 && s.IndexOf("DROP INDEX [ix_fax]") < s.IndexOf("DROP COLUMN [fax]"), s);
+    }
+
     [Fact]
     public void ChartDetector_SuggestsByColumnsAndRows()
     {

@@ -63,8 +63,8 @@ public class CompareTests(AppFixture fx) : IClassFixture<AppFixture>
     }
 
     // The key of orders refers to a table the target lacks; it comes after that table, with its
-    // delete rule, and PostgreSQL's partial index keeps its filter; a key to a dropped table goes
-    // with it (the script's own drop of it finds it gone). The source is PostgreSQL, in
+    // delete rule, and PostgreSQL's partial index keeps its filter. The column gone_id goes with
+    // its key and indexes, and the table they refer to. The source is PostgreSQL, in
     // MariaDB's case in a schema named after the MariaDB database, as MariaDB's tables are.
     [Fact]
     public async Task PostgresAndMariaDb_KeysToANewTableKeepTheirRules()
@@ -79,8 +79,8 @@ public class CompareTests(AppFixture fx) : IClassFixture<AppFixture>
             await DbServers.QueryAsync(c, src, $"CREATE SCHEMA IF NOT EXISTS {s}; CREATE TABLE {s}.customers(id INT PRIMARY KEY); CREATE TABLE {s}.orders(id INT, customer_id INT, code INT,"
                 + $" CONSTRAINT fk_orders_customer FOREIGN KEY (customer_id) REFERENCES {s}.customers(id) ON DELETE CASCADE)"
                 + (kind == "Postgres" ? "; CREATE UNIQUE INDEX ix_orders_code ON orders(code) WHERE code > 0" : ""));
-            await DbServers.QueryAsync(c, tgt, "CREATE TABLE orders(id INT, customer_id INT, code INT)"
-                + (kind == "Postgres" ? "; CREATE TABLE gone(id INT PRIMARY KEY); ALTER TABLE orders ADD gone_id INT REFERENCES gone(id)" : ""));
+            await DbServers.QueryAsync(c, tgt, "CREATE TABLE gone(id INT PRIMARY KEY); CREATE TABLE orders(id INT, customer_id INT, code INT, gone_id INT,"
+                + " CONSTRAINT fk_orders_gone FOREIGN KEY (gone_id) REFERENCES gone(id)); CREATE INDEX ix_orders_gone ON orders(gone_id)");
             await DbServers.QueryAsync(c, tgt, (await CompareAsync(c, src, tgt)).GetProperty("script").GetString()!);
             await DbServers.QueryAsync(c, tgt, "INSERT INTO customers VALUES (1); INSERT INTO orders VALUES (1, 1, 0), (2, 1, 0); DELETE FROM customers");
             Assert.Equal("[]", DbServers.Rows(await DbServers.QueryAsync(c, tgt, "SELECT id FROM orders")));

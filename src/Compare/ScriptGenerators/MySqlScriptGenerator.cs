@@ -130,8 +130,9 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
         if (d.Kind == DiffKind.Table)
         {
             // A modified table carries no DDL of its own; only its children are emitted, and each
-            // child's own Action picks ADD, DROP or MODIFY.
-            foreach (var ch in d.Children) EmitModify(sb, ch, source);
+            // child's own Action picks ADD, DROP or MODIFY. Indexes and keys that go are dropped
+            // first, as a column cannot be dropped while a key needs it.
+            foreach (var ch in d.Children.OrderBy(c => c.Action == DiffAction.Remove && c.Kind != DiffKind.Column ? 0 : 1)) EmitModify(sb, ch, source);
         }
         else if (d.Kind == DiffKind.Column)
         {

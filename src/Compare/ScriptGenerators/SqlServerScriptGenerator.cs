@@ -96,8 +96,9 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
     private static void EmitModify(StringBuilder sb, DiffNode d, DatabaseSchema source)
     {
         // A modified table has no statement of its own. Its changed columns, indexes and keys are
-        // written one by one through their child diffs.
-        if (d.Kind == DiffKind.Table) { foreach (var c in d.Children) EmitModify(sb, c, source); return; }
+        // written one by one through their child diffs, the indexes and keys that go first, as a
+        // column cannot be dropped while an index or key uses it.
+        if (d.Kind == DiffKind.Table) { foreach (var c in d.Children.OrderBy(c => c.Action == DiffAction.Remove && c.Kind != DiffKind.Column ? 0 : 1)) EmitModify(sb, c, source); return; }
         if (d.Kind == DiffKind.Column)
         {
             var (s, n) = Split(d.ObjectName);
