@@ -376,10 +376,11 @@ WHERE table_schema NOT IN ('pg_catalog','information_schema')";
             }
             await proc.StandardInput.FlushAsync();
         }
-        catch (Exception)
+        catch (IOException)
         {
             // EPIPE (Broken pipe) occurs when psql closes early due to an error.
-            // Just drain the streams and let psql finish.
+            // Just drain the streams and let psql finish. Other errors, such as corrupt
+            // compressed input, fail the restore.
         }
         finally
         {

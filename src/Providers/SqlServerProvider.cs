@@ -520,11 +520,12 @@ public class SqlServerProvider : DbProviderBase
             }
             await proc.StandardInput.BaseStream.FlushAsync(ct);
         }
-        catch (Exception)
+        catch (System.IO.IOException)
         {
             // The child may exit early (auth failure) which closes
-            // stdin → write throws ObjectDisposedException. Fall through
-            // so we can surface its stderr instead.
+            // stdin → write throws IOException. Fall through
+            // so we can surface its stderr instead. Other errors, such as corrupt
+            // compressed input, fail the restore.
         }
         finally
         {

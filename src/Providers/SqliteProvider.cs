@@ -218,19 +218,29 @@ public class SqliteProvider : DbProviderBase
         SqliteConnection.ClearAllPools();
 
         long bytesRead = 0;
-        // FileMode.Create truncates the live database before any input is read. A corrupt or
-        // failing input stream therefore leaves a partial file in place, and nothing restores the
-        // old contents.
-        await using (var fs = new FileStream(dbPath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
+        // The input is written to a file beside the database, which replaces the live database
+        // only once the whole input has been read. A corrupt or failing input stream leaves the
+        // old contents in place.
+        var restoringPath = dbPath + ".restoring";
+        try
         {
-            var decompressed = BackupStreams.Unwrap(req.Compression, input);
-            var buffer = new byte[65536];
-            int read;
-            while ((read = await decompressed.ReadAsync(buffer, ct)) > 0)
+            await using (var fs = new FileStream(restoringPath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
             {
-                await fs.WriteAsync(buffer.AsMemory(0, read), ct);
-                bytesRead += read;
+                var decompressed = BackupStreams.Unwrap(req.Compression, input);
+                var buffer = new byte[65536];
+                int read;
+                while ((read = await decompressed.ReadAsync(buffer, ct)) > 0)
+                {
+                    await fs.WriteAsync(buffer.AsMemory(0, read), ct);
+                    bytesRead += read;
+                }
             }
+            File.Move(restoringPath, dbPath, overwrite: true);
+        }
+        finally
+        {
+            // Left only when the restore failed; a failed delete must not hide that error.
+            try { File.Delete(restoringPath); } catch { }
         }
 
         // The connection is reopened only after the new file has been fully written and closed, so

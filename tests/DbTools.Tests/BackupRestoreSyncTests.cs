@@ -80,6 +80,25 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
         Assert.DoesNotContain(retry.GetProperty("id").GetGuid(), restores);
     }
 
+    [Theory]
+    [InlineData("Postgres", "Logical")]
+    [InlineData("Sqlite", "Native")]
+    public async Task Restore_OfCorruptGzip_FailsAndKeepsTheDatabase(string kind, string mode)
+    {
+        await using var dbs = await TestDbs.CreateAsync(kind);
+        using var c = await fx.App.LoginAsync();
+        var src = await ConnectorAsync(c, dbs.Body("src", "src-" + dbs.Tag));
+        // A gzip header, then a deflate block of a type that does not exist: the first read fails.
+        var form = new MultipartFormDataContent
+        {
+            { new ByteArrayContent([0x1f, 0x8b, 8, 0, 0, 0, 0, 0, 0, 3, 0xff, 0xff, 0xff, 0xff]), "file", "upload.gz" },
+            { new StringContent(mode), "mode" }, { new StringContent("Gzip"), "compression" }, { new StringContent("false"), "cleanFirst" },
+        };
+        var queued = await OkJson(await c.PostAsync($"/api/restore/upload/{src}", form));
+        await EndedAsync(c, $"/api/restore/runs/{queued.GetProperty("id")}", "Failed");
+        Assert.Equal(3, await dbs.CountAsync("src"));
+    }
+
     [Fact]
     public async Task Cancel_PendingRunNeverRuns_RunningRunKillsItsTool()
     {
