@@ -36,6 +36,10 @@ public static class RestoreEndpoint
                 var backup = await db.BackupRuns.AsNoTracking()
                     .FirstOrDefaultAsync(r => r.Id == backupRunId);
                 if (backup is null) return Results.NotFound(new { error = "Backup run not found." });
+                // As for downloading it: admin, the user who ran the backup, or the owner of its connector.
+                if (!http.User.IsInRole("admin") && backup.TriggeredById != me
+                    && !await db.Connectors.AnyAsync(c => c.Id == backup.ConnectorId && c.CreatedById == me))
+                    return Results.Forbid();
                 if (backup.Status != BackupRunStatus.Succeeded)
                     return Results.BadRequest(new { error = $"Backup run status is {backup.Status}, must be Succeeded." });
                 if (string.IsNullOrEmpty(backup.FilePath) || !File.Exists(backup.FilePath))

@@ -8,12 +8,12 @@ using static DbTools.Tests.BackupApi;
 
 namespace DbTools.Tests;
 
-/// <summary>A trial program that keeps at most three backups a connector.</summary>
+/// <summary>A trial program that keeps at most three backups a connector and lets non-admins restore.</summary>
 public sealed class RetentionAppFixture : IAsyncLifetime
 {
     public AppInstance App { get; private set; } = null!;
     public async Task InitializeAsync() =>
-        App = await AppInstance.StartAsync(false, new Dictionary<string, string> { ["Backups__Retention__MaxCopies"] = "3" });
+        App = await AppInstance.StartAsync(false, new Dictionary<string, string> { ["Backups__Retention__MaxCopies"] = "3", ["Backups__Restore__AllowNonAdmin"] = "true" });
     public async Task DisposeAsync() => await App.DisposeAsync();
 }
 
@@ -97,6 +97,21 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
         var queued = await OkJson(await c.PostAsync($"/api/restore/upload/{src}", form));
         await EndedAsync(c, $"/api/restore/runs/{queued.GetProperty("id")}", "Failed");
         Assert.Equal(3, await dbs.CountAsync("src"));
+    }
+
+    [Fact]
+    public async Task RestoreFromBackup_NonAdmin_OnlyFromOwnRuns()
+    {
+        await using var dbs = await TestDbs.CreateAsync("Sqlite");
+        using var admin = await fx.App.LoginAsync();
+        var adminRun = await BackupAsync(admin, await ConnectorAsync(admin, dbs.Body("src", "a-" + dbs.Tag)), "Native", "None");
+        await fx.App.AddUserAsync("restorer", "restorer-pw1");
+        using var c = await fx.App.LoginAsync("restorer", "restorer-pw1");
+        var own = await ConnectorAsync(c, dbs.Body("dst", "r-" + dbs.Tag));
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsJsonAsync($"/api/restore/from-backup/{adminRun.GetProperty("id")}",
+            new { targetConnectorId = own })).StatusCode);
+        var ownRun = await BackupAsync(c, own, "Native", "None");
+        await RestoredAsync(c, await c.PostAsJsonAsync($"/api/restore/from-backup/{ownRun.GetProperty("id")}", new { targetConnectorId = own }));
     }
 
     [Fact]
