@@ -131,36 +131,38 @@ public class BackupService : BackgroundService
         // A run cancelled while it waited in the queue is not started.
         if (run.Status == BackupRunStatus.Cancelled) return;
 
-        var connector = await db.Connectors.AsNoTracking()
-            .Include(c => c.SshTunnel)
-            .FirstOrDefaultAsync(c => c.Id == job.ConnectorId, ct);
-        if (connector is null)
-            throw new InvalidOperationException($"Connector {job.ConnectorId} not found.");
-
-        // Owner falls back from the triggering user to the connector creator and then to "system".
-        // The chosen id is also written back to the run.
-        var userId = !string.IsNullOrWhiteSpace(job.TriggeredById) ? job.TriggeredById
-                     : !string.IsNullOrWhiteSpace(connector.CreatedById) ? connector.CreatedById : "system";
-
-        // Resolve username for folder structure
-        var backupUser = await db.Users.AsNoTracking().FirstOrDefaultAsync(u => u.Id == userId, ct);
-        // If no user row matches, the raw id is used as the folder name instead.
-        var userName = backupUser?.UserName ?? userId;
-        var userConnectorDir = BackupPathHelper.GetConnectorDirectory(storageRoot, userName, connector.Label, connector.Id);
-        Directory.CreateDirectory(userConnectorDir);
-
-        run.Status = BackupRunStatus.Running;
-        run.StartedAt = started;
-        run.TriggeredById = userId;
-        await db.SaveChangesAsync(ct);
-
-        SetProgress(run.Id, new BackupProgress(run.Id, BackupRunStatus.Running, 0, null, null));
-
         // The temp file name is derived from the run id, so two runs never share a temp path.
         var tempFile = Path.Combine(Path.GetTempPath(), $"polyStudioBackup_{run.Id:N}.bin");
 
+        // A connector deleted after the run was queued, or a folder that cannot be created, fails
+        // the run like any later error.
         try
         {
+            var connector = await db.Connectors.AsNoTracking()
+                .Include(c => c.SshTunnel)
+                .FirstOrDefaultAsync(c => c.Id == job.ConnectorId, ct);
+            if (connector is null)
+                throw new InvalidOperationException($"Connector {job.ConnectorId} not found.");
+
+            // Owner falls back from the triggering user to the connector creator and then to
+            // "system". The chosen id is also written back to the run.
+            var userId = !string.IsNullOrWhiteSpace(job.TriggeredById) ? job.TriggeredById
+                         : !string.IsNullOrWhiteSpace(connector.CreatedById) ? connector.CreatedById : "system";
+
+            // Resolve username for folder structure
+            var backupUser = await db.Users.AsNoTracking().FirstOrDefaultAsync(u => u.Id == userId, ct);
+            // If no user row matches, the raw id is used as the folder name instead.
+            var userName = backupUser?.UserName ?? userId;
+            var userConnectorDir = BackupPathHelper.GetConnectorDirectory(storageRoot, userName, connector.Label, connector.Id);
+            Directory.CreateDirectory(userConnectorDir);
+
+            run.Status = BackupRunStatus.Running;
+            run.StartedAt = started;
+            run.TriggeredById = userId;
+            await db.SaveChangesAsync(ct);
+
+            SetProgress(run.Id, new BackupProgress(run.Id, BackupRunStatus.Running, 0, null, null));
+
             await using var provider = ProviderRegistry.Create(connector, ssh);
             var request = new BackupRequest
             {
@@ -216,8 +218,9 @@ public class BackupService : BackgroundService
                 run.Id, connector.Label, run.BytesWritten, finalPath, run.Sha256);
 
             // Retention runs after success is saved, so the new backup is counted among the copies
-            // kept.
-            await ApplyRetentionAsync(db, job.ConnectorId, opts.Retention.MaxCopies, ct);
+            // kept. Its failure leaves the run Succeeded, as its file is stored.
+            try { await ApplyRetentionAsync(db, job.ConnectorId, opts.Retention.MaxCopies, ct); }
+            catch (Exception ex) { _log.LogWarning(ex, "Retention after backup {RunId} failed", run.Id); }
         }
         // A killed tool may fail with its own error rather than OperationCanceledException.
         catch (Exception) when (ct.IsCancellationRequested)

@@ -115,7 +115,7 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
     }
 
     [Fact]
-    public async Task Cancel_PendingRunNeverRuns_RunningRunKillsItsTool()
+    public async Task Cancel_PendingRunNeverRuns_RunningRunKillsItsTool_RunOfDeletedConnectorFails()
     {
         await using var dbs = await TestDbs.CreateAsync("Postgres");
         using var c = await fx.App.LoginAsync();
@@ -128,7 +128,7 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
             try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(dbs.Name("src")); } catch (IOException) { return false; }
         });
 
-        string running, pending;
+        string running, pending, orphan;
         // An open transaction holds items, so the running run's pg_dump waits for it with its session open.
         await using (var holder = dbs.Open(dbs.Name("src")))
         {
@@ -136,6 +136,10 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
             running = await Queue();
             await Until(async () => await dbs.CountAsync("src", DumpSessions) == 1, 60, 200);
             pending = await Queue();
+            var gone = await ConnectorAsync(c, dbs.Body("dst", "g-" + dbs.Tag));
+            orphan = (await OkJson(await c.PostAsJsonAsync($"/api/backups/connectors/{gone}",
+                new { mode = "Native", compression = "None" }))).GetProperty("runId").GetString()!;
+            await OkJson(await c.DeleteAsync($"/api/connectors/{gone}"));
             foreach (var run in new[] { pending, running })
                 Assert.Equal("Cancelled", (await OkJson(await c.PostAsync($"/api/backups/runs/{run}/cancel", null))).GetProperty("status").GetString());
             await Until(() => Task.FromResult(!DumpAlive()), 30, 200);
@@ -145,6 +149,7 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
         await BackupAsync(c, src, "Native", "None");
         foreach (var run in new[] { pending, running })
             Assert.Equal(JsonValueKind.Null, (await EndedAsync(c, $"/api/backups/runs/{run}", "Cancelled")).GetProperty("fileName").ValueKind);
+        Assert.Contains("not found", (await EndedAsync(c, $"/api/backups/runs/{orphan}", "Failed")).GetProperty("error").GetString());
         Assert.Single(Directory.GetFiles(ConnectorDir("c-" + dbs.Tag, src)));
     }
 
