@@ -317,7 +317,7 @@ public class SqlServerProvider : DbProviderBase
         await using (var cmd = Connection!.CreateCommand())
         {
             cmd.CommandText = """
-                SELECT s.name, t.name, c.name, ty.name, c.max_length, c.is_nullable, c.is_identity, c.is_computed
+                SELECT s.name, t.name, c.name, ty.name, c.max_length, c.is_nullable, c.is_identity, c.is_computed, c.precision, c.scale
                 FROM sys.tables t
                 JOIN sys.schemas s ON s.schema_id = t.schema_id
                 JOIN sys.columns c ON c.object_id = t.object_id
@@ -358,7 +358,7 @@ public class SqlServerProvider : DbProviderBase
                     "varchar" or "nvarchar" or "char" or "nchar" or "binary" or "varbinary" =>
                         colLen == -1 ? colType + "(max)"
                         : $"{colType}({(colType.ToLowerInvariant() is "nvarchar" or "nchar" ? colLen / 2 : colLen)})",
-                    "decimal" or "numeric" => colType + "(18,0)",
+                    "decimal" or "numeric" => $"{colType}({r.GetByte(8)},{r.GetByte(9)})",
                     _ => colType,
                 };
                 // Skip computed columns - they can't be inserted via plain INSERT.

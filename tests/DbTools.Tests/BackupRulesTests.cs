@@ -69,18 +69,20 @@ public class BackupRulesTests
     }
 
     [Fact]
-    public async Task SqlServerLogicalScript_OwnColumnsPerTable_CharLengths_NoDanglingInsert()
+    public async Task SqlServerLogicalScript_OwnColumnsPerTable_CharLengths_DecimalScale_NoDanglingInsert()
     {
-        var schema = Table("s", "t", "c", "ty", ("len", typeof(short)), ("nul", typeof(bool)), ("ident", typeof(bool)), ("comp", typeof(bool)));
-        schema.Rows.Add("dbo", "A", "Id", "int", (short)4, false, true, false);
-        schema.Rows.Add("dbo", "A", "Name", "nvarchar", (short)200, true, false, false);
-        schema.Rows.Add("dbo", "A", "Note", "nvarchar", (short)-1, true, false, false);
-        schema.Rows.Add("dbo", "B", "Code", "nchar", (short)20, false, false, false);
-        schema.Rows.Add("dbo", "B", "Raw", "varbinary", (short)16, true, false, false);
-        schema.Rows.Add("dbo", "B", "Total", "int", (short)4, true, false, true);
+        var schema = Table("s", "t", "c", "ty", ("len", typeof(short)), ("nul", typeof(bool)), ("ident", typeof(bool)), ("comp", typeof(bool)),
+            ("prec", typeof(byte)), ("scale", typeof(byte)));
+        schema.Rows.Add("dbo", "A", "Id", "int", (short)4, false, true, false, (byte)10, (byte)0);
+        schema.Rows.Add("dbo", "A", "Name", "nvarchar", (short)200, true, false, false, (byte)0, (byte)0);
+        schema.Rows.Add("dbo", "A", "Note", "nvarchar", (short)-1, true, false, false, (byte)0, (byte)0);
+        schema.Rows.Add("dbo", "B", "Code", "nchar", (short)20, false, false, false, (byte)0, (byte)0);
+        schema.Rows.Add("dbo", "B", "Raw", "varbinary", (short)16, true, false, false, (byte)0, (byte)0);
+        schema.Rows.Add("dbo", "B", "Price", "decimal", (short)9, true, false, false, (byte)12, (byte)4);
+        schema.Rows.Add("dbo", "B", "Total", "int", (short)4, true, false, true, (byte)10, (byte)0);
         var cols = Table("s", "t", "c", ("id", typeof(int)));
         cols.Rows.Add("dbo", "A", "Id", 1); cols.Rows.Add("dbo", "A", "Name", 2); cols.Rows.Add("dbo", "A", "Note", 3);
-        cols.Rows.Add("dbo", "B", "Code", 1); cols.Rows.Add("dbo", "B", "Raw", 2);
+        cols.Rows.Add("dbo", "B", "Code", 1); cols.Rows.Add("dbo", "B", "Raw", 2); cols.Rows.Add("dbo", "B", "Price", 3);
 
         await using var p = new ScriptedSqlServer(new FakeConnection(schema, cols));
         var output = new MemoryStream();
@@ -88,8 +90,8 @@ public class BackupRulesTests
         var text = Encoding.UTF8.GetString(output.ToArray());
 
         Assert.Contains("CREATE TABLE [dbo].[A] (\n  [Id] int NOT NULL IDENTITY(1,1),\n  [Name] nvarchar(100) NULL,\n  [Note] nvarchar(max) NULL,\n);", text);
-        Assert.Contains("CREATE TABLE [dbo].[B] (\n  [Code] nchar(10) NOT NULL,\n  [Raw] varbinary(16) NULL,\n);", text);
-        Assert.Contains("-- INSERT INTO [dbo].[A] ([Id],[Name],[Note])\n-- INSERT INTO [dbo].[B] ([Code],[Raw])\n", text);
+        Assert.Contains("CREATE TABLE [dbo].[B] (\n  [Code] nchar(10) NOT NULL,\n  [Raw] varbinary(16) NULL,\n  [Price] decimal(12,4) NULL,\n);", text);
+        Assert.Contains("-- INSERT INTO [dbo].[A] ([Id],[Name],[Note])\n-- INSERT INTO [dbo].[B] ([Code],[Raw],[Price])\n", text);
         Assert.DoesNotContain("VALUES", text);
         Assert.Equal(2, text.Split('\n').Count(l => l == ");"));
         Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(output.ToArray())), art.Sha256);
