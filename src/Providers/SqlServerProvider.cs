@@ -500,9 +500,12 @@ public class SqlServerProvider : DbProviderBase
         var dbName = _c.Database ?? "";
         // Embedded double quotes are backslash-escaped so each value stays a single argument. -b
         // makes sqlcmd exit with a non-zero code on a SQL error, which the ExitCode check below
-        // relies on.
-        var args = $"-S \"{host},{port}\" -U \"{(_c.Username ?? "sa").Replace("\"", "\\\"")}\" -P \"{pwd.Replace("\"", "\\\"")}\" -d \"{dbName.Replace("\"", "\\\"")}\" -b";
-        using var proc = await BackupToolLocator.StartCheckedAsync(resolved, args, null, ct, true);
+        // relies on. Without a username sqlcmd uses integrated security (-E), as the connection
+        // does; the password goes in SQLCMDPASSWORD, not on the command line.
+        var login = string.IsNullOrEmpty(_c.Username) ? "-E" : $"-U \"{_c.Username.Replace("\"", "\\\"")}\"";
+        var args = $"-S \"{host},{port}\" {login} -d \"{dbName.Replace("\"", "\\\"")}\" -b";
+        using var proc = await BackupToolLocator.StartCheckedAsync(resolved, args,
+            new Dictionary<string, string> { ["SQLCMDPASSWORD"] = pwd }, ct, true);
         // Both output pipes are drained before stdin is written, so sqlcmd cannot block on a full
         // stdout or stderr buffer while this loop is still feeding it input.
         var stdoutTask = proc.StandardOutput.ReadToEndAsync(ct);
