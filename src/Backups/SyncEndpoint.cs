@@ -137,7 +137,9 @@ public static class SyncEndpoint
             var userId = http.User.FindFirstValue(ClaimTypes.NameIdentifier) ?? "anonymous";
             var req = new DirectSyncRequest(sched.SourceConnectorId, sched.TargetConnectorId, sched.TakeSafetyBackup, sched.CleanTarget, sched.Mode, sched.Compression, sched.Id);
             var result = await syncSvc.ExecuteSyncAsync(req, userId, http.RequestAborted);
-            return Results.Ok(result);
+            return result.Success
+                ? Results.Ok(result)
+                : Results.BadRequest(new { error = result.Error, message = result.Message });
         });
     }
 
