@@ -164,21 +164,26 @@ public class SqliteProvider : DbProviderBase
         }
 
         long size;
-        await using (var fs = new FileStream(tempFile, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true))
+        try
         {
-            var compressed = BackupStreams.Wrap(req.Compression, output);
-            await fs.CopyToAsync(compressed, 65536, ct);
-            // The gzip trailer has to be flushed here, before the output is hashed; otherwise the
-            // checksum would cover a truncated archive.
-            await BackupStreams.FinalizeGzipAsync(compressed, ct);
-            // BytesWritten reports the uncompressed file length, not the gzip size sent to the
-            // output.
-            size = fs.Length;
+            await using (var fs = new FileStream(tempFile, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true))
+            {
+                var compressed = BackupStreams.Wrap(req.Compression, output);
+                await fs.CopyToAsync(compressed, 65536, ct);
+                // The gzip trailer has to be flushed here, before the output is hashed; otherwise the
+                // checksum would cover a truncated archive.
+                await BackupStreams.FinalizeGzipAsync(compressed, ct);
+                // BytesWritten reports the uncompressed file length, not the gzip size sent to the
+                // output.
+                size = fs.Length;
+            }
         }
-
-        // Failing to delete the temp file is ignored, so a successful backup is not turned into an
-        // error.
-        try { System.IO.File.Delete(tempFile); } catch { }
+        finally
+        {
+            // The temp copy is deleted whether or not the copy succeeded. Failing to delete it is
+            // ignored, so a successful backup is not turned into an error.
+            try { System.IO.File.Delete(tempFile); } catch { }
+        }
 
         // The checksum is taken by re-reading the output from position zero, so the output stream
         // must be seekable and must start empty. Any bytes already in it would be hashed too.
