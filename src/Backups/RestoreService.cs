@@ -128,25 +128,24 @@ public class RestoreService : BackgroundService
             return;
         }
 
-        // Read without tracking so the SaveChangesAsync calls below write only the run row.
-        var connector = await db.Connectors
-            .AsNoTracking()
-            .Include(c => c.SshTunnel)
-            .FirstOrDefaultAsync(c => c.Id == job.ConnectorId, ct);
-        if (connector is null)
-        {
-            // Thrown before the run is marked Running, so the row stays Pending until the next
-            // startup marks it Failed.
-            throw new InvalidOperationException($"Connector {job.ConnectorId} not found.");
-        }
-
-        run.Status = RestoreRunStatus.Running;
-        run.StartedAt = started;
-        await db.SaveChangesAsync(ct);
-        SetProgress(run.Id, new RestoreProgress(run.Id, RestoreRunStatus.Running, 0, null));
-
         try
         {
+            // Read without tracking so the SaveChangesAsync calls below write only the run row.
+            var connector = await db.Connectors
+                .AsNoTracking()
+                .Include(c => c.SshTunnel)
+                .FirstOrDefaultAsync(c => c.Id == job.ConnectorId, ct);
+            if (connector is null)
+            {
+                // A connector deleted after the run was queued fails the run like any later error.
+                throw new InvalidOperationException($"Connector {job.ConnectorId} not found.");
+            }
+
+            run.Status = RestoreRunStatus.Running;
+            run.StartedAt = started;
+            await db.SaveChangesAsync(ct);
+            SetProgress(run.Id, new RestoreProgress(run.Id, RestoreRunStatus.Running, 0, null));
+
             await using var provider = ProviderRegistry.Create(connector, ssh);
 
             var request = new RestoreRequest

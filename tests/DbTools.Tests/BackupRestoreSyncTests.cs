@@ -128,7 +128,11 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
             try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(dbs.Name("src")); } catch (IOException) { return false; }
         });
 
-        string running, pending, orphan;
+        async Task<string> Restore(Guid to) => (await OkJson(await c.PostAsync($"/api/restore/upload/{to}", new MultipartFormDataContent
+            { { new StringContent("INSERT INTO items VALUES (4, 'd');"), "file", "r.sql" }, { new StringContent("false"), "cleanFirst" } })))
+            .GetProperty("id").GetString()!;
+
+        string running, pending, orphan, waiting, orphanRestore;
         // An open transaction holds items, so the running run's pg_dump waits for it with its session open.
         await using (var holder = dbs.Open(dbs.Name("src")))
         {
@@ -139,6 +143,9 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
             var gone = await ConnectorAsync(c, dbs.Body("dst", "g-" + dbs.Tag));
             orphan = (await OkJson(await c.PostAsJsonAsync($"/api/backups/connectors/{gone}",
                 new { mode = "Native", compression = "None" }))).GetProperty("runId").GetString()!;
+            // The restore into src waits for items, so the one into the deleted connector is still queued.
+            waiting = await Restore(src);
+            orphanRestore = await Restore(gone);
             await OkJson(await c.DeleteAsync($"/api/connectors/{gone}"));
             foreach (var run in new[] { pending, running })
                 Assert.Equal("Cancelled", (await OkJson(await c.PostAsync($"/api/backups/runs/{run}/cancel", null))).GetProperty("status").GetString());
@@ -150,6 +157,8 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
         foreach (var run in new[] { pending, running })
             Assert.Equal(JsonValueKind.Null, (await EndedAsync(c, $"/api/backups/runs/{run}", "Cancelled")).GetProperty("fileName").ValueKind);
         Assert.Contains("not found", (await EndedAsync(c, $"/api/backups/runs/{orphan}", "Failed")).GetProperty("error").GetString());
+        await EndedAsync(c, $"/api/restore/runs/{waiting}", "Succeeded");
+        Assert.Contains("not found", (await EndedAsync(c, $"/api/restore/runs/{orphanRestore}", "Failed")).GetProperty("error").GetString());
         Assert.Single(Directory.GetFiles(ConnectorDir("c-" + dbs.Tag, src)));
     }
 
