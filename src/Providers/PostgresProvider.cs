@@ -163,7 +163,7 @@ SELECT tc.table_schema, tc.table_name, tc.constraint_name,
        rc.delete_rule, rc.update_rule
 FROM information_schema.table_constraints tc
 JOIN information_schema.key_column_usage kcu ON kcu.constraint_name=tc.constraint_name AND kcu.table_schema=tc.table_schema
-JOIN information_schema.referential_constraints rc ON rc.constraint_name=tc.constraint_name
+JOIN information_schema.referential_constraints rc ON rc.constraint_name=tc.constraint_name AND rc.constraint_schema=tc.constraint_schema
 JOIN information_schema.key_column_usage ccu ON ccu.constraint_schema=rc.unique_constraint_schema AND ccu.constraint_name=rc.unique_constraint_name AND ccu.ordinal_position=kcu.position_in_unique_constraint
 WHERE tc.constraint_type='FOREIGN KEY'
 GROUP BY tc.table_schema, tc.table_name, tc.constraint_name, ccu.table_schema, ccu.table_name, rc.delete_rule, rc.update_rule";

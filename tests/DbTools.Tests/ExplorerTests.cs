@@ -115,4 +115,25 @@ public class ExplorerTests(HardLimitAppFixture fx) : IClassFixture<HardLimitAppF
         Assert.Equal(foreignKeys, string.Join(" ", new[] { "child", "note" }.Select(t => string.Join(";", T(t).ForeignKeys.Select(f =>
             $"{string.Join(",", f.Columns)}>{f.ReferencedTable.Split('.').Last()}({string.Join(",", f.ReferencedColumns)})")))));
     }
+
+    [Fact]
+    public async Task Schema_Postgres_SameForeignKeyNameInTwoSchemas_EachReferencesItsOwn()
+    {
+        using var c = await fx.App.LoginAsync();
+        var id = await DbServers.CreateConnectorAsync(c, "schema two", await DbServers.NewAsync("Postgres"));
+        await DbServers.QueryAsync(c, id, """
+            CREATE SCHEMA s2;
+            CREATE TABLE p(id INT PRIMARY KEY); CREATE TABLE ch(pid INT REFERENCES p(id));
+            CREATE TABLE s2.p(id INT PRIMARY KEY); CREATE TABLE s2.ch(pid INT REFERENCES s2.p(id))
+            """);
+        Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/api/explorer/schema/{id}?refresh=true")).StatusCode);
+
+        using var conn = new SqliteConnection($"Data Source={fx.App.DbPath};Mode=ReadOnly");
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT SchemaJson FROM ConnectorSchemas WHERE ConnectorLabel = 'schema two'";
+        var schema = JsonSerializer.Deserialize<DatabaseSchema>((string)cmd.ExecuteScalar()!)!;
+        Assert.Equal("public.ch>public.p s2.ch>s2.p", string.Join(" ", schema.Tables.Where(t => t.Name == "ch").OrderBy(t => t.Schema)
+            .SelectMany(t => t.ForeignKeys.Select(f => $"{t.Schema}.ch>{f.ReferencedTable}"))));
+    }
 }
