@@ -317,7 +317,7 @@ public class SqlServerProvider : DbProviderBase
         await using (var cmd = Connection!.CreateCommand())
         {
             cmd.CommandText = """
-                SELECT s.name, t.name, c.name, ty.name, c.max_length, c.is_nullable, c.is_identity, c.is_computed
+                SELECT s.name, t.name, c.name, ty.name, c.max_length, c.is_nullable, c.is_identity, c.is_computed, c.precision, c.scale
                 FROM sys.tables t
                 JOIN sys.schemas s ON s.schema_id = t.schema_id
                 JOIN sys.columns c ON c.object_id = t.object_id
@@ -358,7 +358,7 @@ public class SqlServerProvider : DbProviderBase
                     "varchar" or "nvarchar" or "char" or "nchar" or "binary" or "varbinary" =>
                         colLen == -1 ? colType + "(max)"
                         : $"{colType}({(colType.ToLowerInvariant() is "nvarchar" or "nchar" ? colLen / 2 : colLen)})",
-                    "decimal" or "numeric" => colType + "(18,0)",
+                    "decimal" or "numeric" => $"{colType}({r.GetByte(8)},{r.GetByte(9)})",
                     _ => colType,
                 };
                 // Skip computed columns - they can't be inserted via plain INSERT.
@@ -500,9 +500,12 @@ public class SqlServerProvider : DbProviderBase
         var dbName = _c.Database ?? "";
         // Embedded double quotes are backslash-escaped so each value stays a single argument. -b
         // makes sqlcmd exit with a non-zero code on a SQL error, which the ExitCode check below
-        // relies on.
-        var args = $"-S \"{host},{port}\" -U \"{(_c.Username ?? "sa").Replace("\"", "\\\"")}\" -P \"{pwd.Replace("\"", "\\\"")}\" -d \"{dbName.Replace("\"", "\\\"")}\" -b";
-        using var proc = await BackupToolLocator.StartCheckedAsync(resolved, args, null, ct, true);
+        // relies on. Without a username sqlcmd uses integrated security (-E), as the connection
+        // does; the password goes in SQLCMDPASSWORD, not on the command line.
+        var login = string.IsNullOrEmpty(_c.Username) ? "-E" : $"-U \"{_c.Username.Replace("\"", "\\\"")}\"";
+        var args = $"-S \"{host},{port}\" {login} -d \"{dbName.Replace("\"", "\\\"")}\" -b";
+        using var proc = await BackupToolLocator.StartCheckedAsync(resolved, args,
+            new Dictionary<string, string> { ["SQLCMDPASSWORD"] = pwd }, ct, true);
         // Both output pipes are drained before stdin is written, so sqlcmd cannot block on a full
         // stdout or stderr buffer while this loop is still feeding it input.
         var stdoutTask = proc.StandardOutput.ReadToEndAsync(ct);
@@ -520,11 +523,12 @@ public class SqlServerProvider : DbProviderBase
             }
             await proc.StandardInput.BaseStream.FlushAsync(ct);
         }
-        catch (Exception)
+        catch (System.IO.IOException)
         {
             // The child may exit early (auth failure) which closes
-            // stdin → write throws ObjectDisposedException. Fall through
-            // so we can surface its stderr instead.
+            // stdin → write throws IOException. Fall through
+            // so we can surface its stderr instead. Other errors, such as corrupt
+            // compressed input, fail the restore.
         }
         finally
         {

@@ -164,21 +164,26 @@ public class SqliteProvider : DbProviderBase
         }
 
         long size;
-        await using (var fs = new FileStream(tempFile, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true))
+        try
         {
-            var compressed = BackupStreams.Wrap(req.Compression, output);
-            await fs.CopyToAsync(compressed, 65536, ct);
-            // The gzip trailer has to be flushed here, before the output is hashed; otherwise the
-            // checksum would cover a truncated archive.
-            await BackupStreams.FinalizeGzipAsync(compressed, ct);
-            // BytesWritten reports the uncompressed file length, not the gzip size sent to the
-            // output.
-            size = fs.Length;
+            await using (var fs = new FileStream(tempFile, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true))
+            {
+                var compressed = BackupStreams.Wrap(req.Compression, output);
+                await fs.CopyToAsync(compressed, 65536, ct);
+                // The gzip trailer has to be flushed here, before the output is hashed; otherwise the
+                // checksum would cover a truncated archive.
+                await BackupStreams.FinalizeGzipAsync(compressed, ct);
+                // BytesWritten reports the uncompressed file length, not the gzip size sent to the
+                // output.
+                size = fs.Length;
+            }
         }
-
-        // Failing to delete the temp file is ignored, so a successful backup is not turned into an
-        // error.
-        try { System.IO.File.Delete(tempFile); } catch { }
+        finally
+        {
+            // The temp copy is deleted whether or not the copy succeeded. Failing to delete it is
+            // ignored, so a successful backup is not turned into an error.
+            try { System.IO.File.Delete(tempFile); } catch { }
+        }
 
         // The checksum is taken by re-reading the output from position zero, so the output stream
         // must be seekable and must start empty. Any bytes already in it would be hashed too.
@@ -218,19 +223,29 @@ public class SqliteProvider : DbProviderBase
         SqliteConnection.ClearAllPools();
 
         long bytesRead = 0;
-        // FileMode.Create truncates the live database before any input is read. A corrupt or
-        // failing input stream therefore leaves a partial file in place, and nothing restores the
-        // old contents.
-        await using (var fs = new FileStream(dbPath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
+        // The input is written to a file beside the database, which replaces the live database
+        // only once the whole input has been read. A corrupt or failing input stream leaves the
+        // old contents in place.
+        var restoringPath = dbPath + ".restoring";
+        try
         {
-            var decompressed = BackupStreams.Unwrap(req.Compression, input);
-            var buffer = new byte[65536];
-            int read;
-            while ((read = await decompressed.ReadAsync(buffer, ct)) > 0)
+            await using (var fs = new FileStream(restoringPath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
             {
-                await fs.WriteAsync(buffer.AsMemory(0, read), ct);
-                bytesRead += read;
+                var decompressed = BackupStreams.Unwrap(req.Compression, input);
+                var buffer = new byte[65536];
+                int read;
+                while ((read = await decompressed.ReadAsync(buffer, ct)) > 0)
+                {
+                    await fs.WriteAsync(buffer.AsMemory(0, read), ct);
+                    bytesRead += read;
+                }
             }
+            File.Move(restoringPath, dbPath, overwrite: true);
+        }
+        finally
+        {
+            // Left only when the restore failed; a failed delete must not hide that error.
+            try { File.Delete(restoringPath); } catch { }
         }
 
         // The connection is reopened only after the new file has been fully written and closed, so

@@ -8,12 +8,12 @@ using static DbTools.Tests.BackupApi;
 
 namespace DbTools.Tests;
 
-/// <summary>A trial program that keeps at most three backups a connector.</summary>
+/// <summary>A trial program that keeps at most three backups a connector and lets non-admins restore.</summary>
 public sealed class RetentionAppFixture : IAsyncLifetime
 {
     public AppInstance App { get; private set; } = null!;
     public async Task InitializeAsync() =>
-        App = await AppInstance.StartAsync(false, new Dictionary<string, string> { ["Backups__Retention__MaxCopies"] = "3" });
+        App = await AppInstance.StartAsync(false, new Dictionary<string, string> { ["Backups__Retention__MaxCopies"] = "3", ["Backups__Restore__AllowNonAdmin"] = "true" });
     public async Task DisposeAsync() => await App.DisposeAsync();
 }
 
@@ -80,8 +80,42 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
         Assert.DoesNotContain(retry.GetProperty("id").GetGuid(), restores);
     }
 
+    [Theory]
+    [InlineData("Postgres", "Logical")]
+    [InlineData("Sqlite", "Native")]
+    public async Task Restore_OfCorruptGzip_FailsAndKeepsTheDatabase(string kind, string mode)
+    {
+        await using var dbs = await TestDbs.CreateAsync(kind);
+        using var c = await fx.App.LoginAsync();
+        var src = await ConnectorAsync(c, dbs.Body("src", "src-" + dbs.Tag));
+        // A gzip header, then a deflate block of a type that does not exist: the first read fails.
+        var form = new MultipartFormDataContent
+        {
+            { new ByteArrayContent([0x1f, 0x8b, 8, 0, 0, 0, 0, 0, 0, 3, 0xff, 0xff, 0xff, 0xff]), "file", "upload.gz" },
+            { new StringContent(mode), "mode" }, { new StringContent("Gzip"), "compression" }, { new StringContent("false"), "cleanFirst" },
+        };
+        var queued = await OkJson(await c.PostAsync($"/api/restore/upload/{src}", form));
+        await EndedAsync(c, $"/api/restore/runs/{queued.GetProperty("id")}", "Failed");
+        Assert.Equal(3, await dbs.CountAsync("src"));
+    }
+
     [Fact]
-    public async Task Cancel_PendingRunNeverRuns_RunningRunKillsItsTool()
+    public async Task RestoreFromBackup_NonAdmin_OnlyFromOwnRuns()
+    {
+        await using var dbs = await TestDbs.CreateAsync("Sqlite");
+        using var admin = await fx.App.LoginAsync();
+        var adminRun = await BackupAsync(admin, await ConnectorAsync(admin, dbs.Body("src", "a-" + dbs.Tag)), "Native", "None");
+        await fx.App.AddUserAsync("restorer", "restorer-pw1");
+        using var c = await fx.App.LoginAsync("restorer", "restorer-pw1");
+        var own = await ConnectorAsync(c, dbs.Body("dst", "r-" + dbs.Tag));
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsJsonAsync($"/api/restore/from-backup/{adminRun.GetProperty("id")}",
+            new { targetConnectorId = own })).StatusCode);
+        var ownRun = await BackupAsync(c, own, "Native", "None");
+        await RestoredAsync(c, await c.PostAsJsonAsync($"/api/restore/from-backup/{ownRun.GetProperty("id")}", new { targetConnectorId = own }));
+    }
+
+    [Fact]
+    public async Task Cancel_PendingRunNeverRuns_RunningRunKillsItsTool_RunOfDeletedConnectorFails()
     {
         await using var dbs = await TestDbs.CreateAsync("Postgres");
         using var c = await fx.App.LoginAsync();
@@ -94,7 +128,11 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
             try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(dbs.Name("src")); } catch (IOException) { return false; }
         });
 
-        string running, pending;
+        async Task<string> Restore(Guid to) => (await OkJson(await c.PostAsync($"/api/restore/upload/{to}", new MultipartFormDataContent
+            { { new StringContent("INSERT INTO items VALUES (4, 'd');"), "file", "r.sql" }, { new StringContent("false"), "cleanFirst" } })))
+            .GetProperty("id").GetString()!;
+
+        string running, pending, orphan, waiting, orphanRestore;
         // An open transaction holds items, so the running run's pg_dump waits for it with its session open.
         await using (var holder = dbs.Open(dbs.Name("src")))
         {
@@ -102,6 +140,13 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
             running = await Queue();
             await Until(async () => await dbs.CountAsync("src", DumpSessions) == 1, 60, 200);
             pending = await Queue();
+            var gone = await ConnectorAsync(c, dbs.Body("dst", "g-" + dbs.Tag));
+            orphan = (await OkJson(await c.PostAsJsonAsync($"/api/backups/connectors/{gone}",
+                new { mode = "Native", compression = "None" }))).GetProperty("runId").GetString()!;
+            // The restore into src waits for items, so the one into the deleted connector is still queued.
+            waiting = await Restore(src);
+            orphanRestore = await Restore(gone);
+            await OkJson(await c.DeleteAsync($"/api/connectors/{gone}"));
             foreach (var run in new[] { pending, running })
                 Assert.Equal("Cancelled", (await OkJson(await c.PostAsync($"/api/backups/runs/{run}/cancel", null))).GetProperty("status").GetString());
             await Until(() => Task.FromResult(!DumpAlive()), 30, 200);
@@ -111,6 +156,9 @@ public class BackupRestoreSyncTests(RetentionAppFixture fx) : IClassFixture<Rete
         await BackupAsync(c, src, "Native", "None");
         foreach (var run in new[] { pending, running })
             Assert.Equal(JsonValueKind.Null, (await EndedAsync(c, $"/api/backups/runs/{run}", "Cancelled")).GetProperty("fileName").ValueKind);
+        Assert.Contains("not found", (await EndedAsync(c, $"/api/backups/runs/{orphan}", "Failed")).GetProperty("error").GetString());
+        await EndedAsync(c, $"/api/restore/runs/{waiting}", "Succeeded");
+        Assert.Contains("not found", (await EndedAsync(c, $"/api/restore/runs/{orphanRestore}", "Failed")).GetProperty("error").GetString());
         Assert.Single(Directory.GetFiles(ConnectorDir("c-" + dbs.Tag, src)));
     }
 
