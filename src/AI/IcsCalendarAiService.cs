@@ -341,7 +341,7 @@ Rules:
 
         var block = WriteEventBlock(evt, eventUid);
         // What the request does not set (RRULE, VALARM and other properties) is carried over from the old block.
-        var kept = Regex.Replace(target.Value, @"^BEGIN:VEVENT\r?\n|END:VEVENT$|(^BEGIN:(\w+)\r?\n[\s\S]*?^END:\2\r?\n)|^(?:UID|DTSTAMP|DTSTART|DTEND|SUMMARY|LOCATION|DESCRIPTION)[;:].*\n",
+        var kept = Regex.Replace(target.Value, @"^BEGIN:VEVENT\r?\n|END:VEVENT$|(^BEGIN:(\w+)\r?\n[\s\S]*?^END:\2\r?\n)|^(?:UID|DTSTAMP|DTSTART|DTEND|SUMMARY|LOCATION|DESCRIPTION)[;:].*\n(?:[ \t].*\n)*",
             m => m.Groups[1].Value, RegexOptions.IgnoreCase | RegexOptions.Multiline);
         block = block.Insert(block.Length - "END:VEVENT".Length, kept);
         // The old block is removed and the new one is inserted at the same index, so the
