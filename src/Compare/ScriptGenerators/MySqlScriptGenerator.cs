@@ -22,14 +22,9 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
         sb.AppendLine("SET FOREIGN_KEY_CHECKS=0;");
         sb.AppendLine();
 
-        // Foreign-key diffs that drop or re-create a constraint come first; then removes, new
-        // tables, modifies and the other adds, then by name. A constraint is therefore dropped
-        // before the table or column it uses goes away, and a new one is added after the table it
-        // is on is created. A re-created constraint may still come before a table it refers to,
-        // which relies on the checks being off from the first line to the last.
-        var ordered = diffs.OrderBy(d => d.Kind == DiffKind.ForeignKey && d.Action != DiffAction.Add ? 0 : 1)
-                           .ThenBy(d => d.Action == DiffAction.Remove ? 0 : d.Action == DiffAction.Modify ? 2 : d.Kind == DiffKind.Table ? 1 : 3)
-                           .ThenBy(d => d.ObjectName);
+        // A re-created constraint may still come before a table it refers to, which relies on the
+        // checks being off from the first line to the last.
+        var ordered = InScriptOrder(diffs);
 
         foreach (var d in ordered)
         {
@@ -118,11 +113,16 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase));
             var fk = tbl?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase));
             if (fk == null) { sb.AppendLine($"-- {d.Detail}"); return; }
-            var (rsc, rt) = Split(fk.ReferencedTable);
-            // An empty or RESTRICT delete rule emits no clause, since RESTRICT is the server
-            // default. Any other rule text is appended as is.
-            sb.AppendLine($"ALTER TABLE {Q(t)} ADD CONSTRAINT {Q(fk.Name)} FOREIGN KEY ({string.Join(",", fk.Columns.Select(Q))}) REFERENCES {Q(rt)}({string.Join(",", fk.ReferencedColumns.Select(Q))}){(string.IsNullOrEmpty(fk.OnDelete)||fk.OnDelete=="RESTRICT"?"":" ON DELETE "+fk.OnDelete)};");
+            sb.AppendLine(AddForeignKey(t, fk));
         }
+    }
+
+    // An empty or RESTRICT delete rule emits no clause, since RESTRICT is the server default. Any
+    // other rule text is appended as is.
+    private static string AddForeignKey(string t, ForeignKeyInfo fk)
+    {
+        var (rsc, rt) = Split(fk.ReferencedTable);
+        return $"ALTER TABLE {Q(t)} ADD CONSTRAINT {Q(fk.Name)} FOREIGN KEY ({string.Join(",", fk.Columns.Select(Q))}) REFERENCES {Q(rt)}({string.Join(",", fk.ReferencedColumns.Select(Q))}){(string.IsNullOrEmpty(fk.OnDelete)||fk.OnDelete=="RESTRICT"?"":" ON DELETE "+fk.OnDelete)};";
     }
 
     static void EmitModify(StringBuilder sb, DiffNode d, DatabaseSchema source)
@@ -165,12 +165,8 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
             if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {Q(t)} DROP FOREIGN KEY {Q(d.SubName!)};");
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase));
             var fk = tbl?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase));
-            if (fk != null)
-            {
-                var (rsc, rt) = Split(fk.ReferencedTable);
-                // The re-created constraint keeps its ON DELETE clause, as in EmitAdd.
-                sb.AppendLine($"ALTER TABLE {Q(t)} ADD CONSTRAINT {Q(fk.Name)} FOREIGN KEY ({string.Join(",", fk.Columns.Select(Q))}) REFERENCES {Q(rt)}({string.Join(",", fk.ReferencedColumns.Select(Q))}){(string.IsNullOrEmpty(fk.OnDelete)||fk.OnDelete=="RESTRICT"?"":" ON DELETE "+fk.OnDelete)};");
-            }
+            // The re-created constraint keeps its ON DELETE clause, as in EmitAdd.
+            if (fk != null) sb.AppendLine(AddForeignKey(t, fk));
         }
         else if (d.Kind == DiffKind.View)
         {

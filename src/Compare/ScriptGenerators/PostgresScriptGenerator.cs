@@ -18,11 +18,7 @@ public class PostgresScriptGenerator : ScriptGeneratorBase
         sb.AppendLine("BEGIN;");
         sb.AppendLine();
 
-        // Foreign keys that are dropped or re-created sort first, then removes, new tables, modifies
-        // and the other adds, then by name. This way constraints go before the tables they tie
-        // together are dropped, old objects are gone before same-named ones are created, and a key
-        // is added after the tables it ties together.
-        foreach (var d in diffs.OrderBy(d => d.Kind == DiffKind.ForeignKey && d.Action != DiffAction.Add ? 0 : 1).ThenBy(d => d.Action == DiffAction.Remove ? 0 : d.Action == DiffAction.Modify ? 2 : d.Kind == DiffKind.Table ? 1 : 3).ThenBy(d => d.ObjectName))
+        foreach (var d in InScriptOrder(diffs))
         {
             switch (d.Action)
             {
@@ -112,11 +108,16 @@ public class PostgresScriptGenerator : ScriptGeneratorBase
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             var fk = tbl?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, System.StringComparison.OrdinalIgnoreCase));
             if (fk == null) { sb.AppendLine("-- " + d.Detail); return; }
-            var (rs, rn) = Split(fk.ReferencedTable);
-            // ON DELETE is left out when it is empty or "NO ACTION", since that is already
-            // PostgreSQL's default.
-            sb.AppendLine($"ALTER TABLE {QDot(sch,n)} ADD CONSTRAINT \"{fk.Name}\" FOREIGN KEY ({string.Join(",",fk.Columns.Select(c=>"\""+c+"\""))}) REFERENCES {QDot(rs,rn)}({string.Join(",",fk.ReferencedColumns.Select(c=>"\""+c+"\""))}){(string.IsNullOrEmpty(fk.OnDelete) || fk.OnDelete=="NO ACTION"?"":" ON DELETE "+fk.OnDelete)};");
+            sb.AppendLine(AddForeignKey(sch, n, fk));
         }
+    }
+
+    // ON DELETE is left out when it is empty or "NO ACTION", since that is already PostgreSQL's
+    // default.
+    private static string AddForeignKey(string? sch, string n, ForeignKeyInfo fk)
+    {
+        var (rs, rn) = Split(fk.ReferencedTable);
+        return $"ALTER TABLE {QDot(sch,n)} ADD CONSTRAINT \"{fk.Name}\" FOREIGN KEY ({string.Join(",",fk.Columns.Select(c=>"\""+c+"\""))}) REFERENCES {QDot(rs,rn)}({string.Join(",",fk.ReferencedColumns.Select(c=>"\""+c+"\""))}){(string.IsNullOrEmpty(fk.OnDelete) || fk.OnDelete=="NO ACTION"?"":" ON DELETE "+fk.OnDelete)};";
     }
 
     private static void EmitModify(StringBuilder sb, DiffNode d, DatabaseSchema source)
@@ -167,11 +168,7 @@ public class PostgresScriptGenerator : ScriptGeneratorBase
             if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {QDot(sch,n)} DROP CONSTRAINT IF EXISTS \"{d.SubName}\";");
             var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             var fk = tbl?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, System.StringComparison.OrdinalIgnoreCase));
-            if (fk != null)
-            {
-                var (rs, rn) = Split(fk.ReferencedTable);
-                sb.AppendLine($"ALTER TABLE {QDot(sch,n)} ADD CONSTRAINT \"{fk.Name}\" FOREIGN KEY ({string.Join(",",fk.Columns.Select(c=>"\""+c+"\""))}) REFERENCES {QDot(rs,rn)}({string.Join(",",fk.ReferencedColumns.Select(c=>"\""+c+"\""))}){(string.IsNullOrEmpty(fk.OnDelete) || fk.OnDelete=="NO ACTION"?"":" ON DELETE "+fk.OnDelete)};");
-            }
+            if (fk != null) sb.AppendLine(AddForeignKey(sch, n, fk));
         }
         else if (d.Kind == DiffKind.View)
         {

@@ -23,4 +23,15 @@ public abstract class ScriptGeneratorBase : IScriptGenerator
     /// Unknown actions map to "?" rather than throwing.
     /// </summary>
     protected static string MapAction(DiffAction a) => a switch { DiffAction.Add => "+", DiffAction.Remove => "-", DiffAction.Modify => "~", _ => "?" };
+    /// <summary>
+    /// The order the SQL Server, PostgreSQL and MySQL scripts write their diffs in: foreign keys that
+    /// are dropped or re-created first, then removes, new tables, modifies and the other adds, then
+    /// by name so the script comes out the same on every run. A constraint is thereby dropped
+    /// before the table or column it uses goes away, old objects are gone before same-named ones
+    /// are created, and a new key is added after the tables it ties together.
+    /// </summary>
+    protected static IEnumerable<DiffNode> InScriptOrder(IEnumerable<DiffNode> diffs) =>
+        diffs.OrderBy(d => d.Kind == DiffKind.ForeignKey && d.Action != DiffAction.Add ? 0 : 1)
+             .ThenBy(d => d.Action == DiffAction.Remove ? 0 : d.Action == DiffAction.Modify ? 2 : d.Kind == DiffKind.Table ? 1 : 3)
+             .ThenBy(d => d.ObjectName);
 }

@@ -17,11 +17,7 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
         sb.AppendLine("BEGIN TRY");
         sb.AppendLine("  BEGIN TRAN;");
         sb.AppendLine();
-        // Foreign keys that are dropped or re-created come first, so a constraint is dropped before
-        // the table or index it depends on. Then come removes, new tables, modifies and the other
-        // adds, so a key is added after the tables it ties together, and ties break by object name
-        // so the script comes out the same on every run.
-        var ordered = diffs.OrderBy(d => d.Kind == DiffKind.ForeignKey && d.Action != DiffAction.Add ? 0 : 1).ThenBy(d => d.Action == DiffAction.Remove ? 0 : d.Action == DiffAction.Modify ? 2 : d.Kind == DiffKind.Table ? 1 : 3).ThenBy(d => d.ObjectName);
+        var ordered = InScriptOrder(diffs);
         foreach (var d in ordered) { switch (d.Action) { case DiffAction.Remove: EmitRemove(sb, d); break; case DiffAction.Add: EmitAdd(sb, d, source); break; case DiffAction.Modify: EmitModify(sb, d, source); break; } sb.AppendLine(); }
         sb.AppendLine("  COMMIT;");
         sb.AppendLine("END TRY");
@@ -86,13 +82,19 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
             var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase));
             var fk = t?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase));
             if (fk is null) { sb.AppendLine($"-- {d.Detail}"); return; }
-            var (rs, rn) = Split(fk.ReferencedTable);
-            // NO ACTION (NO_ACTION as SQL Server reads it) and an empty value both leave out the ON
-            // DELETE and ON UPDATE clauses. Other actions are written with a space for the
-            // underscore, so SET_NULL becomes SET NULL.
-            sb.AppendLine($"ALTER TABLE {QDot(s, n)} ADD CONSTRAINT [{fk.Name}] FOREIGN KEY ({string.Join(",", fk.Columns.Select(x => "[" + x + "]"))}) REFERENCES {QDot(rs, rn)}({string.Join(",", fk.ReferencedColumns.Select(x => "[" + x + "]"))}){(string.IsNullOrEmpty(fk.OnDelete) || fk.OnDelete.Replace('_', ' ') == "NO ACTION" ? "" : " ON DELETE " + fk.OnDelete.Replace('_', ' '))}{(string.IsNullOrEmpty(fk.OnUpdate) || fk.OnUpdate.Replace('_', ' ') == "NO ACTION" ? "" : " ON UPDATE " + fk.OnUpdate.Replace('_', ' '))};");
+            sb.AppendLine(AddForeignKey(s, n, fk));
         }
     }
+
+    // NO ACTION (NO_ACTION as SQL Server reads it) and an empty value both leave out the ON DELETE
+    // and ON UPDATE clauses. Other actions are written with a space for the underscore, so
+    // SET_NULL becomes SET NULL.
+    private static string AddForeignKey(string? s, string n, ForeignKeyInfo fk)
+    {
+        var (rs, rn) = Split(fk.ReferencedTable);
+        return $"ALTER TABLE {QDot(s, n)} ADD CONSTRAINT [{fk.Name}] FOREIGN KEY ({string.Join(",", fk.Columns.Select(x => "[" + x + "]"))}) REFERENCES {QDot(rs, rn)}({string.Join(",", fk.ReferencedColumns.Select(x => "[" + x + "]"))}){(string.IsNullOrEmpty(fk.OnDelete) || fk.OnDelete.Replace('_', ' ') == "NO ACTION" ? "" : " ON DELETE " + fk.OnDelete.Replace('_', ' '))}{(string.IsNullOrEmpty(fk.OnUpdate) || fk.OnUpdate.Replace('_', ' ') == "NO ACTION" ? "" : " ON UPDATE " + fk.OnUpdate.Replace('_', ' '))};";
+    }
+
     private static void EmitModify(StringBuilder sb, DiffNode d, DatabaseSchema source)
     {
         // A modified table has no statement of its own. Its changed columns, indexes and keys are
@@ -113,7 +115,7 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
         // rebuilt from the source definition. If the source has no such index, only the drop is
         // written. Foreign keys go the same way.
         if (d.Kind == DiffKind.Index) { var (s, n) = Split(d.ObjectName); if (d.Action != DiffAction.Add) sb.AppendLine($"DROP INDEX [{d.SubName}] ON {QDot(s, n)};"); var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); var ix = t?.Indexes.FirstOrDefault(i => i.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); if (ix != null) sb.AppendLine($"CREATE {(ix.IsUnique ? "UNIQUE " : "")}INDEX [{ix.Name}] ON {QDot(s, n)} ({string.Join(",", ix.Columns.Select(x => "[" + x + "]"))});"); return; }
-        if (d.Kind == DiffKind.ForeignKey) { var (s, n) = Split(d.ObjectName); if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {QDot(s, n)} DROP CONSTRAINT [{d.SubName}];"); var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); var fk = t?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); if (fk != null) { var (rs, rn) = Split(fk.ReferencedTable); sb.AppendLine($"ALTER TABLE {QDot(s, n)} ADD CONSTRAINT [{fk.Name}] FOREIGN KEY ({string.Join(",", fk.Columns.Select(x => "[" + x + "]"))}) REFERENCES {QDot(rs, rn)}({string.Join(",", fk.ReferencedColumns.Select(x => "[" + x + "]"))}){(string.IsNullOrEmpty(fk.OnDelete) || fk.OnDelete.Replace('_', ' ') == "NO ACTION" ? "" : " ON DELETE " + fk.OnDelete.Replace('_', ' '))}{(string.IsNullOrEmpty(fk.OnUpdate) || fk.OnUpdate.Replace('_', ' ') == "NO ACTION" ? "" : " ON UPDATE " + fk.OnUpdate.Replace('_', ' '))};"); } return; }
+        if (d.Kind == DiffKind.ForeignKey) { var (s, n) = Split(d.ObjectName); if (d.Action != DiffAction.Add) sb.AppendLine($"ALTER TABLE {QDot(s, n)} DROP CONSTRAINT [{d.SubName}];"); var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); var fk = t?.ForeignKeys.FirstOrDefault(f => f.Name.Equals(d.SubName, StringComparison.OrdinalIgnoreCase)); if (fk != null) sb.AppendLine(AddForeignKey(s, n, fk)); return; }
         if (d.Kind == DiffKind.View) { var (s, n) = Split(d.ObjectName); var v = source.Views.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase)); sb.AppendLine($"DROP VIEW {QDot(s, n)};"); if (v?.Definition != null) sb.AppendLine($"CREATE VIEW {QDot(s, n)} AS {ViewBody(v.Definition)};"); }
     }
 }
