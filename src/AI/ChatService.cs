@@ -173,7 +173,7 @@ public class ChatService
             ?? throw new InvalidOperationException("Connector not found.");
         // Non-admins may only use connectors whose CreatedById equals their user id. A null userId
         // only matches connectors with a null creator.
-        if (!httpUserIsAdmin(req.HttpUser) && connector.CreatedById != userId)
+        if (!IsAdmin(req.HttpUser) && connector.CreatedById != userId)
             throw new UnauthorizedAccessException("Not your connector.");
 
         // Get schema
@@ -313,7 +313,7 @@ public class ChatService
         await _db.SaveChangesAsync(ct);
 
         // Build response
-        var response = new ChatResponse
+        return new ChatResponse
         {
             Id = asstMsg.Id,
             Explanation = assistantText,
@@ -326,11 +326,9 @@ public class ChatService
             CreatedAt = asstMsg.CreatedAt,
             Error = error
         };
-
-        return response;
     }
 
-    private static bool httpUserIsAdmin(System.Security.Claims.ClaimsPrincipal? user) =>
+    private static bool IsAdmin(System.Security.Claims.ClaimsPrincipal? user) =>
         user is not null && user.IsInRole("admin");
 
     /// <summary>
@@ -408,10 +406,10 @@ public class ChatService
             var fenceEnd = raw.IndexOf('\n', fenceStart);
             // The closing fence is searched for after the end of the opening fence's line, so a
             // language tag such as "sql" on that line is not taken as code.
-            var codeStart = raw.IndexOf("```", fenceEnd is > 0 ? fenceEnd : fenceStart + 3, StringComparison.Ordinal);
-            if (fenceEnd > 0 && codeStart > fenceEnd)
+            var closingFence = raw.IndexOf("```", fenceEnd is > 0 ? fenceEnd : fenceStart + 3, StringComparison.Ordinal);
+            if (fenceEnd > 0 && closingFence > fenceEnd)
             {
-                var code = raw[(fenceEnd + 1)..codeStart].Trim();
+                var code = raw[(fenceEnd + 1)..closingFence].Trim();
                 // Covers a fence where the language tag landed inside the code text.
                 if (code.StartsWith("sql", StringComparison.OrdinalIgnoreCase))
                     code = code[3..].Trim();
@@ -510,8 +508,8 @@ public class ChatService
             var afterMarker = clean[(sqlSectionStart + matchedMarker.Length)..].Trim();
 
             // Strip trailing ``` if this was a ```sql block
-            var par = afterMarker.LastIndexOf("```", StringComparison.Ordinal);
-            if (par > 0) afterMarker = afterMarker[..par].Trim();
+            var fence = afterMarker.LastIndexOf("```", StringComparison.Ordinal);
+            if (fence > 0) afterMarker = afterMarker[..fence].Trim();
 
             sql = afterMarker.TrimEnd(';');
         }
