@@ -205,11 +205,11 @@ public static class IcsValidator
         }
 
         // SUMMARY
-        var sum = FindIndex(ev, "SUMMARY");
-        var summary = sum >= 0 ? SplitValue(ev[sum]) : null;
+        var summaryIdx = FindIndex(ev, "SUMMARY");
+        var summary = summaryIdx >= 0 ? SplitValue(ev[summaryIdx]) : null;
         if (string.IsNullOrWhiteSpace(summary))
         {
-            if (sum >= 0) ev[sum] = "SUMMARY:Untitled Event";
+            if (summaryIdx >= 0) ev[summaryIdx] = "SUMMARY:Untitled Event";
             else ev.Insert(InsertPos(ev), "SUMMARY:Untitled Event");
             issues.Add(new IcsValidationIssue("fixed", "MISSING_SUMMARY",
                 "Event had no SUMMARY - set to 'Untitled Event'.", eventUid));
