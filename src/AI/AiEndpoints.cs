@@ -288,7 +288,7 @@ public static class AiEndpoints
                 .ToList();
 
             var hubJs = await db.UserAssets.AsNoTracking()
-                .Where(a => a.UserId == me && (int)a.Kind == (int)AssetKind.JsProject)
+                .Where(a => a.UserId == me && a.Kind == AssetKind.JsProject)
                 .OrderByDescending(a => a.CreatedAt)
                 .ToListAsync(ct);
 

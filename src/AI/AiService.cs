@@ -625,8 +625,7 @@ Rules:
             {
                 // If neither the reply nor the existing source is usable, this starts over with a
                 // fresh widget built from the prompt alone. That makes a second model call.
-                var gen = await GenerateFullWidgetAsync(prompt, null, ct);
-                return gen;
+                return await GenerateFullWidgetAsync(prompt, null, ct);
             }
         }
 
