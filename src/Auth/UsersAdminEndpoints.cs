@@ -43,8 +43,8 @@ public static class UsersAdminEndpoints
             {
                 // A reset validates the new password before it replaces the old one, so a rejected
                 // password leaves the old one in force.
-                var add = await users.ResetPasswordAsync(u, await users.GeneratePasswordResetTokenAsync(u), req.Password);
-                if (!add.Succeeded) return Results.BadRequest(new { error = string.Join("; ", add.Errors.Select(e => e.Description)) });
+                var reset = await users.ResetPasswordAsync(u, await users.GeneratePasswordResetTokenAsync(u), req.Password);
+                if (!reset.Succeeded) return Results.BadRequest(new { error = string.Join("; ", reset.Errors.Select(e => e.Description)) });
             }
             if (!string.IsNullOrWhiteSpace(req.Role))
             {
