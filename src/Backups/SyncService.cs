@@ -54,7 +54,7 @@ public class SyncService
         // would destroy the snapshot's source.
         if (source.Id == target.Id) return new DirectSyncResult(false, null, null, null, 0, "Source and destination connector cannot be the same.", "Failed");
 
-        // 1. Validation: Both connectors must be of the same engine type
+        // Validation: Both connectors must be of the same engine type
         if (!string.Equals(source.DbKind.ToString(), target.DbKind.ToString(), StringComparison.OrdinalIgnoreCase))
         {
             return new DirectSyncResult(false, null, null, null, 0, $"Engine mismatch: Source is {source.DbKind} but Destination is {target.DbKind}.", "Failed");
@@ -70,7 +70,7 @@ public class SyncService
 
         try
         {
-            // 2. Safety Snapshot of Target
+            // Safety Snapshot of Target
             if (req.TakeSafetyBackup)
             {
                 _log.LogInformation("Taking pre-sync safety backup of destination connector {Target}...", target.Label);
@@ -89,7 +89,7 @@ public class SyncService
                 }
             }
 
-            // 3. Snapshot of Source
+            // Snapshot of Source
             _log.LogInformation("Taking source backup of connector {Source} for direct sync...", source.Label);
             var sourceSnapshot = await CreateBackupSnapshotAsync(
                 db, ssh, source,
@@ -109,7 +109,7 @@ public class SyncService
             // restore read.
             bytesSynced = sourceSnapshot.BytesWritten;
 
-            // 4. Restore into Target
+            // Restore into Target
             _log.LogInformation("Restoring source snapshot into destination connector {Target} (CleanTarget: {Clean})...", target.Label, req.CleanTarget);
             // CleanTarget is passed to the provider as CleanFirst. This is the only step that
             // changes the destination.
@@ -127,7 +127,7 @@ public class SyncService
                 return new DirectSyncResult(false, safetyBackupId, snapshotBackupId, restoreId, bytesSynced, err, "Restore to destination failed");
             }
 
-            // 5. Synchronize schedule record if triggered by a schedule
+            // Synchronize schedule record if triggered by a schedule
             if (req.SyncScheduleId.HasValue)
             {
                 var sched = await db.SyncSchedules.FirstOrDefaultAsync(s => s.Id == req.SyncScheduleId.Value, ct);
