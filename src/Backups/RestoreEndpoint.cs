@@ -244,7 +244,7 @@ public static class RestoreEndpoint
         group.MapGet("/runs",
             async (AppDbContext db, HttpContext http, Guid? connectorId, string? status, int take = 0) =>
             {
-                var me = http.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "";
+                var me = http.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "";
                 var isAdmin = http.User.IsInRole("admin");
                 take = take <= 0 ? 50 : Math.Min(take, 500);
 
@@ -262,7 +262,7 @@ public static class RestoreEndpoint
         group.MapGet("/runs/{runId:guid}",
             async (Guid runId, AppDbContext db, HttpContext http, RestoreService svc) =>
             {
-                var me = http.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "";
+                var me = http.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "";
                 var isAdmin = http.User.IsInRole("admin");
 
                 var run = await db.RestoreRuns.AsNoTracking().FirstOrDefaultAsync(r => r.Id == runId);
@@ -278,7 +278,7 @@ public static class RestoreEndpoint
         group.MapDelete("/runs/{runId:guid}",
             async (Guid runId, AppDbContext db, HttpContext http) =>
             {
-                var me = http.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "";
+                var me = http.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "";
                 var isAdmin = http.User.IsInRole("admin");
 
                 var run = await db.RestoreRuns.FirstOrDefaultAsync(r => r.Id == runId);
@@ -308,7 +308,7 @@ public static class RestoreEndpoint
         group.MapGet("/connectors",
             async (AppDbContext db, HttpContext http, string? dbKind, LicenseService license) =>
             {
-                var me = http.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "";
+                var me = http.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "";
                 var isAdmin = http.User.IsInRole("admin");
                 var q = db.Connectors.AsNoTracking().AsQueryable();
                 if (!isAdmin) q = q.Where(c => c.CreatedById == me);
@@ -322,7 +322,7 @@ public static class RestoreEndpoint
 
     private static (bool Allow, string Me) CheckAccess(HttpContext http, RestoreOptions opts)
     {
-        var me = http.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "";
+        var me = http.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "";
         var isAdmin = http.User.IsInRole("admin");
         if (isAdmin) return (true, me);
         if (opts.AllowNonAdmin) return (true, me);
