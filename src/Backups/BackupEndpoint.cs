@@ -324,7 +324,7 @@ public static class BackupEndpoint
                     c.ScheduleMode.ToString(),
                     c.ScheduleCompression.ToString(),
                     c.LastScheduledAt,
-                    hasNext ? next : (DateTime?)null);
+                    hasNext ? next : null);
             }).ToList();
 
             // TickIntervalSeconds is reported as the fixed value 30, not read from options.

@@ -59,7 +59,7 @@ public static class SyncEndpoint
                 s.Cron, s.Enabled, s.TakeSafetyBackup, s.CleanTarget,
                 s.Mode.ToString(), s.Compression.ToString(),
                 s.LastSyncAt,
-                scheduler.NextSyncFireUtc.TryGetValue(s.Id, out var nx) ? (DateTime?)nx : null,
+                scheduler.NextSyncFireUtc.TryGetValue(s.Id, out var nx) ? nx : null,
                 s.LastSyncStatus, s.LastSyncError)).ToList();
 
             return Results.Ok(result);
