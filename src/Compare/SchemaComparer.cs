@@ -21,12 +21,12 @@ public class SchemaComparer
         // nothing; the name kept is the source spelling when both exist.
         foreach (var name in s.Keys.Union(t.Keys, StringComparer.OrdinalIgnoreCase).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            var has = s.TryGetValue(name, out var sv);
-            var hat = t.TryGetValue(name, out var tv);
+            var inSource = s.TryGetValue(name, out var sv);
+            var inTarget = t.TryGetValue(name, out var tv);
             // Add means present in source only, so the diff describes turning target into source.
-            if (has && !hat) result.Add(new DiffNode { Kind = DiffKind.Table, Action = DiffAction.Add, ObjectName = name, Detail = "Table exists in source but not in target." });
-            else if (!has && hat) result.Add(new DiffNode { Kind = DiffKind.Table, Action = DiffAction.Remove, ObjectName = name, Detail = "Table missing in source, present in target." });
-            else if (has && hat && sv is not null && tv is not null)
+            if (inSource && !inTarget) result.Add(new DiffNode { Kind = DiffKind.Table, Action = DiffAction.Add, ObjectName = name, Detail = "Table exists in source but not in target." });
+            else if (!inSource && inTarget) result.Add(new DiffNode { Kind = DiffKind.Table, Action = DiffAction.Remove, ObjectName = name, Detail = "Table missing in source, present in target." });
+            else if (inSource && inTarget && sv is not null && tv is not null)
             {
                 var children = new List<DiffNode>();
                 CompareColumns(sv, tv, children);
@@ -47,15 +47,15 @@ public class SchemaComparer
         var tc = t.Columns.ToDictionary(c => c.Name, StringComparer.OrdinalIgnoreCase);
         foreach (var col in sc.Keys.Union(tc.Keys, StringComparer.OrdinalIgnoreCase).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            var has = sc.TryGetValue(col, out var sv);
-            var hat = tc.TryGetValue(col, out var tv);
+            var inSource = sc.TryGetValue(col, out var sv);
+            var inTarget = tc.TryGetValue(col, out var tv);
             // The description takes its type, nullability and default from the source column, the
             // one being added.
-            if (has && !hat) result.Add(new DiffNode { Kind = DiffKind.Column, Action = DiffAction.Add, ObjectName = s.FullName, SubName = col,
+            if (inSource && !inTarget) result.Add(new DiffNode { Kind = DiffKind.Column, Action = DiffAction.Add, ObjectName = s.FullName, SubName = col,
                 Detail = $"Add column '{col}' ({sv!.DataType}{(sv.IsNullable ? " NULL" : " NOT NULL")}{(sv.DefaultValue is null ? "" : " DEFAULT " + sv.DefaultValue)})." });
-            else if (!has && hat) result.Add(new DiffNode { Kind = DiffKind.Column, Action = DiffAction.Remove, ObjectName = s.FullName, SubName = col,
+            else if (!inSource && inTarget) result.Add(new DiffNode { Kind = DiffKind.Column, Action = DiffAction.Remove, ObjectName = s.FullName, SubName = col,
                 Detail = $"Column '{col}' will be dropped." });
-            else if (has && hat && sv is not null && tv is not null && !ColumnsEqual(sv, tv))
+            else if (inSource && inTarget && sv is not null && tv is not null && !ColumnsEqual(sv, tv))
                 result.Add(new DiffNode { Kind = DiffKind.Column, Action = DiffAction.Modify, ObjectName = s.FullName, SubName = col,
                     Detail = $"Column '{col}': {sv.DataType} {(sv.IsNullable ? "NULL" : "NOT NULL")} -> {tv.DataType} {(tv.IsNullable ? "NULL" : "NOT NULL")}." });
         }
@@ -86,13 +86,13 @@ public class SchemaComparer
         var ti = t.Indexes.ToDictionary(i => i.Name, StringComparer.OrdinalIgnoreCase);
         foreach (var name in si.Keys.Union(ti.Keys, StringComparer.OrdinalIgnoreCase).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            var has = si.TryGetValue(name, out var sv);
-            var hat = ti.TryGetValue(name, out var tv);
-            if (has && !hat) result.Add(new DiffNode { Kind = DiffKind.Index, Action = DiffAction.Add, ObjectName = s.FullName, SubName = name,
+            var inSource = si.TryGetValue(name, out var sv);
+            var inTarget = ti.TryGetValue(name, out var tv);
+            if (inSource && !inTarget) result.Add(new DiffNode { Kind = DiffKind.Index, Action = DiffAction.Add, ObjectName = s.FullName, SubName = name,
                 Detail = $"Create index '{name}' on ({string.Join(",", sv!.Columns)})." });
-            else if (!has && hat) result.Add(new DiffNode { Kind = DiffKind.Index, Action = DiffAction.Remove, ObjectName = s.FullName, SubName = name,
+            else if (!inSource && inTarget) result.Add(new DiffNode { Kind = DiffKind.Index, Action = DiffAction.Remove, ObjectName = s.FullName, SubName = name,
                 Detail = $"Drop index '{name}'." });
-            else if (has && hat && sv is not null && tv is not null && (sv.IsUnique != tv.IsUnique || !sv.Columns.SequenceEqual(tv.Columns, StringComparer.OrdinalIgnoreCase)))
+            else if (inSource && inTarget && sv is not null && tv is not null && (sv.IsUnique != tv.IsUnique || !sv.Columns.SequenceEqual(tv.Columns, StringComparer.OrdinalIgnoreCase)))
                 result.Add(new DiffNode { Kind = DiffKind.Index, Action = DiffAction.Modify, ObjectName = s.FullName, SubName = name,
                     Detail = $"Recreate index '{name}' ({(sv.IsUnique ? "UNIQUE" : "non-unique")} -> {(tv.IsUnique ? "UNIQUE" : "non-unique")}, columns: {string.Join(",", sv.Columns)} -> {string.Join(",", tv.Columns)})." });
         }
@@ -104,13 +104,13 @@ public class SchemaComparer
         var tf = t.ForeignKeys.ToDictionary(f => f.Name, StringComparer.OrdinalIgnoreCase);
         foreach (var name in sf.Keys.Union(tf.Keys, StringComparer.OrdinalIgnoreCase).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            var has = sf.TryGetValue(name, out var sv);
-            var hat = tf.TryGetValue(name, out var tv);
-            if (has && !hat) result.Add(new DiffNode { Kind = DiffKind.ForeignKey, Action = DiffAction.Add, ObjectName = s.FullName, SubName = name,
+            var inSource = sf.TryGetValue(name, out var sv);
+            var inTarget = tf.TryGetValue(name, out var tv);
+            if (inSource && !inTarget) result.Add(new DiffNode { Kind = DiffKind.ForeignKey, Action = DiffAction.Add, ObjectName = s.FullName, SubName = name,
                 Detail = $"Add FK '{name}' -> {sv!.ReferencedTable}." });
-            else if (!has && hat) result.Add(new DiffNode { Kind = DiffKind.ForeignKey, Action = DiffAction.Remove, ObjectName = s.FullName, SubName = name,
+            else if (!inSource && inTarget) result.Add(new DiffNode { Kind = DiffKind.ForeignKey, Action = DiffAction.Remove, ObjectName = s.FullName, SubName = name,
                 Detail = $"Drop FK '{name}'." });
-            else if (has && hat && sv is not null && tv is not null && (sv.ReferencedTable != tv.ReferencedTable || !sv.Columns.SequenceEqual(tv.Columns, StringComparer.OrdinalIgnoreCase)))
+            else if (inSource && inTarget && sv is not null && tv is not null && (sv.ReferencedTable != tv.ReferencedTable || !sv.Columns.SequenceEqual(tv.Columns, StringComparer.OrdinalIgnoreCase)))
                 result.Add(new DiffNode { Kind = DiffKind.ForeignKey, Action = DiffAction.Modify, ObjectName = s.FullName, SubName = name,
                     Detail = $"Recreate FK '{name}'." });
         }
@@ -123,11 +123,11 @@ public class SchemaComparer
         var t = tgt.Views.ToDictionary(v => v.FullName, StringComparer.OrdinalIgnoreCase);
         foreach (var name in s.Keys.Union(t.Keys, StringComparer.OrdinalIgnoreCase).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            var has = s.TryGetValue(name, out var sv);
-            var hat = t.TryGetValue(name, out var tv);
-            if (has && !hat) result.Add(new DiffNode { Kind = DiffKind.View, Action = DiffAction.Add, ObjectName = name, Detail = "Create view." });
-            else if (!has && hat) result.Add(new DiffNode { Kind = DiffKind.View, Action = DiffAction.Remove, ObjectName = name, Detail = "Drop view." });
-            else if (has && hat && sv is not null && tv is not null && (sv.Definition ?? "") != (tv.Definition ?? ""))
+            var inSource = s.TryGetValue(name, out var sv);
+            var inTarget = t.TryGetValue(name, out var tv);
+            if (inSource && !inTarget) result.Add(new DiffNode { Kind = DiffKind.View, Action = DiffAction.Add, ObjectName = name, Detail = "Create view." });
+            else if (!inSource && inTarget) result.Add(new DiffNode { Kind = DiffKind.View, Action = DiffAction.Remove, ObjectName = name, Detail = "Drop view." });
+            else if (inSource && inTarget && sv is not null && tv is not null && (sv.Definition ?? "") != (tv.Definition ?? ""))
                 result.Add(new DiffNode { Kind = DiffKind.View, Action = DiffAction.Modify, ObjectName = name, Detail = "Replace view definition." });
         }
     }
