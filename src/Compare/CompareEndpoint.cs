@@ -24,7 +24,7 @@ public static class CompareEndpoint
 
             // Falls back to an empty id, which matches only connectors whose CreatedById is also
             // empty.
-            var userId = http.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "";
+            var userId = http.User.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? "";
             var isAdmin = http.User.IsInRole("admin");
 
             var src = await db.Connectors.AsNoTracking().Include(c => c.SshTunnel).FirstOrDefaultAsync(c => c.Id == req.SourceId);
