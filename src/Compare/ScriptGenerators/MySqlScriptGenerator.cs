@@ -24,9 +24,7 @@ public class MySqlScriptGenerator : ScriptGeneratorBase
 
         // A re-created constraint may still come before a table it refers to, which relies on the
         // checks being off from the first line to the last.
-        var ordered = InScriptOrder(diffs);
-
-        foreach (var d in ordered)
+        foreach (var d in InScriptOrder(diffs))
         {
             switch (d.Action)
             {

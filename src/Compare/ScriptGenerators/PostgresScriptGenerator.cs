@@ -96,8 +96,7 @@ public class PostgresScriptGenerator : ScriptGeneratorBase
         {
             var (sch, n) = Split(d.ObjectName);
             // For an index diff, ObjectName holds the owning table, not the index.
-            var tableName = d.ObjectName;
-            var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(tableName, System.StringComparison.OrdinalIgnoreCase));
+            var tbl = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, System.StringComparison.OrdinalIgnoreCase));
             var idx = tbl?.Indexes.FirstOrDefault(i => i.Name.Equals(d.SubName, System.StringComparison.OrdinalIgnoreCase));
             if (idx == null) { sb.AppendLine("-- " + d.Detail); return; }
             sb.AppendLine($"CREATE {(idx.IsUnique?"UNIQUE ":"")}INDEX \"{idx.Name}\" ON {QDot(sch, n)} ({string.Join(",",idx.Columns.Select(x=>"\""+x+"\""))}){(string.IsNullOrEmpty(idx.Filter)?"":" WHERE " + idx.Filter)};");

@@ -17,8 +17,7 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
         sb.AppendLine("BEGIN TRY");
         sb.AppendLine("  BEGIN TRAN;");
         sb.AppendLine();
-        var ordered = InScriptOrder(diffs);
-        foreach (var d in ordered) { switch (d.Action) { case DiffAction.Remove: EmitRemove(sb, d); break; case DiffAction.Add: EmitAdd(sb, d, source); break; case DiffAction.Modify: EmitModify(sb, d, source); break; } sb.AppendLine(); }
+        foreach (var d in InScriptOrder(diffs)) { switch (d.Action) { case DiffAction.Remove: EmitRemove(sb, d); break; case DiffAction.Add: EmitAdd(sb, d, source); break; case DiffAction.Modify: EmitModify(sb, d, source); break; } sb.AppendLine(); }
         sb.AppendLine("  COMMIT;");
         sb.AppendLine("END TRY");
         sb.AppendLine("BEGIN CATCH");
