@@ -21,10 +21,10 @@ public class ExplorerService
         if (string.IsNullOrWhiteSpace(req.Sql)) throw new InvalidOperationException("SQL is empty.");
         var isWrite = LooksLikeWrite(req.Sql);
         if (isWrite && !connector.AllowWrites) throw new InvalidOperationException("Connector is read-only. Enable AllowWrites on the connector to run non-SELECT statements.");
-        var mr = Math.Min(_opt.HardMaxRows, req.MaxRows ?? _opt.DefaultMaxRows);
-        if (mr < 1) mr = _opt.DefaultMaxRows;
+        var maxRows = Math.Min(_opt.HardMaxRows, req.MaxRows ?? _opt.DefaultMaxRows);
+        if (maxRows < 1) maxRows = _opt.DefaultMaxRows;
         await using var provider = ProviderRegistry.Create(connector, ssh);
-        var result = await provider.ExecuteQueryAsync(req.Sql, mr, _opt.QueryTimeoutSeconds, ct);
+        var result = await provider.ExecuteQueryAsync(req.Sql, maxRows, _opt.QueryTimeoutSeconds, ct);
         if (isWrite) result.Message = "Statement executed (writes allowed on this connector).";
         var chart = ChartDetector.Suggest(result);
         return (result, chart, connector);
