@@ -25,7 +25,6 @@ public static class ChartDetector
 
         if (result.Columns.Count == 2)
         {
-            var c0 = result.Columns[0];
             var c1 = result.Columns[1];
             if (!c1.IsNumeric)
                 return new ChartSuggestion { CanChart = false, Reason = "Right column is not numeric." };
