@@ -21,7 +21,7 @@ public static class ConnectorsEndpoint
         {
             var me = http.User.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? "";
             var isAdmin = http.User.IsInRole("admin");
-            var q = db.Connectors.AsNoTracking().AsQueryable();
+            var q = db.Connectors.AsNoTracking();
             // Non-admins only see their own; admins see all.
             if (!isAdmin) q = q.Where(c => c.CreatedById == me);
             var rows = await q.OrderBy(c => c.Label).Select(c => new ConnectorListItem(
@@ -67,7 +67,7 @@ public static class ConnectorsEndpoint
         {
             var me = http.User.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? "";
             var isAdmin = http.User.IsInRole("admin");
-            var q = db.Connectors.AsNoTracking().AsQueryable();
+            var q = db.Connectors.AsNoTracking();
             if (!isAdmin) q = q.Where(c => c.CreatedById == me);
             var existing = await q.Select(c => c.Label).ToListAsync();
             var baseName = string.IsNullOrWhiteSpace(@base) ? "Connector" : @base.Trim();
@@ -161,9 +161,9 @@ public static class ConnectorsEndpoint
 
             var created = new List<Guid>();
             var skipped = new List<string>();
-            foreach (var db2 in req.Databases.Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var databaseName in req.Databases.Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                var label = Build(db2);
+                var label = Build(databaseName);
                 // Disambiguate on collision.
                 var unique = label;
                 var n = 2;
@@ -181,7 +181,7 @@ public static class ConnectorsEndpoint
                     DbKind = kind,
                     Host = req.Host,
                     Port = req.Port,
-                    Database = db2,
+                    Database = databaseName,
                     Username = req.Username,
                     PasswordProtected = Dpapi.Protect(req.Password),
                     AllowWrites = false,
