@@ -23,8 +23,7 @@ public static class DashboardEndpoint
             var uid = UserId(http);
             await svc.EnsureDefaultBoardAsync(uid, ct);
             await svc.CleanupPlaceholderColorsAsync(ct);
-            var list = await svc.ListBoardsAsync(uid, ct);
-            return Results.Ok(list);
+            return Results.Ok(await svc.ListBoardsAsync(uid, ct));
         });
 
         g.MapGet("/boards/{id:guid}", async (Guid id, DashboardService svc, HttpContext http, CancellationToken ct) =>
@@ -123,8 +122,7 @@ public static class DashboardEndpoint
             license.EnsureCanAddDashboard(existing);
             try
             {
-                var result = await svc.ImportBoardAsync(uid, req, ct);
-                return Results.Ok(result);
+                return Results.Ok(await svc.ImportBoardAsync(uid, req, ct));
             }
             catch (LicenseQuotaException) { throw; }
             catch (Exception ex) { return Results.BadRequest(new { error = ex.Message }); }
@@ -132,8 +130,7 @@ public static class DashboardEndpoint
 
         g.MapGet("/catalog", (DashboardService svc, HttpContext http) =>
         {
-            var items = svc.GetCatalog(UserId(http), IsAdmin(http));
-            return Results.Ok(items);
+            return Results.Ok(svc.GetCatalog(UserId(http), IsAdmin(http)));
         });
 
         g.MapGet("/reddit-presets", () =>
@@ -149,8 +146,7 @@ public static class DashboardEndpoint
             if (string.IsNullOrWhiteSpace(q)) return Results.Ok(Array.Empty<object>());
             try
             {
-                var hits = await Builtins.IndiaStockWidget.SearchSymbolsAsync(q, exchange ?? "all", ct);
-                return Results.Ok(hits);
+                return Results.Ok(await Builtins.IndiaStockWidget.SearchSymbolsAsync(q, exchange ?? "all", ct));
             }
             catch (Exception)
             {
@@ -195,7 +191,7 @@ public static class DashboardEndpoint
                     using var doc = JsonDocument.Parse(widget.ConfigJson);
                     if (doc.RootElement.TryGetProperty("connectorId", out var cid)) connectorIdStr = cid.GetString();
                     if (doc.RootElement.TryGetProperty("sql", out var s)) sql = s.GetString();
-                    if (doc.RootElement.TryGetProperty("chartType", out var ct_)) chartType = ct_.GetString() ?? "bar";
+                    if (doc.RootElement.TryGetProperty("chartType", out var chart)) chartType = chart.GetString() ?? "bar";
                 }
                 catch { }
             }

@@ -622,8 +622,7 @@ public class DashboardService
     {
         // A user with any board, default or not, gets no starter board. This makes the call safe
         // to repeat.
-        var anyBoard = await _db.DashboardBoards.AnyAsync(b => b.OwnerUserId == userId, ct);
-        if (anyBoard) return;
+        if (await _db.DashboardBoards.AnyAsync(b => b.OwnerUserId == userId, ct)) return;
 
         var board = new DashboardBoard
         {
