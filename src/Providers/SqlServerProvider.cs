@@ -391,21 +391,20 @@ public class SqlServerProvider : DbProviderBase
             // A table's line is written once all its columns have been read.
             async Task WriteInsertAsync()
             {
-                if (curSchema is not null)
-                    await writer.WriteLineAsync($"-- INSERT INTO [{curTable}].[{curSchema}] ([{string.Join("],[", cols)}])");
+                if (curTable is not null)
+                    await writer.WriteLineAsync($"-- INSERT INTO [{curSchema}].[{curTable}] ([{string.Join("],[", cols)}])");
             }
             while (await r.ReadAsync(ct))
             {
-                var tn = r.GetString(0);
-                var sch = r.GetString(1);
+                var sch = r.GetString(0);
+                var tn = r.GetString(1);
                 if (curTable != tn || curSchema != sch)
                 {
                     await WriteInsertAsync();
                     curTable = tn; curSchema = sch;
                     cols = new List<string>();
                 }
-                var colName = r.GetString(2);
-                cols.Add(colName);
+                cols.Add(r.GetString(2));
             }
             await WriteInsertAsync();
         }
