@@ -274,8 +274,6 @@ public class SqlServerProvider : DbProviderBase
             _ => dataType,
         };
 
-    // ---- Backup ------------------------------------------------------
-
     public override async Task<BackupArtifact> BackupAsync(BackupRequest req, System.IO.Stream output, CancellationToken ct = default)
     {
         if (Connection is null) throw new InvalidOperationException("Connection not open.");
@@ -313,7 +311,7 @@ public class SqlServerProvider : DbProviderBase
         await writer.WriteLineAsync("BEGIN TRAN;");
         await writer.WriteLineAsync();
 
-        // 1) Schema (CREATE TABLE)
+        // Schema (CREATE TABLE)
         await using (var cmd = Connection!.CreateCommand())
         {
             cmd.CommandText = """
@@ -372,7 +370,7 @@ public class SqlServerProvider : DbProviderBase
 
         await writer.WriteLineAsync();
 
-        // 2) INSERT column lists per table, as comments: row data is not written, and an INSERT
+        // INSERT column lists per table, as comments: row data is not written, and an INSERT
         // without values would not run.
         await using (var cmd = Connection.CreateCommand())
         {
