@@ -181,7 +181,7 @@ WHERE {string.Format(SchemaFilter, "")} ORDER BY table_schema, table_name", ct))
         await using var r = await ExecuteReaderAsync(sql, timeoutSeconds, ct);
         var qr = BuildResult(r, maxRows);
         sw.Stop();
-        qr.ElapsedMs = (int)sw.ElapsedMilliseconds;
+        qr.ElapsedMs = sw.ElapsedMilliseconds;
         return qr;
     }
 

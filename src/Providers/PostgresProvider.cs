@@ -215,7 +215,7 @@ WHERE table_schema NOT IN ('pg_catalog','information_schema')";
         await using var r = await ExecuteReaderAsync(sql, timeoutSeconds, ct);
         var qr = BuildResult(r, maxRows);
         sw.Stop();
-        qr.ElapsedMs = (int)sw.ElapsedMilliseconds;
+        qr.ElapsedMs = sw.ElapsedMilliseconds;
         return qr;
     }
 

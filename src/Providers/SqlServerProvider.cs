@@ -127,13 +127,13 @@ public class SqlServerProvider : DbProviderBase
                 {
                     Name     = r.GetString(2),
                     DataType = NormalizeType(r.GetString(3), r.IsDBNull(7) ? null : r.GetInt32(7),
-                                              r.IsDBNull(8) ? null : (byte)r.GetByte(8),
+                                              r.IsDBNull(8) ? null : r.GetByte(8),
                                               r.IsDBNull(9) ? null : r.GetInt32(9)),
                     IsNullable = r.GetString(4) == "YES",
                     DefaultValue = r.IsDBNull(5) ? null : r.GetString(5),
                     Ordinal = r.GetInt32(6),
                     MaxLength = r.IsDBNull(7) ? null : r.GetInt32(7),
-                    NumericPrecision = r.IsDBNull(8) ? null : (int?)r.GetByte(8),
+                    NumericPrecision = r.IsDBNull(8) ? null : r.GetByte(8),
                     NumericScale = r.IsDBNull(9) ? null : r.GetInt32(9),
                     IsIdentity = r.GetInt32(10) == 1,
                     IsComputed = r.GetInt32(11) == 1,
@@ -257,7 +257,7 @@ public class SqlServerProvider : DbProviderBase
         var res = BuildResult(r, maxRows);
         sw.Stop();
         // The elapsed time covers both execution and building the result of up to maxRows rows.
-        res.ElapsedMs = (int)sw.ElapsedMilliseconds;
+        res.ElapsedMs = sw.ElapsedMilliseconds;
         return res;
     }
 

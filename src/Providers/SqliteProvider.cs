@@ -139,7 +139,7 @@ public class SqliteProvider : DbProviderBase
         await using var reader = await ExecuteReaderAsync(sql, timeoutSeconds, ct);
         var result = BuildResult(reader, maxRows);
         sw.Stop();
-        result.ElapsedMs = (int)sw.ElapsedMilliseconds;
+        result.ElapsedMs = sw.ElapsedMilliseconds;
         return result;
     }
 
