@@ -127,13 +127,13 @@ public class SqlServerProvider : DbProviderBase
                 {
                     Name     = r.GetString(2),
                     DataType = NormalizeType(r.GetString(3), r.IsDBNull(7) ? null : r.GetInt32(7),
-                                              r.IsDBNull(8) ? null : (byte)r.GetByte(8),
+                                              r.IsDBNull(8) ? null : r.GetByte(8),
                                               r.IsDBNull(9) ? null : r.GetInt32(9)),
                     IsNullable = r.GetString(4) == "YES",
                     DefaultValue = r.IsDBNull(5) ? null : r.GetString(5),
                     Ordinal = r.GetInt32(6),
                     MaxLength = r.IsDBNull(7) ? null : r.GetInt32(7),
-                    NumericPrecision = r.IsDBNull(8) ? null : (int?)r.GetByte(8),
+                    NumericPrecision = r.IsDBNull(8) ? null : r.GetByte(8),
                     NumericScale = r.IsDBNull(9) ? null : r.GetInt32(9),
                     IsIdentity = r.GetInt32(10) == 1,
                     IsComputed = r.GetInt32(11) == 1,
@@ -257,7 +257,7 @@ public class SqlServerProvider : DbProviderBase
         var res = BuildResult(r, maxRows);
         sw.Stop();
         // The elapsed time covers both execution and building the result of up to maxRows rows.
-        res.ElapsedMs = (int)sw.ElapsedMilliseconds;
+        res.ElapsedMs = sw.ElapsedMilliseconds;
         return res;
     }
 
@@ -273,8 +273,6 @@ public class SqlServerProvider : DbProviderBase
             "numeric" or "decimal" => $"{dataType}({precision ?? 18},{scale ?? 0})",
             _ => dataType,
         };
-
-    // ---- Backup ------------------------------------------------------
 
     public override async Task<BackupArtifact> BackupAsync(BackupRequest req, System.IO.Stream output, CancellationToken ct = default)
     {
@@ -313,7 +311,7 @@ public class SqlServerProvider : DbProviderBase
         await writer.WriteLineAsync("BEGIN TRAN;");
         await writer.WriteLineAsync();
 
-        // 1) Schema (CREATE TABLE)
+        // Schema (CREATE TABLE)
         await using (var cmd = Connection!.CreateCommand())
         {
             cmd.CommandText = """
@@ -372,7 +370,7 @@ public class SqlServerProvider : DbProviderBase
 
         await writer.WriteLineAsync();
 
-        // 2) INSERT column lists per table, as comments: row data is not written, and an INSERT
+        // INSERT column lists per table, as comments: row data is not written, and an INSERT
         // without values would not run.
         await using (var cmd = Connection.CreateCommand())
         {
@@ -391,21 +389,20 @@ public class SqlServerProvider : DbProviderBase
             // A table's line is written once all its columns have been read.
             async Task WriteInsertAsync()
             {
-                if (curSchema is not null)
-                    await writer.WriteLineAsync($"-- INSERT INTO [{curTable}].[{curSchema}] ([{string.Join("],[", cols)}])");
+                if (curTable is not null)
+                    await writer.WriteLineAsync($"-- INSERT INTO [{curSchema}].[{curTable}] ([{string.Join("],[", cols)}])");
             }
             while (await r.ReadAsync(ct))
             {
-                var tn = r.GetString(0);
-                var sch = r.GetString(1);
+                var sch = r.GetString(0);
+                var tn = r.GetString(1);
                 if (curTable != tn || curSchema != sch)
                 {
                     await WriteInsertAsync();
                     curTable = tn; curSchema = sch;
                     cols = new List<string>();
                 }
-                var colName = r.GetString(2);
-                cols.Add(colName);
+                cols.Add(r.GetString(2));
             }
             await WriteInsertAsync();
         }
