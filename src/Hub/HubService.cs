@@ -429,8 +429,8 @@ public class HubService
             {
                 var stream = new FileStream(resolved, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var fileName = !string.IsNullOrWhiteSpace(run.FileName) ? run.FileName : Path.GetFileName(resolved);
-                var ct2 = !string.IsNullOrWhiteSpace(run.ContentType) ? run.ContentType : "application/octet-stream";
-                return (stream, ct2, fileName);
+                var contentType = !string.IsNullOrWhiteSpace(run.ContentType) ? run.ContentType : "application/octet-stream";
+                return (stream, contentType, fileName);
             }
         }
 
@@ -534,8 +534,7 @@ public class HubService
             }
             if (kind == AssetKind.Widget)
             {
-                var content = await File.ReadAllTextAsync(filePath, ct);
-                return content;
+                return await File.ReadAllTextAsync(filePath, ct);
             }
             if (kind == AssetKind.SqlScript)
             {
