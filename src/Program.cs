@@ -537,12 +537,12 @@ public class Program
             var baseUrl = rawBase.Replace("*", "localhost").Replace("+", "localhost").Replace("0.0.0.0", "localhost").Replace("[::]", "localhost");
 
             var uriBuilder = new System.UriBuilder(baseUrl);
-            var hostLower = uriBuilder.Host;
-            if (hostLower == "*" || hostLower == "+" || hostLower == "0.0.0.0" || hostLower == "[::]")
+            var host = uriBuilder.Host;
+            if (host == "*" || host == "+" || host == "0.0.0.0" || host == "[::]")
             {
-                hostLower = "localhost";
+                host = "localhost";
             }
-            uriBuilder.Host = hostLower;
+            uriBuilder.Host = host;
             var cleanUrl = uriBuilder.Uri.ToString();
             // The gate token is appended as "session" using '&' if the URL already has a query,
             // otherwise '?'.
