@@ -183,9 +183,9 @@ public static class StaticPageEndpoints
         if (string.Equals(req.Query["bare"], "1", StringComparison.OrdinalIgnoreCase)) return true;
         // Browsers set Sec-Fetch-Dest to iframe for frame loads, so an iframe gets the bare page
         // even without a query flag.
-        if (string.Equals((string?)req.Headers["Sec-Fetch-Dest"], "iframe",
+        if (string.Equals(req.Headers["Sec-Fetch-Dest"], "iframe",
                           StringComparison.OrdinalIgnoreCase)) return true;
-        if (string.Equals((string?)req.Headers["X-Embedded"], "1",
+        if (string.Equals(req.Headers["X-Embedded"], "1",
                           StringComparison.OrdinalIgnoreCase)) return true;
         return false;
     }
