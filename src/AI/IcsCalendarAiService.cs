@@ -284,7 +284,7 @@ Rules:
         var digits = new string(v.Where(char.IsDigit).ToArray());
         // "2026-09-15" has 8 digits and counts as all-day. "2026-09-15T09:00" has 12 digits and
         // does not.
-        return digits.Length <= 8 ? true : false;
+        return digits.Length <= 8;
     }
 
     /// <summary>
