@@ -40,7 +40,7 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
         // and foreign key removals do produce real statements.
         if (d.Kind == DiffKind.Table) { var (s, n) = Split(d.ObjectName); sb.AppendLine($"-- DROP TABLE {MapAction(d.Action)} {s}.{n}"); }
         else if (d.Kind == DiffKind.View) { var (s, n) = Split(d.ObjectName); sb.AppendLine($"-- DROP VIEW {s}.{n}"); }
-        else if (d.Kind == DiffKind.Index) { var (s, n) = Split(d.ObjectName); sb.AppendLine($"-- DROP INDEX {s}.{n} ON {s}.{n}".Replace("ON " + s + "." + n, "")); sb.AppendLine($"DROP INDEX [{d.SubName}] ON {QDot(s, n)};"); }
+        else if (d.Kind == DiffKind.Index) { var (s, n) = Split(d.ObjectName); sb.AppendLine($"-- DROP INDEX {s}.{n} "); sb.AppendLine($"DROP INDEX [{d.SubName}] ON {QDot(s, n)};"); }
         else if (d.Kind == DiffKind.ForeignKey) { var (s, n) = Split(d.ObjectName); sb.AppendLine($"ALTER TABLE {QDot(s, n)} DROP CONSTRAINT [{d.SubName}];"); }
     }
     private static void EmitAdd(StringBuilder sb, DiffNode d, DatabaseSchema source)
@@ -53,7 +53,7 @@ public class SqlServerScriptGenerator : ScriptGeneratorBase
             var t = source.Tables.FirstOrDefault(x => x.FullName.Equals(d.ObjectName, StringComparison.OrdinalIgnoreCase));
             if (t is null) { sb.AppendLine($"-- {d.Detail}"); return; }
             sb.AppendLine($"CREATE TABLE {QDot(s, n)} (");
-            sb.AppendLine(string.Join(",\n", t.Columns.Select((c, i) => $"  [{c.Name}] {c.DataType} {(c.IsNullable ? "NULL" : "NOT NULL")}{(string.IsNullOrEmpty(c.DefaultValue) ? "" : " DEFAULT " + c.DefaultValue)}{(i == t.Columns.Count - 1 && t.PrimaryKey() == null ? "" : "")}")));
+            sb.AppendLine(string.Join(",\n", t.Columns.Select(c => $"  [{c.Name}] {c.DataType} {(c.IsNullable ? "NULL" : "NOT NULL")}{(string.IsNullOrEmpty(c.DefaultValue) ? "" : " DEFAULT " + c.DefaultValue)}")));
             // The key constraint line starts with its own comma because the column list above is
             // written without a trailing one. The constraint is always named PK_ followed by the
             // table name, with no schema part.
